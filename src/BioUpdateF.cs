@@ -194,6 +194,7 @@ namespace BioUpdate
         {
             LCDPata = flag;
             this.debugLabel.Visible = flag;
+            this.flowLayoutPanel2.Visible = flag;
 
             if (flag)
             {
@@ -460,7 +461,7 @@ namespace BioUpdate
                     // unit answers.
                     switch (this.descript)
                     {
-                        case "lC1020FR":
+                        case "BIx12":
 
                             IncubadoraTexas texasX = new IncubadoraTexas(IncubadoraTexas.IncubadorasTexas.IC1020FRLC, this.targetPort);
                             result = texasX.ClockSync();
@@ -1250,7 +1251,7 @@ namespace BioUpdate
 
                     switch (nameD)
                     {
-                        case "lC1020FR":
+                        case "BIx12":
                             IncubadoraTexas texas = new IncubadoraTexas(IncubadoraTexas.IncubadorasTexas.IC1020FRLC, this.targetPort);
                             result = texas.ConfigMode(this.LoteTbox.Text, this.SerieTbox.Text);  
                             GetError(result);
@@ -1440,7 +1441,7 @@ namespace BioUpdate
 
                     switch (nameD)
                     {
-                        case "lC1020FR":
+                        case "BIx12":
                             IncubadoraTexas texas = new IncubadoraTexas(IncubadoraTexas.IncubadorasTexas.IC1020FRLC, this.targetPort);
                             model = texas.GetOEM();
                             res = texas.Calib(this.tempTBox.Text);
@@ -1587,7 +1588,7 @@ namespace BioUpdate
 
             switch (nameD)
             {
-                case "lC1020FR":
+                case "BIx12":
                     IncubadoraTexas texas = new IncubadoraTexas(IncubadoraTexas.IncubadorasTexas.IC1020FRLC, this.targetPort);
                     res = texas.LedCalib();
                     break;

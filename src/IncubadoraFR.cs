@@ -739,7 +739,7 @@ namespace BioUpdate
 
                             for (int j = 0; j < 8; j++)
                             {
-                                crc_calc[j] = MicrochipBootloader.CRC16(TEMP, ((j + 1) * 128));
+                                crc_calc[j] = (int)MicrochipBootloader.CRC16(TEMP, ((j + 1) * 128));
                             }
                             isError = false;
                             for (int j = 0; j < 8; j++)

@@ -44,6 +44,7 @@ namespace BioUpdate
             }
             string s = string.Concat(args);
             filterLCD = false;
+            BioUpdateFolder = System.Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData) + "\\TraceabilitySoftware";
             logPath = System.Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData)
                 + "\\TraceabilitySoftware\\Updater" + DateTime.Now.ToShortDateString().Replace('/', '-') + ".txt";
 
@@ -67,6 +68,10 @@ namespace BioUpdate
                         Logger("Incubator firmware Updater v" + BioUpdateVersion);
                         nuevoBio.Text = "Incubator Firmware Update Tool v" + BioUpdateVersion.Insert(1, ".");
                         nuevoBio.MakeThisOEM();
+                        if (s.Contains("debug")) nuevoBio.startDebug(true);
+                        if (s.Contains("develop")) nuevoBio.startDevelop(true);
+                        if (s.Contains("lcd")) nuevoBio.startLCDpata(true);
+                        if (s.Contains("testfr")) BioUpdateF.TestingFR = true;
 
                         
                         testTimer = new System.Windows.Forms.Timer();
