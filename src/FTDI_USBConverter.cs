@@ -44,16 +44,23 @@ namespace BioUpdate
             serialPort.WriteTimeout = writeTimeout;
         }
 
+        /// <summary>
+        /// Writes nothing to a port that is not open, as the driver does with a closed handle.
+        /// </summary>
         public void WriteUSBConverter(ref byte[] buffer, uint count)
         {
-            serialPort.Write(buffer, 0, (int)count);
+            if (IsConected)
+                serialPort.Write(buffer, 0, (int)count);
         }
 
         /// <summary>
-        /// Returns the number of bytes read, 0 when nothing came within the read timeout.
+        /// Returns the number of bytes read, 0 when nothing came within the read timeout or the port
+        /// is not open.
         /// </summary>
         public int ReadUSBConverter(byte[] buffer, uint count)
         {
+            if (!IsConected)
+                return 0;
             try
             {
                 return serialPort.Read(buffer, 0, (int)count);

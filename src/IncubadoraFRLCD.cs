@@ -938,7 +938,7 @@ namespace BioUpdate
             Program.Logger("Rellenando updtr");
             string[] fnombre = Directory.GetFiles(Directory.GetDirectories(Path.GetTempPath() + "extract")[0]);
 
-            for (int i = 0; i < fnombre.Length; i++) fnombre[i] = fnombre[i].Split(new string[] { "\\" }, StringSplitOptions.None)[fnombre[i].Split(new string[] { "\\" }, StringSplitOptions.None).Length - 1];
+            for (int i = 0; i < fnombre.Length; i++) fnombre[i] = fnombre[i].Split('\\', '/')[fnombre[i].Split('\\', '/').Length - 1];
 
             byte[] cCommand = GetCommand(new byte[] { 0x00, 0x0A }, "UPDTR.DAT", new byte[] { 0x00, 0x61 });
             byte[] cRead = TryToSend(cCommand, soquete);
@@ -1422,7 +1422,7 @@ namespace BioUpdate
                         try
                         {
 
-                            subdirectoryEntries[0] = subdirectoryEntries[0].Split(new string[] { "\\" }, StringSplitOptions.None)[subdirectoryEntries[0].Split(new string[] { "\\" }, StringSplitOptions.None).Length - 1];
+                            subdirectoryEntries[0] = subdirectoryEntries[0].Split('\\', '/')[subdirectoryEntries[0].Split('\\', '/').Length - 1];
                             Program.Logger("Net AF File: " + subdirectoryEntries[0]);
                             int.TryParse(subdirectoryEntries[0].Substring(5, 2), out netScreenVersion);
                             Program.Logger("Actual net screen version: " + netScreenVersion);

@@ -80,7 +80,7 @@ namespace BioUpdate
             DateTime last = DateTime.Now;
             while (last.AddMilliseconds(silenceMs) > DateTime.Now && !text.TrimEnd().EndsWith(" >"))
             {
-                string part = texasDFU._serialPort.ReadExisting();
+                string part = texasDFU._serialPort.BytesToRead > 0 ? texasDFU._serialPort.ReadExisting() : "";
                 if (part.Length > 0)
                 {
                     text += part;

@@ -12,7 +12,7 @@ namespace BioUpdate
         public bool bSupportsStellarisExtensions, bDFUMode;
         public uint ulPartNumber;
         public byte cRevisionMajor, cRevisionMinor;
-        public byte[] pcPartNumber;      
+        [MarshalAs(UnmanagedType.ByValArray, SizeConst = 10)] public byte[] pcPartNumber;      
 
         public void Initialize()
         {

@@ -9,7 +9,7 @@ using System.IO;
 using System.Security.Cryptography;
 using System.Text;
 
-static class FirmwareTool
+public static class FirmwareTool
 {
     public static void Encrypt(string passPhrase, byte[] plain, string encryptedPath)
     {

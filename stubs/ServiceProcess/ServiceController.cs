@@ -25,11 +25,6 @@ namespace System.ServiceProcess
             serviceName = name;
         }
 
-        private static string Folder
-        {
-            get { return Path.GetDirectoryName(typeof(ServiceController).Assembly.Location); }
-        }
-
         private string PidFile
         {
             get { return Path.Combine(Path.GetTempPath(), serviceName + ".pid"); }
@@ -57,10 +52,10 @@ namespace System.ServiceProcess
         {
             if (Running() != null)
                 throw new InvalidOperationException(serviceName + " is already running");
-            string script = Path.Combine(Folder, serviceName + ".py");
+            string script = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, serviceName + ".py");
             if (!File.Exists(script))
                 throw new InvalidOperationException("Service " + serviceName + " was not found");
-            var info = new ProcessStartInfo("python3", "\"" + script + "\"") { UseShellExecute = false };
+            var info = new ProcessStartInfo("python3", "\"" + script + "\"") { UseShellExecute = false, RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true };
             File.WriteAllText(PidFile, Process.Start(info).Id.ToString());
         }
 
