@@ -46,7 +46,7 @@ public class ProgramTests
             Refresh(form, units);
         }
         Assert.Equal(new[] { "IC1020FR|/tmp/ttyA|", "BIx3|DFU0|", "BIx2|DFU1|", "BIx12-LCD|0.0.0.0|AABBCCDDEEFF" }, Rows(form));
-        Assert.Equal(new[] { "BIx3|DFU0|", "BIx2|DFU1|", "BIx12-LCD|0.0.0.0|AABBCCDDEEFF" }, Refresh(form, units.Substring(units.IndexOf('\n') + 1)));
+        Assert.Equal(new[] { "IC1020FR|/tmp/ttyA|", "BIx3|DFU0|", "BIx2|DFU1|" }, Refresh(form, units.Substring(0, units.IndexOf("IC1020FRLCD"))));
         Assert.Empty(Refresh(form, ""));
 
         ((CheckBox)typeof(BioUpdateF).GetField("FilterLCDcBox", Hidden).GetValue(form)).Checked = true;
