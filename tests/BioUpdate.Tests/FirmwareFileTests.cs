@@ -6,6 +6,12 @@ using Xunit;
 
 public class FirmwareFileTests
 {
+    /// <summary>The checkout, found upwards from the test binaries, for the stand-ins' scripts.</summary>
+    public static readonly string Repo = FindRepo(AppDomain.CurrentDomain.BaseDirectory);
+
+    static string FindRepo(string d) =>
+        File.Exists(Path.Combine(d, "BioUpdate.csproj")) ? d : FindRepo(Path.GetDirectoryName(d.TrimEnd('/')));
+
     /// <summary>
     /// Serves plain as an encrypted firmware listed by listName, from a file:// folder.
     /// </summary>

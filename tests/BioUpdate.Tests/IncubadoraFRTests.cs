@@ -15,14 +15,11 @@ using Xunit;
 /// </summary>
 public class IncubadoraFRTests : IDisposable
 {
-    static readonly string Repo = FindRepo(AppDomain.CurrentDomain.BaseDirectory);
+    static readonly string Repo = FirmwareFileTests.Repo;
     readonly string dir = "/tmp/fr-tests/" + Guid.NewGuid().ToString("N").Substring(0, 8);
     readonly BackgroundWorker worker = new BackgroundWorker { WorkerReportsProgress = true };
     Process unit;
     string server;
-
-    static string FindRepo(string d) =>
-        File.Exists(Path.Combine(d, "stubs/units/fr_unit.py")) ? d : FindRepo(Path.GetDirectoryName(d.TrimEnd('/')));
 
     public void Dispose()
     {

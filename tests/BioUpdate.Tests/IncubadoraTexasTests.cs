@@ -15,14 +15,11 @@ using Xunit;
 /// </summary>
 public class IncubadoraTexasTests : IDisposable
 {
-    static readonly string Repo = FindRepo(AppDomain.CurrentDomain.BaseDirectory);
+    static readonly string Repo = FirmwareFileTests.Repo;
     readonly string dir = "/tmp/texas-tests/" + Guid.NewGuid().ToString("N").Substring(0, 8);
     readonly List<Process> units = new List<Process>();
     string server;
     readonly BackgroundWorker worker = new BackgroundWorker { WorkerReportsProgress = true };
-
-    static string FindRepo(string d) =>
-        File.Exists(Path.Combine(d, "stubs/units/texas_unit.py")) ? d : FindRepo(Path.GetDirectoryName(d.TrimEnd('/')));
 
     public IncubadoraTexasTests()
     {

@@ -19,7 +19,7 @@ namespace BioUpdate.Tests
     public class NetworkUnitTests : IDisposable
     {
         const string Lcd = "127.0.0.61", Frt = "127.0.0.62", LcdMac = "AABBCCDDEE61", FrtMac = "AABBCCDDEE62";
-        static readonly string Repo = FindRepo(AppDomain.CurrentDomain.BaseDirectory);
+        static readonly string Repo = FirmwareFileTests.Repo;
         readonly string dir = Path.Combine(Path.GetTempPath(), "bioupd-net-" + Guid.NewGuid().ToString("N"));
         readonly List<Process> units = new List<Process>();
         readonly byte[] lcdFirmware = Bytes(1300, 1), frtFirmware = Bytes(2100, 2);
@@ -62,9 +62,6 @@ namespace BioUpdate.Tests
             new Random(seed).NextBytes(b);
             return b;
         }
-
-        static string FindRepo(string d) =>
-            File.Exists(Path.Combine(d, "stubs/units/net_unit.py")) ? d : FindRepo(Path.GetDirectoryName(d.TrimEnd('/')));
 
         void Package(string pass, string plain, string list, string encrypted)
         {
