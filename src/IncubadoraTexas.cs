@@ -171,6 +171,9 @@ namespace BioUpdate
             return "SELTATOR";
         }
 
+        /// <summary>
+        /// The port was given to the constructor; param1 names the same unit.
+        /// </summary>
         public int UpdateFirm(string param1, BackgroundWorker worker, DoWorkEventArgs e)
         {
             return UpdateFirm(worker, e);
