@@ -177,8 +177,8 @@ namespace Microsoft.Office.Interop.Word
         }
 
         /// <summary>
-        /// Finds Text in the document; with wdReplaceOne or wdReplaceAll it puts Replacement.Text
-        /// in place of the first or of every occurrence. Returns whether Text was found.
+        /// Finds Text in the document; with wdReplaceAll it puts Replacement.Text in place of every
+        /// occurrence. Returns whether Text was found.
         /// </summary>
         public bool Execute(ref object FindText, ref object MatchCase, ref object MatchWholeWord,
             ref object MatchWildcards, ref object MatchSoundsLike, ref object MatchAllWordForms,
@@ -187,15 +187,12 @@ namespace Microsoft.Office.Interop.Word
             ref object MatchAlefHamza, ref object MatchControl)
         {
             string key = SecurityElement.Escape(Text);
-            int at = document.Xml.IndexOf(key, this.MatchCase ? StringComparison.Ordinal : StringComparison.OrdinalIgnoreCase);
-            if (at < 0)
+            RegexOptions options = this.MatchCase ? RegexOptions.None : RegexOptions.IgnoreCase;
+            if (!Regex.IsMatch(document.Xml, Regex.Escape(key), options))
                 return false;
-            string value = SecurityElement.Escape(Replacement.Text ?? "");
             if (Replace is WdReplace && (WdReplace)Replace == WdReplace.wdReplaceAll)
-                document.Xml = Regex.Replace(document.Xml, Regex.Escape(key), value.Replace("$", "$$"),
-                    this.MatchCase ? RegexOptions.None : RegexOptions.IgnoreCase);
-            else if (Replace is WdReplace && (WdReplace)Replace == WdReplace.wdReplaceOne)
-                document.Xml = document.Xml.Substring(0, at) + value + document.Xml.Substring(at + key.Length);
+                document.Xml = Regex.Replace(document.Xml, Regex.Escape(key),
+                    SecurityElement.Escape(Replacement.Text ?? "").Replace("$", "$$"), options);
             return true;
         }
     }
