@@ -9,4 +9,4 @@ XVFB=$!
 trap 'kill $XVFB 2>/dev/null' EXIT
 sleep 1
 ip netns exec bioupd env DISPLAY=:97 MONO_IOMAP=all LD_PRELOAD="$PWD/out/ptyserial.so" \
-  mono ~/.nuget/packages/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe out/tests/BioUpdate.Tests.dll -parallel none -noshadow "$@"
+  mono ~/.nuget/packages/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe out/tests/BioUpdate.Tests.dll -parallel none -noshadow -appdomains denied "$@"

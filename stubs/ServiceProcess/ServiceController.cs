@@ -1,6 +1,6 @@
 // Stand-in for the Windows service manager's System.ServiceProcess.ServiceController, which
 // Mono does not implement on Linux. It starts, stops and reports the IncubatorFinder stand-in
-// (stubs/IncubatorFinder/finder.py), a process that every instance finds through its pid file.
+// (stubs/IncubatorFinder/IncubatorFinder.py), a process that every instance finds through its pid file.
 using System;
 using System.Diagnostics;
 using System.IO;
@@ -52,7 +52,7 @@ namespace System.ServiceProcess
         {
             if (Running() != null)
                 throw new InvalidOperationException(serviceName + " is already running");
-            string script = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, serviceName + ".py");
+            string script = Path.Combine(Path.GetDirectoryName(typeof(ServiceController).Assembly.Location), serviceName + ".py");
             if (!File.Exists(script))
                 throw new InvalidOperationException("Service " + serviceName + " was not found");
             var info = new ProcessStartInfo("python3", "\"" + script + "\"") { UseShellExecute = false, RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true };

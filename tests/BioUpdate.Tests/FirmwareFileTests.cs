@@ -7,7 +7,7 @@ using Xunit;
 public class FirmwareFileTests
 {
     /// <summary>The checkout, found upwards from the test binaries, for the stand-ins' scripts.</summary>
-    public static readonly string Repo = FindRepo(AppDomain.CurrentDomain.BaseDirectory);
+    public static readonly string Repo = FindRepo(Path.GetDirectoryName(typeof(FirmwareFileTests).Assembly.Location));
 
     static string FindRepo(string d) =>
         File.Exists(Path.Combine(d, "BioUpdate.csproj")) ? d : FindRepo(Path.GetDirectoryName(d.TrimEnd('/')));

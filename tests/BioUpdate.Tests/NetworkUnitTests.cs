@@ -1,4 +1,4 @@
-// Network units BIx12-LCD and IC1020FRT (issue 6) through IncubadoraFRLCD, IncubadoraFRT and
+// Network units BIx12-LCD and IC1020FRT through IncubadoraFRLCD, IncubadoraFRT and
 // BootpCSharp, against stubs/units/net_unit.py on 127.0.0.61 (LCD) and 127.0.0.62 (FRT) and an
 // update server in a file:// folder. Run inside a network namespace with lo up, where this
 // machine's host name resolves to 127.0.0.1 (the README's test command): the BOOTP reply is a
