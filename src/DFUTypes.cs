@@ -12,25 +12,13 @@ namespace BioUpdate
     }
 
     /// <summary>
-    /// Return values of the lmdfu.dll functions, as in TI's lmdfu.h.
+    /// Return values of the lmdfu.dll functions that TexasDFU tells apart, with the values of
+    /// BioUpdateF.GlobalError.
     /// </summary>
     public enum tLMDFUErr
     {
-        DFU_OK = 0,
-        DFU_ERR_HANDLE = -1,
-        DFU_ERR_MEMORY = -2,
-        DFU_ERR_NOT_FOUND = -3,
-        DFU_ERR_UNKNOWN = -4,
-        DFU_ERR_UNSUPPORTED = -5,
-        DFU_ERR_INVALID_FORMAT = -6,
-        DFU_ERR_INVALID_ADDR = -7,
-        DFU_ERR_INVALID_SIZE = -8,
-        DFU_ERR_DISCONNECTED = -9,
-        DFU_ERR_TIMEOUT = -10,
-        DFU_ERR_STALL = -11,
-        DFU_ERR_DNLOAD_FAIL = -12,
-        DFU_ERR_CANT_VERIFY = -13,
-        DFU_ERR_VERIFY_FAIL = -14
+        DFU_ERR_CANT_VERIFY = BioUpdateF.GlobalError.DFU_ERR_CANT_VERIFY,
+        DFU_ERR_VERIFY_FAIL = BioUpdateF.GlobalError.DFU_ERR_VERIFY_FAIL
     }
 
     /// <summary>
@@ -39,9 +27,9 @@ namespace BioUpdate
     public enum Err
     {
         OK = 0,
-        FLASH_MEMORY_ERASE_ERROR = 50,
-        FLASH_MEMORY_WRITE_ERROR = 51,
-        FLASH_MEMORY_VERIFICATION_ERROR = 52,
-        FLASH_MEMORY_VERIFICATION_FAIL = 53
+        FLASH_MEMORY_ERASE_ERROR = BioUpdateF.GlobalError.FLASH_MEMORY_ERASE_ERROR,
+        FLASH_MEMORY_WRITE_ERROR = BioUpdateF.GlobalError.FLASH_MEMORY_WRITE_ERROR,
+        FLASH_MEMORY_VERIFICATION_ERROR = BioUpdateF.GlobalError.FLASH_MEMORY_VERIFICATION_ERROR,
+        FLASH_MEMORY_VERIFICATION_FAIL = BioUpdateF.GlobalError.FLASH_MEMORY_VERIFICATION_FAIL
     }
 }
