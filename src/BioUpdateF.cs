@@ -268,9 +268,9 @@ namespace BioUpdate
 
         private void startButton_Click(object sender, EventArgs e)
         {
+            BackgroundWorker bw = new BackgroundWorker();
             try
             {
-                BackgroundWorker bw = new BackgroundWorker();
 
                 bw.WorkerReportsProgress = true;
                 bw.WorkerSupportsCancellation = false;
@@ -327,8 +327,9 @@ namespace BioUpdate
 
                 if (res == DialogResult.Yes)
                 {
-                    // updating stays true until RunWorkerCompleted. It keeps the double-click
-                    // handler and RowsAdded from starting or re-enabling anything mid-run.
+                    // updating stays true until RunWorkerCompleted, or the end of this method when
+                    // no worker starts. It keeps the double-click handler and RowsAdded from
+                    // starting or re-enabling anything mid-run.
                     Program.updating = true;
                     this.startButton.Enabled = false;
                     this.clockSynButton.Enabled = false;
@@ -382,7 +383,7 @@ namespace BioUpdate
                             if (res3 == DialogResult.Yes)
                             {
                                 bw.DoWork += new DoWorkEventHandler(this.backgroundWorker1_DoWorkFRLCD);
-                                bw.RunWorkerAsync();
+                                bw.RunWorkerAsync(this.incubatorsGridView.SelectedRows[0].Cells[3].Value);
                             }
                             // Runs whether or not the prompt was accepted. File.Delete does not
                             // throw when the file is absent.
@@ -393,7 +394,7 @@ namespace BioUpdate
                             bw.RunWorkerAsync();
                             break;
                         case "BIx2":
-                            bw.DoWork += new DoWorkEventHandler(this.backgroundWorker1_DoWorkMiniBIO);
+                            bw.DoWork += new DoWorkEventHandler(this.backgroundWorker1_DoWorkNanoBio);
                             bw.RunWorkerAsync();
                             break;
                         case "PROx3":
@@ -411,7 +412,7 @@ namespace BioUpdate
                             if (resx == DialogResult.Yes)
                             {
                                 bw.DoWork += new DoWorkEventHandler(this.backgroundWorker1_DoWorkFRT);
-                                bw.RunWorkerAsync();
+                                bw.RunWorkerAsync(this.incubatorsGridView.SelectedRows[0].Cells[3].Value);
                             }
                             File.Delete(Path.GetTempPath() + "firmwarepantalla.dat");
                             break;
@@ -421,6 +422,14 @@ namespace BioUpdate
             catch (Exception ex)
             {
                 Program.Logger("Exception: " + ex.Message);
+            }
+            // With no worker running (a declined prompt or an exception), RunWorkerCompleted never
+            // gives the buttons back.
+            if (Program.updating && !bw.IsBusy)
+            {
+                Program.updating = false;
+                this.startButton.Enabled = true;
+                this.clockSynButton.Enabled = true;
             }
         }
 
@@ -1012,7 +1021,7 @@ namespace BioUpdate
 
             BackgroundWorker worker = sender as BackgroundWorker;
             ((IncubadoraFRLCD)IFRLCD).wipeOutSD = LCDPata;
-            e.Result = IFRLCD.UpdateFirm(this.targetPort + "#" + this.incubatorsGridView.SelectedRows[0].Cells[3].Value.ToString(), worker, e);
+            e.Result = IFRLCD.UpdateFirm(this.targetPort + "#" + e.Argument, worker, e);
 
             if ((int)e.Result == 0)
                 this.newVersion = IFRLCD.GetNewFirmVer();
@@ -1027,7 +1036,7 @@ namespace BioUpdate
 
             BackgroundWorker worker = sender as BackgroundWorker;
             ((IncubadoraFRT)IFRT).wipeOutSD = LCDPata;
-            e.Result = IFRT.UpdateFirm(this.targetPort + "#" + this.incubatorsGridView.SelectedRows[0].Cells[3].Value.ToString(), worker, e);
+            e.Result = IFRT.UpdateFirm(this.targetPort + "#" + e.Argument, worker, e);
 
             if ((int)e.Result == 0)
                 this.newVersion = IFRT.GetNewFirmVer();
@@ -1083,11 +1092,16 @@ namespace BioUpdate
 
         /// <summary>
         /// Also called directly with a null sender to report INCUBATOR_NOT_SUPPORTED. If DoWork
-        /// threw, reading e.Result here throws, because BackgroundWorker rethrows the worker's
-        /// exception on Result access.
+        /// threw, the run is reported as UNEXPECTED_EXIT, since reading e.Result would rethrow the
+        /// worker's exception.
         /// </summary>
         private void backgroundWorker1_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
         {
+            if (e.Error != null)
+            {
+                Program.Logger("Exception: " + e.Error.Message);
+                e = new RunWorkerCompletedEventArgs((int)GlobalError.UNEXPECTED_EXIT, null, false);
+            }
             // secs is only used by the TestingFR wait below. It is 20 seconds between passes, or
             // 120 after a success on a location containing "192".
             int secs = 20;
@@ -1523,14 +1537,15 @@ namespace BioUpdate
 
         private void MacConfigTBox_KeyDown(object sender, KeyEventArgs e)
         {
-            // Key values 48 to 57 are the top-row digits. Numpad digits and A to F are also let
-            // through, and any other key is suppressed. The mask's ">" upper-cases letters.
+            // Key values 48 to 57 are the top-row digits. Numpad digits, A to F and the editing keys
+            // are also let through, and any other key is suppressed. The mask's ">" upper-cases letters.
             if ((e.KeyValue < 48 || e.KeyValue > 57)) //number
             { //if not number
                 if (!(e.KeyCode == Keys.NumPad0 || e.KeyCode == Keys.NumPad1 || e.KeyCode == Keys.NumPad2 || e.KeyCode == Keys.NumPad3 || e.KeyCode == Keys.NumPad4 || e.KeyCode == Keys.NumPad5 || 
                     e.KeyCode == Keys.NumPad6 || e.KeyCode == Keys.NumPad7 || e.KeyCode == Keys.NumPad8 || e.KeyCode == Keys.NumPad9 ||
-                    e.KeyCode == Keys.A || e.KeyCode == Keys.B || e.KeyCode == Keys.C || e.KeyCode == Keys.D || e.KeyCode == Keys.E || e.KeyCode == Keys.F)) //numpad number or hex letter
-                { //if not numpad number or hex letter
+                    e.KeyCode == Keys.A || e.KeyCode == Keys.B || e.KeyCode == Keys.C || e.KeyCode == Keys.D || e.KeyCode == Keys.E || e.KeyCode == Keys.F ||
+                    e.KeyCode == Keys.Back || e.KeyCode == Keys.Delete || e.KeyCode == Keys.Left || e.KeyCode == Keys.Right)) //numpad number, hex letter or editing key
+                { //if not numpad number, hex letter or editing key
                     e.SuppressKeyPress = true;
                 }
             }

@@ -186,9 +186,10 @@ namespace BioUpdate
             //We don't update the lists if we are updating!
             if (!updating)
             {
+                TcpClient client = null;
                 try {
                     Int32 port = 13013;
-                    TcpClient client = new TcpClient(serverIP, port);
+                    client = new TcpClient(serverIP, port);
                     //Send
                     Byte[] data_bytes = new Byte[256];
                     data_bytes = System.Text.Encoding.ASCII.GetBytes(message);
@@ -196,8 +197,9 @@ namespace BioUpdate
                     stream.Write(data_bytes, 0, (data_bytes.Length));
                     data_bytes = new Byte[256];
                     data = String.Empty;
-                    int bytesRead = stream.Read(data_bytes, 0, data_bytes.Length);
-                    data = System.Text.Encoding.ASCII.GetString(data_bytes, 0, bytesRead);
+                    int bytesRead;
+                    while ((bytesRead = stream.Read(data_bytes, 0, data_bytes.Length)) > 0)
+                        data += System.Text.Encoding.ASCII.GetString(data_bytes, 0, bytesRead);
                     if (data != "NONE")
                     {
                         String[] incubators = data.Split('\n');
@@ -304,6 +306,9 @@ namespace BioUpdate
                     error = ("Algún error de algo: " + e.Message);
                     Logger(error);
                 }
+                finally {
+                    if (client != null) client.Close();
+                }
             }
 
         }
@@ -316,6 +321,7 @@ namespace BioUpdate
             if (serviceController.Status == ServiceControllerStatus.Running) {
                 Connect("localhost", "Refresh");
             }
+            serviceController.Close();
             testTimer.Start();
             testTimer.Enabled = true;
         }
@@ -366,7 +372,7 @@ namespace BioUpdate
             catch (Exception e)
             {
                 Logger("There was a problem restarting the IncubatorFinder service.");
-                Application.Exit();
+                throw;
             }
         }
 

@@ -78,5 +78,12 @@ namespace System.ServiceProcess
                 Thread.Sleep(50);
             }
         }
+
+        /// <summary>
+        /// The service manager's handle is released here; this stand-in keeps none between calls.
+        /// </summary>
+        public void Close()
+        {
+        }
     }
 }

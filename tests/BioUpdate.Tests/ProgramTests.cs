@@ -1,4 +1,5 @@
 using System;
+using System.ComponentModel;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
@@ -10,9 +11,9 @@ using Xunit;
 
 public class ProgramTests
 {
-    const BindingFlags Hidden = BindingFlags.NonPublic | BindingFlags.Static | BindingFlags.Instance;
+    public const BindingFlags Hidden = BindingFlags.NonPublic | BindingFlags.Static | BindingFlags.Instance;
 
-    static object Call(object target, string name, params object[] args)
+    internal static object Call(object target, string name, params object[] args)
     {
         Type type = target as Type ?? target.GetType();
         return type.GetMethod(name, Hidden).Invoke(target is Type ? null : target, args);
@@ -47,6 +48,9 @@ public class ProgramTests
         }
         Assert.Equal(new[] { "IC1020FR|/tmp/ttyA|", "BIx3|DFU0|", "BIx2|DFU1|", "BIx12-LCD|0.0.0.0|AABBCCDDEEFF" }, Rows(form));
         Assert.Equal(new[] { "IC1020FR|/tmp/ttyA|", "BIx3|DFU0|", "BIx2|DFU1|" }, Refresh(form, units.Substring(0, units.IndexOf("IC1020FRLCD"))));
+        Assert.Empty(Refresh(form, ""));
+        // A list longer than one read of the reply (256 bytes) is read whole.
+        Assert.Equal(12, Refresh(form, string.Concat(Enumerable.Range(10, 12).Select(i => "IC1020FR\tUSB\t/tmp/ttyUSB" + i + "\n"))).Length);
         Assert.Empty(Refresh(form, ""));
 
         ((CheckBox)typeof(BioUpdateF).GetField("FilterLCDcBox", Hidden).GetValue(form)).Checked = true;
@@ -118,6 +122,41 @@ public class ProgramTests
             Ionic.Zip.ZipEntry entry = archive[Path.GetFileName(Program.logPath)];
             Assert.Contains("export me", new StreamReader(entry.OpenReader()).ReadToEnd());
         }
+    }
+
+    /// <summary>
+    /// Runs action while each message box that opens is answered with the next of answers, the
+    /// last one repeated.
+    /// </summary>
+    internal static void Answering(Action action, params string[] answers)
+    {
+        int next = 0;
+        System.Windows.Forms.Timer timer = new System.Windows.Forms.Timer { Interval = 300 };
+        timer.Tick += (s, e) =>
+        {
+            foreach (Form open in Application.OpenForms.Cast<Form>().ToArray())
+            {
+                Button answer = Descendants(open).OfType<Button>().FirstOrDefault(b => b.Text == answers[Math.Min(next, answers.Length - 1)]);
+                if (answer != null)
+                {
+                    next++;
+                    answer.PerformClick();
+                }
+            }
+        };
+        timer.Start();
+        action();
+        timer.Stop();
+    }
+
+    [Fact]
+    public void WorkerThatThrowsEndsTheUpdateAsAnUnexpectedExit()
+    {
+        BioUpdateF form = new BioUpdateF { targetPort = "/tmp/ttyA" };
+        Program.updating = true;
+        Answering(() => Call(form, "backgroundWorker1_RunWorkerCompleted", null, new RunWorkerCompletedEventArgs(null, new IOException("port gone"), false)), "OK");
+        Assert.False(Program.updating);
+        Assert.Contains("Unexpected exit", ((TextBox)typeof(BioUpdateF).GetField("deviceInfoTB", Hidden).GetValue(form)).Text);
     }
 
     static Control[] Descendants(Control c)
