@@ -73,8 +73,8 @@ namespace BioUpdate
             {
                 // The template is chosen by the mapped model and the manufacturer:
                 // Plantillas\Certificado_calidad_<modelo>_<fabricante>.dotx next to the
-                // executable. If it is missing, the copy throws and the outer catch logs it, so
-                // the result stays false.
+                // executable. If it is missing, the copy throws and the outer catch quits Word and
+                // logs it, so the result stays false.
                 File.Copy(path + "\\Plantillas\\Certificado_calidad_" + modelo + "_" + fabricante + ".dotx", temp_template);
 
 
@@ -164,6 +164,7 @@ namespace BioUpdate
             }
             catch (Exception ex)
             {
+                wordApp.Quit();
                 Program.Logger("Excepción al copiar archivo y eso: " + ex.Message);
             }
             Program.Logger("Terminó generación certificado. Result=" + result.ToString());
@@ -219,9 +220,9 @@ namespace BioUpdate
                 // Pieces containing "Sensor" are the per-tube readings that follow each "Tubo"
                 // marker. They are taken out so the remaining fields keep fixed positions.
                 var sensors = s.Where(x => x.Contains("Sensor")).ToList();
-                // Except also removes duplicates. If two fields have the same text, only the first
-                // one is kept and every later index shifts by one.
-                IEnumerable<string> rest = s.Except(sensors).ToList();
+                // Only the sensor pieces are taken out; fields with the same text all stay, so
+                // the indexes below keep their places.
+                IEnumerable<string> rest = s.Where(x => !x.Contains("Sensor")).ToList();
                 res_to_print += "DATE: " + rest.ElementAt(4) + "\n";
                 res_to_print += "TIME: " + rest.ElementAt(5) + "\n";
                 res_to_print += "SERIAL NUM: " + rest.ElementAt(1) + "\n";
@@ -243,9 +244,10 @@ namespace BioUpdate
                 res_to_print += "BPs: " + rest.ElementAt(15) + "\n\n";
 
                 // After trimming, the piece reads like "hi: 38.0", and Substring(4) drops "hi: ",
-                // leaving "38.0".
+                // leaving "38.0". The low piece reads like "low: 36.0", and its second word is
+                // the value.
                 res_to_print += "Temp Verif hi: " + rest.ElementAt(16).Substring(4) + "\n";
-                res_to_print += "Temp Verif low: " + rest.ElementAt(17).Split(' ')[0].Substring(3) + "\n";
+                res_to_print += "Temp Verif low: " + rest.ElementAt(17).Split(' ')[1] + "\n";
             }
             catch (Exception eex)
             {
@@ -280,7 +282,7 @@ namespace BioUpdate
             try
             {
                 var sensors = s.Where(x => x.Contains("Sensor")).ToList();
-                IEnumerable<string> rest = s.Except(sensors).ToList();
+                IEnumerable<string> rest = s.Where(x => !x.Contains("Sensor")).ToList();
                 res_to_print += "DATE: " + rest.ElementAt(2) + "\n";
                 res_to_print += "TIME: " + rest.ElementAt(1) + "\n";
                 res_to_print += "SERIAL NUM: " + rest.ElementAt(4) + "\n";
@@ -304,8 +306,8 @@ namespace BioUpdate
                 res_to_print += "GP: " + rest.ElementAt(21);
                 res_to_print += "BPs: " + rest.ElementAt(22) + "\n\n";
 
-                res_to_print += "Temp Verif hi: " + rest.ElementAt(16).Substring(4) + "\n";
-                res_to_print += "Temp Verif low: " + rest.ElementAt(17).Split(' ')[0].Substring(3) + "\n";
+                res_to_print += "Temp Verif hi: " + rest.ElementAt(23).Substring(4) + "\n";
+                res_to_print += "Temp Verif low: " + rest.ElementAt(24).Split(' ')[1] + "\n";
             }
             catch (Exception eex)
             {
@@ -338,7 +340,7 @@ namespace BioUpdate
             try
             {
                 var sensors = s.Where(x => x.Contains("Sensor")).ToList();
-                IEnumerable<string> rest = s.Except(sensors).ToList();
+                IEnumerable<string> rest = s.Where(x => !x.Contains("Sensor")).ToList();
                 res_to_print += "DATE: " + rest.ElementAt(2) + "\n";
                 res_to_print += "TIME: " + rest.ElementAt(3) + "\n";
                 res_to_print += "SERIAL NUM: " + rest.ElementAt(4) + "\n";
@@ -397,13 +399,13 @@ namespace BioUpdate
             try
             {
                 var sensors = s.Where(x => x.Contains("Sensor")).ToList();
-                IEnumerable<string> rest = s.Except(sensors).ToList();
+                IEnumerable<string> rest = s.Where(x => !x.Contains("Sensor")).ToList();
                 res_to_print += "DATE: " + rest.ElementAt(1) + "\n";
                 res_to_print += "TIME: " + rest.ElementAt(2) + "\n";
                 res_to_print += "SERIAL NUM: " + rest.ElementAt(3).Split(' ')[0] + "\n";
                 res_to_print += "LOT: " + rest.ElementAt(3).Split(' ')[1] + "\n";
                 res_to_print += "FW: " + rest.ElementAt(4) + "\n";
-                res_to_print += "LANGUAJE: " + rest.ElementAt(5).Split('\n')[0] + "\n\n";
+                res_to_print += "LANGUAJE: " + rest.ElementAt(5).Split(' ')[0] + "\n\n";
 
                 foreach (string sensor in sensors) res_to_print += "Tubo" + sensor + "\n";
 
@@ -411,7 +413,7 @@ namespace BioUpdate
                 res_to_print += '\n';
 
                 res_to_print += "Temp Verif hi: " + rest.ElementAt(6).Substring(4) + "\n";
-                res_to_print += "Temp Verif low" + rest.ElementAt(7).Split('\n')[0].Substring(5) + "\n";
+                res_to_print += "Temp Verif low: " + rest.ElementAt(7).Split(' ')[1] + "\n";
             }
             catch (Exception eex)
             {
@@ -444,8 +446,9 @@ namespace BioUpdate
 
         /// <summary>
         /// Fills the FR test-report template and exports it as folder\name in PDF form. It returns
-        /// the sensor lines joined as text. A failure while copying or opening the template throws
-        /// to the caller. A failure while filling it is logged, and no PDF is produced.
+        /// the sensor lines joined as text. A failure while copying or opening the template quits
+        /// Word and throws to the caller. A failure while filling it is logged and thrown to the
+        /// caller, and no PDF is produced.
         /// </summary>
         private string generar_bitestFR(string rta, string folder, string name)
         {
@@ -453,9 +456,18 @@ namespace BioUpdate
             Microsoft.Office.Interop.Word.Application wordApp = new Microsoft.Office.Interop.Word.Application();
             string temp_ptrn = temp_path + "\\temp_bitest.dotx";
             if (File.Exists(temp_ptrn)) File.Delete(temp_ptrn);
-            File.Copy(path + "\\plantilla_bitestFR.dotx", temp_ptrn);
-            Microsoft.Office.Interop.Word.Documents myDocuments = (Microsoft.Office.Interop.Word.Documents)wordApp.Documents;
-            Microsoft.Office.Interop.Word.Document doc = myDocuments.Open(temp_ptrn);
+            Microsoft.Office.Interop.Word.Document doc;
+            try
+            {
+                File.Copy(path + "\\plantilla_bitestFR.dotx", temp_ptrn);
+                Microsoft.Office.Interop.Word.Documents myDocuments = (Microsoft.Office.Interop.Word.Documents)wordApp.Documents;
+                doc = myDocuments.Open(temp_ptrn);
+            }
+            catch
+            {
+                wordApp.Quit();
+                throw;
+            }
             doc.Activate();
 
             // Unlike the report builders, the split here is on the full "Temp verif hi:" and "Temp
@@ -471,7 +483,7 @@ namespace BioUpdate
             try
             {
                 var sensors = s.Where(x => x.Contains("Sensor")).ToList();
-                IEnumerable<string> rest = s.Except(sensors).ToList();
+                IEnumerable<string> rest = s.Where(x => !x.Contains("Sensor")).ToList();
                 replace("[date]", rest.ElementAt(4), wordApp);
                 replace("[time]", rest.ElementAt(5), wordApp);
                 replace("[serial num]", rest.ElementAt(1), wordApp);
@@ -539,6 +551,7 @@ namespace BioUpdate
                     Environment.NewLine);
                 }
                 Program.Logger("Problemas en fc generar_salida" + eex);
+                throw;
             }
             finally
             {
@@ -560,9 +573,18 @@ namespace BioUpdate
             Microsoft.Office.Interop.Word.Application wordApp = new Microsoft.Office.Interop.Word.Application();
             string temp_ptrn = temp_path + "\\temp_bitest.dotx";
             if (File.Exists(temp_ptrn)) File.Delete(temp_ptrn);
-            File.Copy(path + "\\plantilla_bitestLCD.dotx", temp_ptrn);
-            Microsoft.Office.Interop.Word.Documents myDocuments = (Microsoft.Office.Interop.Word.Documents)wordApp.Documents;
-            Microsoft.Office.Interop.Word.Document doc = myDocuments.Open(temp_ptrn);
+            Microsoft.Office.Interop.Word.Document doc;
+            try
+            {
+                File.Copy(path + "\\plantilla_bitestLCD.dotx", temp_ptrn);
+                Microsoft.Office.Interop.Word.Documents myDocuments = (Microsoft.Office.Interop.Word.Documents)wordApp.Documents;
+                doc = myDocuments.Open(temp_ptrn);
+            }
+            catch
+            {
+                wordApp.Quit();
+                throw;
+            }
             doc.Activate();
 
             string[] splitStrings = { "UV:", "WH:", "Ra:", "Ga:", "Ba:", "Date:", "Time:", "MAC Address:", "Time zone:", "Serial:", "LOT:", "Lot:", "FW:", "Language:", "Tubo", "RM:", "GM:", "BM:", "Rm:", "Gm:", "Bm:", "RP:", "GP:", "BP:", "Temp verif hi:", "Temp verif low:" /*Elementos donde copta*/};
@@ -575,7 +597,7 @@ namespace BioUpdate
             try
             {
                 var sensors = s.Where(x => x.Contains("Sensor")).ToList();
-                IEnumerable<string> rest = s.Except(sensors).ToList();
+                IEnumerable<string> rest = s.Where(x => !x.Contains("Sensor")).ToList();
                 replace("[date]", rest.ElementAt(2), wordApp);
                 replace("[time]", rest.ElementAt(1), wordApp);
                 replace("[serial num]", rest.ElementAt(4), wordApp);
@@ -645,6 +667,7 @@ namespace BioUpdate
                     Environment.NewLine);
                 }
                 Program.Logger("Problemas en fc generar_salida" + eex);
+                throw;
             }
             finally
             {
@@ -665,9 +688,18 @@ namespace BioUpdate
             Microsoft.Office.Interop.Word.Application wordApp = new Microsoft.Office.Interop.Word.Application();
             string temp_ptrn = temp_path + "\\temp_bitestBIO.dotx";
             if (File.Exists(temp_ptrn)) File.Delete(temp_ptrn);
-            File.Copy(path + "\\plantilla_bitestBIO.dotx", temp_ptrn);
-            Microsoft.Office.Interop.Word.Documents myDocuments = (Microsoft.Office.Interop.Word.Documents)wordApp.Documents;
-            Microsoft.Office.Interop.Word.Document doc = myDocuments.Open(temp_ptrn);
+            Microsoft.Office.Interop.Word.Document doc;
+            try
+            {
+                File.Copy(path + "\\plantilla_bitestBIO.dotx", temp_ptrn);
+                Microsoft.Office.Interop.Word.Documents myDocuments = (Microsoft.Office.Interop.Word.Documents)wordApp.Documents;
+                doc = myDocuments.Open(temp_ptrn);
+            }
+            catch
+            {
+                wordApp.Quit();
+                throw;
+            }
             doc.Activate();
 
             string[] splitStrings = { "SERIAL NUM.: ", "Date=", "Time=", "Serial:", "Lot:", "FW: ", "Language:", "Tubo", "RM:", "GM:", "BM:", "Rm:", "Gm:", "Bm:", "RP:", "GP:", "BP:", "Temp verif" /*Elementos donde copta*/};
@@ -680,7 +712,7 @@ namespace BioUpdate
             try
             {
                 var sensors = s.Where(x => x.Contains("Sensor")).ToList();
-                IEnumerable<string> rest = s.Except(sensors).ToList();
+                IEnumerable<string> rest = s.Where(x => !x.Contains("Sensor")).ToList();
                 replace("[date]", rest.ElementAt(1), wordApp);
                 replace("[time]", rest.ElementAt(2), wordApp);
                 replace("[serial num]", rest.ElementAt(3).Split(' ')[0], wordApp);
@@ -712,9 +744,9 @@ namespace BioUpdate
 
 
                 replace("[temp verif hi]", rest.ElementAt(6).Substring(4), wordApp);
-                // After "Temp verif" the piece begins with "low: ". The first word is "low:", and
-                // Substring(2) is taken from that word.
-                replace("[temp verif low]", rest.ElementAt(7).Split(' ')[0].Substring(2), wordApp);
+                // After "Temp verif" the piece begins with "low: ", so the value is its second
+                // word.
+                replace("[temp verif low]", rest.ElementAt(7).Split(' ')[1], wordApp);
 
                 object missing = Missing.Value;
                 Document doc2 = doc;
@@ -736,6 +768,7 @@ namespace BioUpdate
                     Environment.NewLine);
                 }
                 Program.Logger("Problemas en fc generar_salida" + eex);
+                throw;
             }
             finally
             {
@@ -757,9 +790,18 @@ namespace BioUpdate
             Microsoft.Office.Interop.Word.Application wordApp = new Microsoft.Office.Interop.Word.Application();
             string temp_ptrn = temp_path + "\\temp_bitest.dotx";
             if (File.Exists(temp_ptrn)) File.Delete(temp_ptrn);
-            File.Copy(path + "\\plantilla_bitestPRO.dotx", temp_ptrn);
-            Microsoft.Office.Interop.Word.Documents myDocuments = (Microsoft.Office.Interop.Word.Documents)wordApp.Documents;
-            Microsoft.Office.Interop.Word.Document doc = myDocuments.Open(temp_ptrn);
+            Microsoft.Office.Interop.Word.Document doc;
+            try
+            {
+                File.Copy(path + "\\plantilla_bitestPRO.dotx", temp_ptrn);
+                Microsoft.Office.Interop.Word.Documents myDocuments = (Microsoft.Office.Interop.Word.Documents)wordApp.Documents;
+                doc = myDocuments.Open(temp_ptrn);
+            }
+            catch
+            {
+                wordApp.Quit();
+                throw;
+            }
             doc.Activate();
 
             string[] splitStrings = { "Ra:", "Ga:", "Ba:", "Date=", "Time=", "Serial:", "Lot:", "FW:", "Language:", "Tubo", "RM:", "GM:", "BM:", "Rm:", "Gm:", "Bm:", "RP:", "GP:", "BP:", "Temp verif hi:", "Temp verif low:" /*Elementos donde copta*/};
@@ -846,6 +888,7 @@ namespace BioUpdate
                     Environment.NewLine);
                 }
                 Program.Logger("Problemas en fc generar_salida" + eex);
+                throw;
             }
             finally
             {
