@@ -69,12 +69,13 @@ namespace BioUpdate
             // from an earlier run is removed first.
             if (File.Exists(temp_template))
                 File.Delete(temp_template);
+            bool opened = false;
             try
             {
                 // The template is chosen by the mapped model and the manufacturer:
                 // Plantillas\Certificado_calidad_<modelo>_<fabricante>.dotx next to the
-                // executable. If it is missing, the copy throws and the outer catch quits Word and
-                // logs it, so the result stays false.
+                // executable. If it is missing, the copy throws and the outer catch quits Word,
+                // which the inner finally has not done yet, and logs it, so the result stays false.
                 File.Copy(path + "\\Plantillas\\Certificado_calidad_" + modelo + "_" + fabricante + ".dotx", temp_template);
 
 
@@ -87,6 +88,7 @@ namespace BioUpdate
                 // replace works on app.ActiveWindow.Selection, so this document must be the active
                 // one before any placeholder is replaced.
                 doc.Activate();
+                opened = true;
 
                 try
                 {
@@ -164,7 +166,7 @@ namespace BioUpdate
             }
             catch (Exception ex)
             {
-                wordApp.Quit();
+                if (!opened) wordApp.Quit();
                 Program.Logger("Excepción al copiar archivo y eso: " + ex.Message);
             }
             Program.Logger("Terminó generación certificado. Result=" + result.ToString());
