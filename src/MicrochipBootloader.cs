@@ -26,7 +26,7 @@ namespace BioUpdate
 
         public MicrochipBootloader(FTDI_USBConverter _port)
         {
-            inbuffer = new byte[1024];
+            inbuffer = new byte[2048]; //largest reply: the CRCs of 1024 blocks, 2 bytes each
             outbuffer = new byte[1024];
 
             port = _port;
@@ -162,7 +162,7 @@ namespace BioUpdate
                 Receive(true);
                 if (DateTime.Now > tout) { timeout = true; }                
             }
-            if (!timeout) { FrameRX(ref read_data); }
+            if (!timeout) { if (FrameRX(ref read_data) < 0) { return -1; }; }
             else { return -1; }; 
             return 0;
         }
@@ -173,7 +173,7 @@ namespace BioUpdate
             bool timeout = false;
             Address = Address & 0xFFFF80u; //align address to flash block size
 
-            byte[] data_buffer = new byte[1024];
+            byte[] data_buffer = new byte[2048]; //2 bytes of CRC per block
             data_buffer[0] = 0x02;
             data_buffer[1] = (byte)(((uint)Address >> 0) & 0xFF);
             data_buffer[2] = (byte)(((uint)Address >> 8) & 0xFF);
@@ -379,7 +379,7 @@ namespace BioUpdate
         {
             if (DATA_ARRIVE == false) { return 0; }; //no data arrived    
 
-            if (Data.Length < inbufferindex) { return -1; }; // the array provided is not long enough
+            if (Data.Length < inbufferindex) { inbufferindex = 0; DATA_ARRIVE = false; return -1; }; // the array provided is not long enough: the frame is dropped
 
             for (int i = 0; i < inbufferindex; i++) { Data[i] = inbuffer[i]; };
             int read_bytes = inbufferindex;

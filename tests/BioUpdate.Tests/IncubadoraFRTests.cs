@@ -80,6 +80,23 @@ public class IncubadoraFRTests : IDisposable
     }
 
     [Fact]
+    public void BootLoaderReadsTheCrcsOfMoreThan512Blocks()
+    {
+        var port = new FTDI_USBConverter();
+        port.OpenUSBConverter(Unit(), 115200);
+        byte[] command = Encoding.ASCII.GetBytes("FIRMWARE DOWNLOAD\r");
+        port.WriteUSBConverter(ref command, (uint)command.Length);
+        Thread.Sleep(300);
+        port.Purge();
+        var boot = new MicrochipBootloader(port);
+        int[] crc = new int[600];
+        Assert.Equal(0, boot.ReadCRCFlashMemory(0, 600, ref crc));
+        // The unit's flash is erased: each CRC is of the first n blocks of 0xFF.
+        Assert.Equal((int)boot.CRC16(Enumerable.Repeat((byte)0xFF, 600 * 128).ToArray(), 600 * 128), crc[599]);
+        port.CloseUSBConverter();
+    }
+
+    [Fact]
     public void CustomFirmwareWithABadLineChecksumGives37()
     {
         string port = Unit();
