@@ -45,7 +45,7 @@ namespace BioUpdate
         static extern Int32 LMDFUErase(IntPtr phHandle, UInt32 ulStartAddr, UInt32 ulEraseLen, bool bVerify, Int32 hwndNotify);
 
         [DllImport("lmdfu.dll", ExactSpelling = true, CallingConvention = CallingConvention.StdCall)]
-        static extern Int32 LMDFUIsValidImage(IntPtr phHandle, ref byte[] pcDFUImage, UInt32 ulImageLen, bool pbTivaFormat);
+        static extern Int32 LMDFUIsValidImage(IntPtr phHandle, byte[] pcDFUImage, UInt32 ulImageLen, [MarshalAs(UnmanagedType.I1)] ref bool pbTivaFormat);
 
         [DllImport("lmdfu.dll", ExactSpelling = true, CallingConvention = CallingConvention.StdCall)]
         static extern Int32 LMDFUDownloadBin(IntPtr phHandle, byte[] pcBinaryImage, UInt32 ulImageLen, UInt32 ulStartAddr, bool bVerify, Int32 hwndNotify);
@@ -150,7 +150,7 @@ namespace BioUpdate
         public int __LMDFUDeviceOpenCustomized(Int32 iDeviceIndex, ref tLMDFUDeviceInfo psDevInfo, ref IntPtr phHandle, UInt16 dfu_vid, UInt16 dfu_pid, String dfu_guid)
         {
             Guid guidObj = new Guid(dfu_guid);
-            return LMDFUDeviceOpenCustomized(0, ref psDevInfo, ref phHandle, dfu_vid, dfu_pid, ref guidObj);
+            return LMDFUDeviceOpenCustomized(iDeviceIndex, ref psDevInfo, ref phHandle, dfu_vid, dfu_pid, ref guidObj);
         }
 
         public int __LMDFUDeviceClose(IntPtr hHandle, bool bReset)
@@ -168,9 +168,9 @@ namespace BioUpdate
             return LMDFUDownloadBin(phHandle, pcBinaryImage, ulImageLen, ulStartAddr, bVerify, hwndNotify);
         }
 
-        public int __LMDFUIsValidImage(IntPtr phHandle, ref byte[] pcDFUImage, UInt32 ulImageLen, bool pbTivaFormat)
+        public int __LMDFUIsValidImage(IntPtr phHandle, byte[] pcDFUImage, UInt32 ulImageLen, ref bool pbTivaFormat)
         {
-            return LMDFUIsValidImage(phHandle, ref pcDFUImage, ulImageLen, pbTivaFormat);
+            return LMDFUIsValidImage(phHandle, pcDFUImage, ulImageLen, ref pbTivaFormat);
         }       
     }
 }

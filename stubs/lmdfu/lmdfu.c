@@ -6,6 +6,7 @@
  * Build: gcc -shared -fPIC -o out/lmdfu.dll stubs/lmdfu/lmdfu.c */
 #include <dirent.h>
 #include <fcntl.h>
+#include <stdbool.h>
 #include <stdio.h>
 #include <stdlib.h>
 #include <string.h>
@@ -122,11 +123,21 @@ int LMDFUErase(Dev *dev, unsigned int addr, unsigned int len, int verify, int hw
     return r;
 }
 
-/* A DFU image starts with TI's prefix: 0x01 0x00, start address / 1024, length. */
-int LMDFUIsValidImage(Dev *dev, unsigned char **image, unsigned int len, int tiva)
+/* As TI's: a DFU image ends in the DFU suffix (its length in the 5th last byte, "UFD" before it,
+ * the VID and PID of the device, a CRC-32 that makes the CRC of the whole image 0); *tiva tells
+ * whether it also starts with TI's prefix: 0x01, start address / 1024, length of the payload. */
+int LMDFUIsValidImage(Dev *dev, const unsigned char *image, unsigned int len, bool *tiva)
 {
+    unsigned int crc = 0xFFFFFFFFu, i, k;
     if (!dev) return -1;
-    return len >= 8 && (*image)[0] == 1 && (*image)[1] == 0 ? 0 : -6; /* INVALID_FORMAT */
+    if (!image || !tiva) return -7; /* INVALID_ADDR */
+    if (len < 16 || len < image[len - 5]) return -6; /* INVALID_FORMAT */
+    for (i = 0; i < len; i++)
+        for (crc ^= image[i], k = 0; k < 8; k++)
+            crc = crc >> 1 ^ (crc & 1 ? 0xEDB88320u : 0);
+    if (crc || memcmp(image + len - 8, "UFD", 3)) return -6;
+    *tiva = image[0] == 1 && (image[4] | image[5] << 8 | image[6] << 16 | (unsigned int)image[7] << 24) == len - image[len - 5] - 8;
+    return (image[len - 12] | image[len - 11] << 8) == 0x1CBE && (image[len - 14] | image[len - 13] << 8) == 0x00FF ? 0 : -5; /* UNSUPPORTED */
 }
 
 int LMDFUDownloadBin(Dev *dev, const unsigned char *image, unsigned int len, unsigned int addr, int verify, int hwnd)

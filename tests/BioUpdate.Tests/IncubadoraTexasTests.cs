@@ -95,6 +95,32 @@ public class IncubadoraTexasTests : IDisposable
     }
 
     [Fact]
+    public void CustomizedOpenTakesTheAskedDeviceWhoseImageCheckReadsTheImage()
+    {
+        File.WriteAllBytes(dir + "/dfu/unit0", new byte[0x40000]);
+        File.WriteAllBytes(dir + "/dfu/unit1", new byte[0x40000]);
+        var dfu = new TexasDFU(1);
+        Assert.Equal(0, dfu.__LMDFUDeviceOpenCustomized(1, ref dfu.psDevInfo, ref dfu.lmdfuHandle, 0x1CBE, 0x00FF, Guid.NewGuid().ToString()));
+        // A DFU image: TI's prefix (0x01, address 0x1800 / 1024, payload length), the payload, the DFU suffix.
+        var image = new List<byte> { 1, 0, 6, 0, 100, 0, 0, 0 };
+        image.AddRange(new byte[100]);
+        image.AddRange(new byte[] { 0, 0, 0xFF, 0x00, 0xBE, 0x1C, 0, 1, (byte)'U', (byte)'F', (byte)'D', 16 });
+        uint crc = 0xFFFFFFFF;
+        foreach (byte b in image)
+        {
+            crc ^= b;
+            for (int k = 0; k < 8; k++)
+                crc = crc >> 1 ^ ((crc & 1) != 0 ? 0xEDB88320 : 0);
+        }
+        image.AddRange(BitConverter.GetBytes(crc));
+        bool tiva = false;
+        Assert.Equal(0, dfu.__LMDFUIsValidImage(dfu.lmdfuHandle, image.ToArray(), (uint)image.Count, ref tiva));
+        Assert.True(tiva);
+        dfu.__LMDFUDeviceClose(dfu.lmdfuHandle, true);
+        Assert.True(File.Exists(dir + "/dfu/.unit1"));
+    }
+
+    [Fact]
     public void ClockSyncSetsTheUnitsClock()
     {
         var texas = new IncubadoraTexas(IncubadoraTexas.IncubadorasTexas.IC1020FRLC, Unit("IC1020FRLC"));
