@@ -151,7 +151,7 @@ namespace BioUpdate
 
 
 
-            Console.Write(String.Format("Reading file (%s) to be downloaded\n", pcFilename));
+            Console.Write(String.Format("Reading file ({0}) to be downloaded\n", pcFilename));
 
             byte[] pcFileData = null;
             try
@@ -159,7 +159,7 @@ namespace BioUpdate
                 FileStream fileStream = File.Open(pcFilename, FileMode.Open);
                 ui32FileLen = (uint)(fileStream.Length);
 
-                Console.WriteLine(String.Format("... Allocating buffer for file length %u\n", ui32FileLen));
+                Console.WriteLine(String.Format("... Allocating buffer for file length {0}\n", ui32FileLen));
                 pcFileData = new byte[fileStream.Length];
                 Console.WriteLine("... Reading the file\n");
                 fileStream.Read(pcFileData, 0, pcFileData.Length);
@@ -195,7 +195,7 @@ namespace BioUpdate
                 Program.Logger("Creating TFTP socket");
                 // Port 69 is the TFTP port, where the device sends its read request.
                 tftpSocket = BootpCSharp.CreateSocket(ui32LocalAddr, 69, false, true);
-                if (tftpSocket == null) return 70;
+                if (tftpSocket == null) { bootpSocket.Close(); return 70; }
                 Program.Logger("Socket creados");
                 tftpDataSocket = null;
 
@@ -237,7 +237,7 @@ namespace BioUpdate
                         EndPoint remoteEp = new IPEndPoint(IPAddress.Broadcast, 67);
                         bootpSocket.ReceiveFrom(bootpPacket, bootpPacket.Length, SocketFlags.None, ref remoteEp);
 
-                        if (!bootpPacket.Equals(new byte[512]))
+                        if (!bootpPacket.SequenceEqual(new byte[512]))
                         {
                             Console.WriteLine("... Verifying BOOTP packet");
 
@@ -306,7 +306,7 @@ namespace BioUpdate
 
                         EndPoint remoteEp1 = new IPEndPoint(IPAddress.Parse(ui32RemoteAddr), 69);
                         tftpSocket.ReceiveFrom(tftpPacket, tftpPacket.Length, SocketFlags.None, ref remoteEp1);
-                        if (!tftpPacket.Equals(new byte[512]))
+                        if (!tftpPacket.SequenceEqual(new byte[512]))
                         {
                             Program.Logger("... Verificando si es un paquete TFTP RRQ");
                             // Only a read request (opcode 1) starts a transfer. Anything else
@@ -340,9 +340,10 @@ namespace BioUpdate
                                 }
 
                                 ui32BlockNum = 1U;
-                                Console.WriteLine("... Building TFTP packet (Block %d)\n", ui32BlockNum);
+                                Console.WriteLine("... Building TFTP packet (Block {0})\n", ui32BlockNum);
                                 uint ui32PacketLen = BootpCSharp.BuildTFTPDataPacket(pcFileData, ui32FileLen, pui8PacketData, ui32BlockNum);
-                                Console.WriteLine("... Sending TFTP data packet (Block %d)\n", ui32BlockNum);
+                                Array.Resize(ref pui8PacketData, (int)ui32PacketLen);
+                                Console.WriteLine("... Sending TFTP data packet (Block {0})\n", ui32BlockNum);
                                 tftpDataSocket.SendTo(pui8PacketData, new IPEndPoint(IPAddress.Parse(ui32RemoteAddr), 13633));
                                 Program.Logger("... Sending TFTP data packet 1");
 
@@ -357,7 +358,7 @@ namespace BioUpdate
                         Program.Logger("Crasheo during TFTP receive");
                     }
                 }
-                if (tftpDataSocket != null && tftpTransferState == 1)
+                if (tftpDataSocket != null && tftpTransferState == 1 && tftpDataSocket.Poll(500000, SelectMode.SelectRead))
                 {
                     Byte[] tftpDataPacket = new byte[512];
                     if (tftpDataSocket.Available != 0)
@@ -368,7 +369,7 @@ namespace BioUpdate
 
                             // Only an ACK (opcode 4) for the block just sent moves the transfer
                             // on. Other packets are ignored.
-                            if (!tftpDataPacket.Equals(new byte[512]) && tftpDataPacket[0] == 0 && tftpDataPacket[1] == 4 && tftpDataPacket[2] == (ui32BlockNum >> 8 & 255U) && tftpDataPacket[3] == (ui32BlockNum & 255U))
+                            if (!tftpDataPacket.SequenceEqual(new byte[512]) && tftpDataPacket[0] == 0 && tftpDataPacket[1] == 4 && tftpDataPacket[2] == (ui32BlockNum >> 8 & 255U) && tftpDataPacket[3] == (ui32BlockNum & 255U))
                             {
                                 // A block shorter than 512 bytes was the last one, so its ACK ends
                                 // the transfer. With a 1024-byte file, the ACK for block 2 gives
@@ -383,12 +384,12 @@ namespace BioUpdate
                                 else
                                 {
                                     ui32BlockNum += 1;
-                                    Console.WriteLine(String.Format("... Building TFTP packet (Block %d)\n", ui32BlockNum));
+                                    Console.WriteLine(String.Format("... Building TFTP packet (Block {0})\n", ui32BlockNum));
                                     uint ui32PacketLen = BootpCSharp.BuildTFTPDataPacket(pcFileData, ui32FileLen, pui8PacketData, ui32BlockNum);
                                     // SendTo sends the whole array, so the buffer is trimmed to
                                     // the built packet length.
                                     Array.Resize(ref pui8PacketData, (int)ui32PacketLen);
-                                    Console.WriteLine(String.Format("... Sending TFTP data packet (Block %d)\n", ui32BlockNum));
+                                    Console.WriteLine(String.Format("... Sending TFTP data packet (Block {0})\n", ui32BlockNum));
                                     tftpDataSocket.SendTo(pui8PacketData, new IPEndPoint(IPAddress.Parse(ui32RemoteAddr), 13633));
                                     ui32RxWaitCount = 0U;
                                 }
@@ -404,14 +405,14 @@ namespace BioUpdate
                 }
                 else
                 {
-                    // Counts loop passes spent outside the data phase, and every second pass
-                    // triggers a resend.
+                    // In the data phase each pass here follows a half-second wait without a packet
+                    // from the device, and every second one resends the last data packet.
                     ui32RxWaitCount += 1;
                     if (tftpDataSocket != null && ui32RxWaitCount > 1U)
                     {
-                        Console.WriteLine("... Rebuilding TFTP data packet (Block %d)\n", ui32BlockNum);
-                        Console.WriteLine("Resending TFTP data packet (Block %d)\n", ui32BlockNum);
-                        tftpDataSocket.SendTo(tftpPacket, new IPEndPoint(IPAddress.Parse(ui32RemoteAddr), 13633));
+                        Console.WriteLine("... Rebuilding TFTP data packet (Block {0})\n", ui32BlockNum);
+                        Console.WriteLine("Resending TFTP data packet (Block {0})\n", ui32BlockNum);
+                        tftpDataSocket.SendTo(pui8PacketData, new IPEndPoint(IPAddress.Parse(ui32RemoteAddr), 13633));
                         ui32RxWaitCount = 0U;
                     }
                 }

@@ -7,10 +7,10 @@
 #   UDP 68/13633  after "firmware download", its bootloader: BOOTREQUEST (MAC, model name holding
 #              "1020") to the updater that sent the command, port 67; on the broadcast reply, a TFTP
 #              RRQ from port 13633 to the server's port 69, each DATA block ACKed, the image saved
-#              to --image;
+#              to --image (with --lose-ack N, the ACK of block N is lost once);
 #   TCP 49152  /description.xml, whose serialNumber is "<model> <lot>-<serial>".
 # Usage: net_unit.py IP MODEL MAC [--lot 0012] [--serial 005] [--fw 1.0.15] [--screen DIR]
-#        [--image FILE] [--busy "IB IN PROGRESS"]
+#        [--image FILE] [--busy "IB IN PROGRESS"] [--lose-ack N]
 import argparse, datetime, fnmatch, http.server, os, socket, struct, threading, time
 
 PASSWORDS = {"IC1020FRLCD": "DEVICE_PASSWORD", "IC1020FRT": "development"}
@@ -183,6 +183,9 @@ class Unit:
                     with open(self.a.image, "wb") as f:
                         f.write(data)
                     log("bootloader: image of", len(data), "bytes saved to", self.a.image)
+            if struct.unpack("!H", p[2:4])[0] == self.a.lose_ack:
+                self.a.lose_ack = 0
+                continue
             s.sendto(b"\0\4" + p[2:4], peer)
         return True
 
@@ -339,6 +342,7 @@ def main():
     p.add_argument("--screen", default="screen")
     p.add_argument("--image", default="firmware.bin")
     p.add_argument("--busy", default="")
+    p.add_argument("--lose-ack", type=int, default=0)
     a = p.parse_args()
     unit = Unit(a)
     servers = [(listen(a.ip, 23), unit.terminal)]

@@ -170,6 +170,16 @@ namespace BioUpdate.Tests
         }
 
         [Fact]
+        public void BootpTransferResendsTheBlockWhoseAckIsLost()
+        {
+            Start(Frt, "IC1020FRT", FrtMac, "--lose-ack 2");
+            var bootp = new BootpCSharp();
+            Assert.Equal(0, bootp.StartBootL(Frt));
+            Assert.Equal(0u, bootp.StartBOOTPUpdate(new byte[] { 0xAA, 0xBB, 0xCC, 0xDD, 0xEE, 0x62 }, "127.0.0.1", Frt, Path.Combine(dir, "frt.bin")));
+            Assert.Equal(frtFirmware, File.ReadAllBytes(Image(Frt)));
+        }
+
+        [Fact]
         public void BootpTransferOfWholeBlocksEndsWithAnEmptyBlock()
         {
             Start(Frt, "IC1020FRT", FrtMac);
