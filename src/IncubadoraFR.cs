@@ -62,8 +62,8 @@ namespace BioUpdate
         public bool DownloadFirm(string fileName)
         {
             string masterFile;
-            FileStream fileStreamM;
-            FileStream fileStreamEncFw;
+            FileStream fileStreamM = null;
+            FileStream fileStreamEncFw = null;
             try
             {
 
@@ -106,6 +106,14 @@ namespace BioUpdate
             }
             catch (Exception)
             {
+                if (fileStreamM != null)
+                {
+                    fileStreamM.Dispose();
+                }
+                if (fileStreamEncFw != null)
+                {
+                    fileStreamEncFw.Dispose();
+                }
                 return false;
             }
           
@@ -186,6 +194,8 @@ namespace BioUpdate
             }
             catch (Exception ex)
             {
+                fileStreamM.Dispose();
+                fileStreamEncFw.Dispose();
                 Program.Logger("Exception downloading firm: " + ex.Message);
                 return false;
             }
@@ -275,10 +285,12 @@ namespace BioUpdate
 
                     if (bufferS.Contains("IB IN PROGRESS"))
                     {
+                        FTDI_Port.CloseUSBConverter();
                         return 79;
                     }
                     if (bufferS.Contains("PRO IN PROGRESS"))
                     {
+                        FTDI_Port.CloseUSBConverter();
                         return 80;
                     }
                     if (!bufferS.Contains(respuesta))
@@ -316,6 +328,7 @@ namespace BioUpdate
                 catch (Exception ex)
                 {
                     Program.Logger("Exception: " + ex.Message);
+                    FTDI_Port.CloseUSBConverter();
                     return 100;
                 }
             }
@@ -811,6 +824,7 @@ namespace BioUpdate
             catch (Exception e)
             {
                 Program.Logger("Excepcion " + e.Message);
+                FTDI_Port.CloseUSBConverter();
                 return 100;
             }
         }
@@ -1109,19 +1123,23 @@ namespace BioUpdate
 
             if (SendCommand("pass:development") != 0)
             {
+                FTDI_Port.CloseUSBConverter();
                 return 1;
             }
 
             if (SendCommand("serial:"+serie) != 0)
             {
+                FTDI_Port.CloseUSBConverter();
                 return 1;
             }
 
             if (SendCommand("lot:"+lote) != 0)
             {
+                FTDI_Port.CloseUSBConverter();
                 return 1;
             }
 
+            FTDI_Port.CloseUSBConverter();
             return 0;
         }
 

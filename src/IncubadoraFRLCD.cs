@@ -43,7 +43,7 @@ namespace BioUpdate
         public bool DownloadFirm(string fileName)
         {
             string decrypType;
-            FileStream wstrm, rstrm;
+            FileStream wstrm = null, rstrm = null;
 
             // Descargar archivo binario que indica qué archivo se necesita (FTP).
             try
@@ -69,7 +69,7 @@ namespace BioUpdate
                 if (File.Exists(Path.GetTempPath() + decrypType)) File.Delete(Path.GetTempPath() + decrypType);
                 request.DownloadFile(Program.ftpPath + decrypType, Path.GetTempPath() + decrypType);  // Descargar uno de los dos firm que se busca en la página (LCD/ECO)
             }
-            catch (Exception) { return false; }
+            catch (Exception) { if (rstrm != null) rstrm.Close(); if (wstrm != null) wstrm.Close(); return false; }
 
 
             try
@@ -129,6 +129,8 @@ namespace BioUpdate
             }
             catch (Exception ex)
             {
+                rstrm.Close();
+                wstrm.Close();
                 Program.Logger("Exception downloading firm: " + ex.Message);
                 return false;
             }
@@ -572,10 +574,12 @@ namespace BioUpdate
                                     }
                                     else cCommand = GetCommand(new byte[] { 0xfe, 0x4f }, "", cBuffer);
                                     cRead = TryToSend(cCommand, soquete);
+                                    int seekTries = 0;
                                     while (cRead[2] != 1 || cRead[0] != 6)
                                     {
 
                                         Program.Logger("Error del seek: [0]=" + cRead[0] + " [2]=" + cRead[2]);
+                                        if (++seekTries == 6) return false;
                                         cRead = TryToSend(cCommand, soquete);
                                     }
                                 }
@@ -619,9 +623,11 @@ namespace BioUpdate
                                     }
                                     else cCommand = GetCommand(new byte[] { 0xfe, 0x4f }, "", buffer2);
                                     cRead = TryToSend(cCommand, soquete);
+                                    int seekTries = 0;
                                     while (cRead[2] != 1 || cRead[0] != 6)
                                     {
                                         Program.Logger("Error del seek: [0]=" + cRead[0] + " [2]=" + cRead[2]);
+                                        if (++seekTries == 6) return false;
                                         cRead = TryToSend(cCommand, soquete);
                                     }
                                 }
@@ -692,10 +698,12 @@ namespace BioUpdate
                                     }
                                     else cCommand = GetCommand(new byte[] { 0xfe, 0x4f }, "", cBuffer);
                                     cRead = TryToSend(cCommand, soquete);
+                                    int seekTries = 0;
                                     while (cRead[2] != 1 || cRead[0] != 6)
                                     {
 
                                         Program.Logger("Error del seek: [0]=" + cRead[0] + " [2]=" + cRead[2]);
+                                        if (++seekTries == 6) return false;
                                         cRead = TryToSend(cCommand, soquete);
                                     }
                                 }
@@ -733,10 +741,12 @@ namespace BioUpdate
                                     }
                                     else cCommand = GetCommand(new byte[] { 0xfe, 0x4f }, "", cBuffer);
                                     cRead = TryToSend(cCommand, soquete);
+                                    int seekTries = 0;
                                     while (cRead[2] != 1 || cRead[0] != 6)
                                     {
 
                                         Program.Logger("Error del seek: [0]=" + cRead[0] + " [2]=" + cRead[2]);
+                                        if (++seekTries == 6) return false;
                                         cRead = TryToSend(cCommand, soquete);
                                     }
                                     Program.Logger("DEBUG WRITE: FilePos: " + (fStream.Position - 512) + " Hexvalue: " + position);
@@ -793,9 +803,11 @@ namespace BioUpdate
                                     }
                                     else cCommand = GetCommand(new byte[] { 0xfe, 0x4f }, "", cBuffer);
                                     cRead = TryToSend(cCommand, soquete);
+                                    int seekTries = 0;
                                     while (cRead[2] != 1 || cRead[0] != 6)
                                     {
                                         Program.Logger("Error del seek: [0]=" + cRead[0] + " [2]=" + cRead[2]);
+                                        if (++seekTries == 6) return false;
                                         cRead = TryToSend(cCommand, soquete);
                                     }
                                     Program.Logger("DEBUG WRITE: FilePos: " + (fStream.Position - buffer.Length) + " Hexvalue: " + tamLeft);
@@ -833,10 +845,12 @@ namespace BioUpdate
                                     }
                                     else cCommand = GetCommand(new byte[] { 0xfe, 0x4F }, "", cBuffer);
                                     cRead = TryToSend(cCommand, soquete);
+                                    int seekTries = 0;
                                     while (cRead[2] != 1 || cRead[0] != 6)
                                     {
 
                                         Program.Logger("Error del seek: [0]=" + cRead[0] + " [2]=" + cRead[2]);
+                                        if (++seekTries == 6) return false;
                                         cRead = TryToSend(cCommand, soquete);
                                     }
                                     // Write
@@ -976,8 +990,7 @@ namespace BioUpdate
             DownloadFirm("firmwarepantalla.dat");
             Program.Logger("Extrayendo.");
             File.Move(Path.GetTempPath() + "decry.dat", Path.GetTempPath() + "decry.zip");
-            ZipFile z = new ZipFile(Path.GetTempPath() + "decry.zip");
-            ExtractInsideFolder(z, path);
+            using (ZipFile z = new ZipFile(Path.GetTempPath() + "decry.zip")) ExtractInsideFolder(z, path);
             if (Directory.GetDirectories(path).Length != 0)
             {
                 Program.Logger("Extraccion OK");
@@ -1151,7 +1164,7 @@ namespace BioUpdate
                         {
                             soquete.Receive(buffer);
                             palabraClave += Encoding.UTF8.GetString(buffer);
-                            total += palabraClave.Length;
+                            total = palabraClave.Length;
                         }
                         if (palabraClave.Contains("IC1020FRLCD >")) break;
                     }
@@ -1247,7 +1260,7 @@ namespace BioUpdate
                             i--;
                             soquete.Receive(buffer);
                             palabraClave += Encoding.UTF8.GetString(buffer);
-                            total += palabraClave.Length;
+                            total = palabraClave.Length;
                         }
                         if (palabraClave.Contains("IC1020FRLCD >")) break;
                     }
@@ -1408,7 +1421,7 @@ namespace BioUpdate
                     Program.Logger("Extrayendo.");
                     File.Move(Path.GetTempPath() + "decry.dat", Path.GetTempPath() + "decry.zip");
                     ZipFile z = new ZipFile(Path.GetTempPath() + "decry.zip");
-                    ExtractInsideFolder(z, path);
+                    try { ExtractInsideFolder(z, path); } catch (Exception) { z.Dispose(); throw; }
                     now = DateTime.Now;
                     do { }
                     while (now.AddMilliseconds(5000) > DateTime.Now);
@@ -1532,8 +1545,10 @@ namespace BioUpdate
 
                                     if (filename.Length != wRead[2]) // No vino completo el string
                                     {
+                                        int correction = wRead[2] - filename.Length; // Numero de caracteres que faltan por llegar
                                         Program.Logger(filename);
-                                        filename += Encoding.UTF8.GetString(wRead).Trim('\0');
+                                        soquete.Receive(wRead);
+                                        filename += Encoding.UTF8.GetString(wRead).Trim('\0').Substring(0, correction);
                                         Program.Logger(filename);
                                     }
 
@@ -1683,13 +1698,15 @@ namespace BioUpdate
                                         wRead = TryToSend(command, soquete);
                                         if (wRead[0] != 6) return 74;
                                         fileHandle = new byte[2] { wRead[1], wRead[2] };
-                                        byte[] buff = new byte[] { 0x00, 0x00, 0x00, 0x00, 0x00, (byte)posicionMarca };
+                                        byte[] buff = new byte[] { 0x00, 0x00, (byte)(posicionMarca >> 24), (byte)(posicionMarca >> 16), (byte)(posicionMarca >> 8), (byte)posicionMarca };
                                         System.Buffer.BlockCopy(fileHandle, 0, buff, 0, fileHandle.Length);
                                         command = GetCommand(new byte[] { 0xfe, 0x4f }, "", buff);
                                         wRead = TryToSend(command, soquete);
+                                        int seekTries = 0;
                                         while (wRead[2] != 1 || wRead[0] != 6)
                                         {
                                             Program.Logger("Respuesta de seek de Updtr: [0]=" + wRead[0] + " [1]=" + wRead[1] + " [2]=" + wRead[2]);
+                                            if (++seekTries == 6) return 75;
                                             wRead = TryToSend(command, soquete);
                                         }
                                         // Actualizar updtr

@@ -3,14 +3,15 @@
 # for both models, bound to its own 127.0.0.x address:
 #   TCP 23     its terminal (prompt, status, clock, lot/serial/MAC, verification, LED calibration,
 #              LCD DOWNLOAD, firmware download);
-#   TCP 26     (IC1020FRLCD only) the screen's file commands, on a real folder (--screen);
+#   TCP 26     (IC1020FRLCD only) the screen's file commands, on a real folder (--screen); with
+#              --slow-names a file find answers its name in two parts, half a second apart;
 #   UDP 68/13633  after "firmware download", its bootloader: BOOTREQUEST (MAC, model name holding
 #              "1020") to the updater that sent the command, port 67; on the broadcast reply, a TFTP
 #              RRQ from port 13633 to the server's port 69, each DATA block ACKed, the image saved
 #              to --image;
 #   TCP 49152  /description.xml, whose serialNumber is "<model> <lot>-<serial>".
 # Usage: net_unit.py IP MODEL MAC [--lot 0012] [--serial 005] [--fw 1.0.15] [--screen DIR]
-#        [--image FILE] [--busy "IB IN PROGRESS"]
+#        [--image FILE] [--busy "IB IN PROGRESS"] [--slow-names]
 import argparse, datetime, fnmatch, http.server, os, socket, struct, threading, time
 
 PASSWORDS = {"IC1020FRLCD": "DEVICE_PASSWORD", "IC1020FRT": "development"}
@@ -207,7 +208,12 @@ class Unit:
                     return
                 buf += d
                 n = self.length(buf)
-            c.sendall(self.file_command(buf[:n], found))
+            reply = self.file_command(buf[:n], found)
+            if self.a.slow_names and buf[:2] in (b"\x00\x24", b"\x00\x25") and len(reply) > 5:
+                c.sendall(reply[:5])
+                time.sleep(0.5)
+                reply = reply[5:]
+            c.sendall(reply)
             buf = buf[n:]
 
     @staticmethod
@@ -339,6 +345,7 @@ def main():
     p.add_argument("--screen", default="screen")
     p.add_argument("--image", default="firmware.bin")
     p.add_argument("--busy", default="")
+    p.add_argument("--slow-names", action="store_true")
     a = p.parse_args()
     unit = Unit(a)
     servers = [(listen(a.ip, 23), unit.terminal)]

@@ -102,6 +102,28 @@ namespace BioUpdate.Tests
         }
 
         [Fact]
+        public async System.Threading.Tasks.Task LcdUpdateFormatsAnOldCardAndUploadsAPackageOfManyFiles()
+        {
+            // The card holds an older screen, whose names the unit answers in two parts; the package's
+            // 24 names fill more than 255 bytes of the card's update list.
+            string card = Path.Combine(dir, "screen-" + Lcd), screen = Path.Combine(dir, "SCRN_16");
+            Directory.CreateDirectory(card);
+            File.WriteAllBytes(Path.Combine(card, "SCRN_15.AF"), Bytes(100, 7));
+            File.WriteAllBytes(Path.Combine(card, "WAVE.GCI"), Bytes(100, 8));
+            for (int i = 0; i < 21; i++)
+                File.WriteAllBytes(Path.Combine(screen, "PICTURE" + (char)('A' + i) + ".GCI"), Bytes(200, 10 + i));
+            using (var zip = new Ionic.Zip.ZipFile()) { zip.AddDirectory(screen, "SCRN_16"); zip.Save(Path.Combine(dir, "screen.zip")); }
+            Package("FIRMWARE_PASSWORD", "screen.zip", "firmwarepantalla.dat", "SCRN16.crypt");
+            Start(Lcd, "IC1020FRLCD", LcdMac, "--slow-names");
+            var lcd = new IncubadoraFRLCD();
+            lcd.GetLocalIPAddress();
+            var update = System.Threading.Tasks.Task.Run(() => lcd.UpdateFirm(Lcd + "#" + LcdMac, Worker(), null));
+            Assert.Same(update, await System.Threading.Tasks.Task.WhenAny(update, System.Threading.Tasks.Task.Delay(TimeSpan.FromMinutes(5))));
+            Assert.Equal(0, await update);
+            Assert.Equal(Directory.GetFiles(screen).Select(Path.GetFileName).OrderBy(n => n), Directory.GetFiles(card).Select(Path.GetFileName).OrderBy(n => n));
+        }
+
+        [Fact]
         public void FrtUpdateSendsTheFirmware()
         {
             Start(Frt, "IC1020FRT", FrtMac);
