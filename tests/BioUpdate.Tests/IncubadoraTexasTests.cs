@@ -97,24 +97,27 @@ public class IncubadoraTexasTests : IDisposable
     [Fact]
     public void FormRunsTheSelectedRowsModel()
     {
-        byte[] image = ServeImage("firmwarenanobio.dat");
-        File.WriteAllBytes(dir + "/dfu/unit0", new byte[0x40000]);
-        var form = new BioUpdateF();
-        form.AddCosoRow("BIx2", "USB", "DFU0");
-        form.AddCosoRow("BIx12", "USB", Unit("IC1020FRLC"));
-        form.incubatorsGridView.Rows[0].Selected = true;
-        ProgramTests.Answering(() =>
+        ProgramTests.OnUiThread(() =>
         {
-            ProgramTests.Call(form, "startButton_Click", null, EventArgs.Empty);
-            while (Program.updating)
-                System.Windows.Forms.Application.DoEvents();
-        }, "Yes", "OK");
-        Assert.Equal(image, File.ReadAllBytes(dir + "/dfu/.unit0").Skip(0x1800).Take(image.Length));
+            byte[] image = ServeImage("firmwarenanobio.dat");
+            File.WriteAllBytes(dir + "/dfu/unit0", new byte[0x40000]);
+            var form = new BioUpdateF();
+            form.AddCosoRow("BIx2", "USB", "DFU0");
+            form.AddCosoRow("BIx12", "USB", Unit("IC1020FRLC"));
+            form.incubatorsGridView.Rows[0].Selected = true;
+            ProgramTests.Answering(() =>
+            {
+                ProgramTests.Call(form, "startButton_Click", null, EventArgs.Empty);
+                while (Program.updating)
+                    System.Windows.Forms.Application.DoEvents();
+            }, "Yes", "OK");
+            Assert.Equal(image, File.ReadAllBytes(dir + "/dfu/.unit0").Skip(0x1800).Take(image.Length));
 
-        form.incubatorsGridView.ClearSelection();
-        form.incubatorsGridView.Rows[1].Selected = true;
-        ProgramTests.Answering(() => ProgramTests.Call(form, "clockSynButton_Click", null, EventArgs.Empty), "Yes", "OK");
-        Assert.NotEqual("", Held("clock"));
+            form.incubatorsGridView.ClearSelection();
+            form.incubatorsGridView.Rows[1].Selected = true;
+            ProgramTests.Answering(() => ProgramTests.Call(form, "clockSynButton_Click", null, EventArgs.Empty), "Yes", "OK");
+            Assert.NotEqual("", Held("clock"));
+        });
     }
 
     [Fact]

@@ -148,14 +148,17 @@ namespace BioUpdate.Tests
         [Fact]
         public void DecliningTheLongLcdUpdateGivesTheButtonsBack()
         {
-            Start(Lcd, "IC1020FRLCD", LcdMac);
-            var form = new BioUpdateF();
-            form.AddCosoRow("BIx12-LCD", "IP", Lcd + "-----" + LcdMac);
-            form.incubatorsGridView.Rows[0].Selected = true;
-            ProgramTests.Answering(() => ProgramTests.Call(form, "startButton_Click", null, EventArgs.Empty), "Yes", "No");
-            Assert.False(Program.updating);
-            Assert.True(((System.Windows.Forms.Button)typeof(BioUpdateF).GetField("startButton", ProgramTests.Hidden).GetValue(form)).Enabled);
-            Assert.False(File.Exists(Image(Lcd)));
+            ProgramTests.OnUiThread(() =>
+            {
+                Start(Lcd, "IC1020FRLCD", LcdMac);
+                var form = new BioUpdateF();
+                form.AddCosoRow("BIx12-LCD", "IP", Lcd + "-----" + LcdMac);
+                form.incubatorsGridView.Rows[0].Selected = true;
+                ProgramTests.Answering(() => ProgramTests.Call(form, "startButton_Click", null, EventArgs.Empty), "Yes", "No");
+                Assert.False(Program.updating);
+                Assert.True(((System.Windows.Forms.Button)typeof(BioUpdateF).GetField("startButton", ProgramTests.Hidden).GetValue(form)).Enabled);
+                Assert.False(File.Exists(Image(Lcd)));
+            });
         }
 
         [Fact]

@@ -1,9 +1,11 @@
 using System;
+using System.Collections.Concurrent;
 using System.ComponentModel;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Runtime.ExceptionServices;
 using System.Threading;
 using System.Windows.Forms;
 using BioUpdate;
@@ -35,27 +37,30 @@ public class ProgramTests
     [Fact]
     public void RefreshListsTheFinderUnitsAndDropsTheGoneOnes()
     {
-        Environment.SetEnvironmentVariable("INCUBATOR_UNITS", Path.Combine(Path.GetTempPath(), "units-program.txt"));
-        BioUpdateF form = new BioUpdateF();
-        typeof(Program).GetField("nuevoBio", Hidden).SetValue(null, form);
-        Assert.True((bool)Call(typeof(Program), "IniciarServicio"));
-
-        string units = "IC1020FR\tUSB\t/tmp/ttyA\nICminiBIO\tUSB\tDFU\nICNanoBIO\tUSB\tDFU\nIC1020FRLCD\tIP\t0.0.0.0-----AABBCCDDEEFF\n";
-        for (int i = 0; i < 50 && form.CountRows() == 0; i++)
+        OnUiThread(() =>
         {
-            Thread.Sleep(100);
-            Refresh(form, units);
-        }
-        Assert.Equal(new[] { "IC1020FR|/tmp/ttyA|", "BIx3|DFU0|", "BIx2|DFU1|", "BIx12-LCD|0.0.0.0|AABBCCDDEEFF" }, Rows(form));
-        Assert.Equal(new[] { "IC1020FR|/tmp/ttyA|", "BIx3|DFU0|", "BIx2|DFU1|" }, Refresh(form, units.Substring(0, units.IndexOf("IC1020FRLCD"))));
-        Assert.Empty(Refresh(form, ""));
-        // A list longer than one read of the reply (256 bytes) is read whole.
-        Assert.Equal(12, Refresh(form, string.Concat(Enumerable.Range(10, 12).Select(i => "IC1020FR\tUSB\t/tmp/ttyUSB" + i + "\n"))).Length);
-        Assert.Empty(Refresh(form, ""));
+            Environment.SetEnvironmentVariable("INCUBATOR_UNITS", Path.Combine(Path.GetTempPath(), "units-program.txt"));
+            BioUpdateF form = new BioUpdateF();
+            typeof(Program).GetField("nuevoBio", Hidden).SetValue(null, form);
+            Assert.True((bool)Call(typeof(Program), "IniciarServicio"));
 
-        ((CheckBox)typeof(BioUpdateF).GetField("FilterLCDcBox", Hidden).GetValue(form)).Checked = true;
-        Assert.Equal(new[] { "IC1020FR|/tmp/ttyA|" }, Refresh(form, units.Substring(0, units.IndexOf('\n') + 1) + units.Substring(units.LastIndexOf("IC1020FRLCD"))));
-        Program.filterLCD = false;
+            string units = "IC1020FR\tUSB\t/tmp/ttyA\nICminiBIO\tUSB\tDFU\nICNanoBIO\tUSB\tDFU\nIC1020FRLCD\tIP\t0.0.0.0-----AABBCCDDEEFF\n";
+            for (int i = 0; i < 50 && form.CountRows() == 0; i++)
+            {
+                Thread.Sleep(100);
+                Refresh(form, units);
+            }
+            Assert.Equal(new[] { "IC1020FR|/tmp/ttyA|", "BIx3|DFU0|", "BIx2|DFU1|", "BIx12-LCD|0.0.0.0|AABBCCDDEEFF" }, Rows(form));
+            Assert.Equal(new[] { "IC1020FR|/tmp/ttyA|", "BIx3|DFU0|", "BIx2|DFU1|" }, Refresh(form, units.Substring(0, units.IndexOf("IC1020FRLCD"))));
+            Assert.Empty(Refresh(form, ""));
+            // A list longer than one read of the reply (256 bytes) is read whole.
+            Assert.Equal(12, Refresh(form, string.Concat(Enumerable.Range(10, 12).Select(i => "IC1020FR\tUSB\t/tmp/ttyUSB" + i + "\n"))).Length);
+            Assert.Empty(Refresh(form, ""));
+
+            ((CheckBox)typeof(BioUpdateF).GetField("FilterLCDcBox", Hidden).GetValue(form)).Checked = true;
+            Assert.Equal(new[] { "IC1020FR|/tmp/ttyA|" }, Refresh(form, units.Substring(0, units.IndexOf('\n') + 1) + units.Substring(units.LastIndexOf("IC1020FRLCD"))));
+            Program.filterLCD = false;
+        });
     }
 
     [Fact]
@@ -90,38 +95,41 @@ public class ProgramTests
     [Fact]
     public void ExportLogZipsTheUpdaterLogs()
     {
-        string folder = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData) + "/TraceabilitySoftware";
-        Program.logPath = folder + "/Updater" + DateTime.Now.ToShortDateString().Replace('/', '-') + ".txt";
-        Program.Logger("export me");
-        string zip = Path.Combine(Path.GetTempPath(), "exported-" + Guid.NewGuid().ToString("N") + ".zip");
-        Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "export-subfolder"));
-
-        BioUpdateF form = new BioUpdateF();
-        System.Windows.Forms.Timer answer = new System.Windows.Forms.Timer { Interval = 300 };
-        answer.Tick += (s, e) =>
+        OnUiThread(() =>
         {
-            foreach (Form open in Application.OpenForms.Cast<Form>().ToArray())
+            string folder = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData) + "/TraceabilitySoftware";
+            Program.logPath = folder + "/Updater" + DateTime.Now.ToShortDateString().Replace('/', '-') + ".txt";
+            Program.Logger("export me");
+            string zip = Path.Combine(Path.GetTempPath(), "exported-" + Guid.NewGuid().ToString("N") + ".zip");
+            Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "export-subfolder"));
+
+            BioUpdateF form = new BioUpdateF();
+            System.Windows.Forms.Timer answer = new System.Windows.Forms.Timer { Interval = 300 };
+            answer.Tick += (s, e) =>
             {
-                ComboBox name = Descendants(open).OfType<ComboBox>().FirstOrDefault(c => c.DropDownStyle == ComboBoxStyle.DropDown);
-                Button ok = Descendants(open).OfType<Button>().FirstOrDefault(b => b.Text.Contains("Open") || b.Text == "OK");
-                if (name != null && ok != null)
+                foreach (Form open in Application.OpenForms.Cast<Form>().ToArray())
                 {
-                    name.Text = zip;
-                    ok.PerformClick();
+                    ComboBox name = Descendants(open).OfType<ComboBox>().FirstOrDefault(c => c.DropDownStyle == ComboBoxStyle.DropDown);
+                    Button ok = Descendants(open).OfType<Button>().FirstOrDefault(b => b.Text.Contains("Open") || b.Text == "OK");
+                    if (name != null && ok != null)
+                    {
+                        name.Text = zip;
+                        ok.PerformClick();
+                    }
+                    else if (ok != null)
+                        ok.PerformClick();
                 }
-                else if (ok != null)
-                    ok.PerformClick();
-            }
-        };
-        answer.Start();
-        Call(form, "exportLOGToolStripMenuItem_Click", null, EventArgs.Empty);
-        answer.Stop();
+            };
+            answer.Start();
+            Call(form, "exportLOGToolStripMenuItem_Click", null, EventArgs.Empty);
+            answer.Stop();
 
-        using (Ionic.Zip.ZipFile archive = Ionic.Zip.ZipFile.Read(zip))
-        {
-            Ionic.Zip.ZipEntry entry = archive[Path.GetFileName(Program.logPath)];
-            Assert.Contains("export me", new StreamReader(entry.OpenReader()).ReadToEnd());
-        }
+            using (Ionic.Zip.ZipFile archive = Ionic.Zip.ZipFile.Read(zip))
+            {
+                Ionic.Zip.ZipEntry entry = archive[Path.GetFileName(Program.logPath)];
+                Assert.Contains("export me", new StreamReader(entry.OpenReader()).ReadToEnd());
+            }
+        });
     }
 
     /// <summary>
@@ -149,14 +157,46 @@ public class ProgramTests
         timer.Stop();
     }
 
+    static readonly BlockingCollection<Action> uiWork = StartUiThread();
+
+    static BlockingCollection<Action> StartUiThread()
+    {
+        var work = new BlockingCollection<Action>();
+        var thread = new Thread(() => { foreach (Action a in work.GetConsumingEnumerable()) a(); }) { IsBackground = true };
+        thread.SetApartmentState(ApartmentState.STA);
+        thread.Start();
+        return work;
+    }
+
+    /// <summary>
+    /// Runs body on the one thread that all the tests' windows live on, as the program's own UI
+    /// thread, so that workers report back where the form is.
+    /// </summary>
+    internal static void OnUiThread(Action body)
+    {
+        ExceptionDispatchInfo failure = null;
+        var done = new ManualResetEventSlim();
+        uiWork.Add(() =>
+        {
+            try { body(); }
+            catch (Exception x) { failure = ExceptionDispatchInfo.Capture(x); }
+            done.Set();
+        });
+        done.Wait();
+        failure?.Throw();
+    }
+
     [Fact]
     public void WorkerThatThrowsEndsTheUpdateAsAnUnexpectedExit()
     {
-        BioUpdateF form = new BioUpdateF { targetPort = "/tmp/ttyA" };
-        Program.updating = true;
-        Answering(() => Call(form, "backgroundWorker1_RunWorkerCompleted", null, new RunWorkerCompletedEventArgs(null, new IOException("port gone"), false)), "OK");
-        Assert.False(Program.updating);
-        Assert.Contains("Unexpected exit", ((TextBox)typeof(BioUpdateF).GetField("deviceInfoTB", Hidden).GetValue(form)).Text);
+        OnUiThread(() =>
+        {
+            BioUpdateF form = new BioUpdateF { targetPort = "/tmp/ttyA" };
+            Program.updating = true;
+            Answering(() => Call(form, "backgroundWorker1_RunWorkerCompleted", null, new RunWorkerCompletedEventArgs(null, new IOException("port gone"), false)), "OK");
+            Assert.False(Program.updating);
+            Assert.Contains("Unexpected exit", ((TextBox)typeof(BioUpdateF).GetField("deviceInfoTB", Hidden).GetValue(form)).Text);
+        });
     }
 
     static Control[] Descendants(Control c)
