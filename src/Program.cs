@@ -124,7 +124,7 @@ namespace BioUpdate
                 System.IO.File.AppendAllText(logPath, DateTime.Now.ToLocalTime().ToString() + "\t");                
                 System.IO.File.AppendAllText(logPath, message + System.Environment.NewLine);
             }
-            catch (Exception x)
+            catch (Exception)
             {
                 
             }
@@ -191,8 +191,7 @@ namespace BioUpdate
                     Int32 port = 13013;
                     client = new TcpClient(serverIP, port);
                     //Send
-                    Byte[] data_bytes = new Byte[256];
-                    data_bytes = System.Text.Encoding.ASCII.GetBytes(message);
+                    Byte[] data_bytes = System.Text.Encoding.ASCII.GetBytes(message);
                     NetworkStream stream = client.GetStream();
                     stream.Write(data_bytes, 0, (data_bytes.Length));
                     data_bytes = new Byte[256];
@@ -331,7 +330,6 @@ namespace BioUpdate
             String serviceName = "IncubatorFinder";
 
             ServiceController sc = new ServiceController(serviceName);
-            int millisec1 = 5000;
 
             try
             {
@@ -343,7 +341,6 @@ namespace BioUpdate
                 sc = new ServiceController(serviceName);
                 if (sc.Status != ServiceControllerStatus.Running)
                 {
-                    TimeSpan timeout = TimeSpan.FromMilliseconds(millisec1);
                     sc.Start();
                     return true;
                 }
@@ -369,7 +366,7 @@ namespace BioUpdate
                 sc.Stop();
                 sc.WaitForStatus(ServiceControllerStatus.Stopped, timeout);
             }
-            catch (Exception e)
+            catch (Exception)
             {
                 Logger("There was a problem restarting the IncubatorFinder service.");
                 throw;
@@ -394,7 +391,7 @@ namespace BioUpdate
                 }
                 return xrlcd;
             }
-            catch (Exception e) {
+            catch (Exception) {
                 return "";
             }
         }
