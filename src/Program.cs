@@ -14,7 +14,7 @@ namespace BioUpdate
     static class Program
     {
         private static BioUpdateF nuevoBio;
-        private static System.Windows.Forms.Timer testTimer;
+        private static System.Windows.Forms.Timer refreshTimer;
         public static string BioUpdateVersion = "226";
         public static string ftpPath = "http://updates.example/Incubators/Experimental/";
         public static string logPath;
@@ -74,10 +74,10 @@ namespace BioUpdate
                         if (s.Contains("testfr")) BioUpdateF.TestingFR = true;
 
                         
-                        testTimer = new System.Windows.Forms.Timer();
-                        testTimer.Interval = 1500;
-                        testTimer.Tick += new EventHandler(testTimer_Tick);
-                        testTimer.Start();
+                        refreshTimer = new System.Windows.Forms.Timer();
+                        refreshTimer.Interval = 1500;
+                        refreshTimer.Tick += new EventHandler(refreshTimer_Tick);
+                        refreshTimer.Start();
 
                         nuevoBio.ShowDialog();
 
@@ -140,9 +140,9 @@ namespace BioUpdate
                     System.IO.File.Delete(System.IO.Path.GetTempPath() + fileDownload);
                 }
 
-                WebClient x = new WebClient();
+                WebClient webClient = new WebClient();
 
-                x.DownloadFile("http://updates.example/Incubators/bioupdate.dat", System.IO.Path.GetTempPath() + fileDownload);
+                webClient.DownloadFile("http://updates.example/Incubators/bioupdate.dat", System.IO.Path.GetTempPath() + fileDownload);
    
                 using (System.IO.Stream vereda = System.IO.File.Open(System.IO.Path.GetTempPath() +
                             fileDownload, System.IO.FileMode.Open))
@@ -161,11 +161,11 @@ namespace BioUpdate
                 if (BioUpdateVersion.Length == 3) {
                     BioUpdateVersion = BioUpdateVersion.Insert(1, ".").Replace('.', ',');
                 }
-                float num1 = 0f;
-                float num2 = 0f;
-                float.TryParse(currentVersion, out num1);
-                float.TryParse(BioUpdateVersion, out num2);
-                if (num1 > num2) {
+                float serverVersion = 0f;
+                float localVersion = 0f;
+                float.TryParse(currentVersion, out serverVersion);
+                float.TryParse(BioUpdateVersion, out localVersion);
+                if (serverVersion > localVersion) {
                     return true;
                 }
 
@@ -204,7 +204,7 @@ namespace BioUpdate
                         String[] incubators = data.Split('\n');
                         int j = 0;        
                         if (incubators.Length-1 < nuevoBio.CountRows()) {    
-                            foreach(DataGridViewRow uff in nuevoBio.getAllRows()) {        
+                            foreach(DataGridViewRow row in nuevoBio.getAllRows()) {        
                                 j = 0;
                                 bool deleteRow = false;
                                 for (int i2 = 0; i2 < incubators.Length - 1; i2++) {
@@ -234,14 +234,14 @@ namespace BioUpdate
                                     }
                                     incubatorsData[0] = incubatorsData[0].Replace("IC1020FRLCD", ic1020FRLCDName);
                                     
-                                    if (uff.Cells[0].Value.ToString() == incubatorsData[0] && uff.Cells[1].Value.ToString()
-                                        == incubatorsData[1] && uff.Cells[2].Value.ToString() == incubatorsData[2]) {
+                                    if (row.Cells[0].Value.ToString() == incubatorsData[0] && row.Cells[1].Value.ToString()
+                                        == incubatorsData[1] && row.Cells[2].Value.ToString() == incubatorsData[2]) {
                                         deleteRow = true;
                                         break;
                                     }
                                 }
                                 if (!deleteRow) {
-                                    nuevoBio.DeleteRow(uff);
+                                    nuevoBio.DeleteRow(row);
                                 }
                             }
                         }
@@ -312,17 +312,17 @@ namespace BioUpdate
 
         }
 
-        private static void testTimer_Tick(Object Sender, EventArgs e)
+        private static void refreshTimer_Tick(Object Sender, EventArgs e)
         {
-            testTimer.Stop();
+            refreshTimer.Stop();
             ServiceController serviceController = new ServiceController("IncubatorFinder");
 
             if (serviceController.Status == ServiceControllerStatus.Running) {
                 Connect("localhost", "Refresh");
             }
             serviceController.Close();
-            testTimer.Start();
-            testTimer.Enabled = true;
+            refreshTimer.Start();
+            refreshTimer.Enabled = true;
         }
 
         private static bool IniciarServicio()
@@ -357,11 +357,11 @@ namespace BioUpdate
         {
             ServiceController sc = new ServiceController("IncubatorFinder");
 
-            int millisec1 = 5000;
+            int millisec = 5000;
 
             try
             {
-                TimeSpan timeout = TimeSpan.FromMilliseconds(millisec1);
+                TimeSpan timeout = TimeSpan.FromMilliseconds(millisec);
 
                 sc.Stop();
                 sc.WaitForStatus(ServiceControllerStatus.Stopped, timeout);
@@ -375,7 +375,7 @@ namespace BioUpdate
 
         private static String getLoteSerieLCD(String viejo, String ipAddr) {
             try {
-                string xrlcd = "";
+                string serialNumber = "";
                 ipAddr = ipAddr.Substring(0, ipAddr.Length - 17);
                 ipAddr = "http://" + ipAddr + ":49152/description.xml";
                 WebRequest wrGETURL;
@@ -386,10 +386,10 @@ namespace BioUpdate
                     System.Xml.XmlReader xreader = System.Xml.XmlReader.Create(objResponse.GetResponseStream());
                     xreader.ReadToFollowing("serialNumber");
                     xreader.Read();
-                    xrlcd = xreader.Value;
+                    serialNumber = xreader.Value;
                     xreader.Close();
                 }
-                return xrlcd;
+                return serialNumber;
             }
             catch (Exception) {
                 return "";
