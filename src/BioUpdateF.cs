@@ -464,7 +464,7 @@ namespace BioUpdate
                     // Starts as CLOCK_SYNCHRONIZATION_FAIL, so a branch that sets nothing is
                     // reported as a clock-sync failure. The default branch reports
                     // INCUBATOR_NOT_SUPPORTED and then this code as well.
-                    int result=60;
+                    int result=(int)GlobalError.CLOCK_SYNCHRONIZATION_FAIL;
 
                     // Runs synchronously on the UI thread, so the form does not repaint until the
                     // unit answers.
@@ -1250,9 +1250,9 @@ namespace BioUpdate
                     this.clockSynButton.Enabled = false;
                     this.ClearTodo();
 
-                    // Stays 1 for a name not in the switch, whose default branch reports
+                    // Stays CONFIG_ERROR for a name not in the switch, whose default branch reports
                     // INCUBATOR_NOT_SUPPORTED.
-                    int result = 1;
+                    int result = (int)GlobalError.CONFIG_ERROR;
                     Program.Logger("CONFIG " + nameD + " at " + this.targetPort + " with LOTE: " + this.LoteTbox.Text + " and SERIE " + this.SerieTbox.Text);
                     this.deviceInfoTB.AppendText("Selected " + nameD + " at " + this.targetPort + "\r\n");
 
