@@ -230,10 +230,10 @@ namespace BioUpdate
 
                 // Widens the calibration column to a quarter of the middle panel and the grid to
                 // half.
-                var x = this.tableLayoutPanelMed.ColumnStyles;
-                x[0].Width = 25;
-                x[1].Width = 50;
-                x[2].Width = 25;
+                var columnStyles = this.tableLayoutPanelMed.ColumnStyles;
+                columnStyles[0].Width = 25;
+                columnStyles[1].Width = 50;
+                columnStyles[2].Width = 25;
                 this.Width = 1100;
                 Program.Logger("PRODUCTIVO MODE ACTIVATED");
             }
@@ -372,15 +372,15 @@ namespace BioUpdate
                             bw.RunWorkerAsync();
                             break;
                         case "BIx12-LCD":
-                            DialogResult res3 = DialogResult.Yes;
+                            DialogResult resLCD = DialogResult.Yes;
                             // The longer-update prompt appears only when IsUpdateNecessary reports
                             // true. Declining it starts no worker.
                             if (new IncubadoraFRLCD().IsUpdateNecessary(this.targetPort))
-                                res3 = MessageBox.Show("This firmware version will take longer than usual (~30minutes). \n" +
+                                resLCD = MessageBox.Show("This firmware version will take longer than usual (~30minutes). \n" +
                                     " Please avoid using a wireless conection for this update. \n" +
                                     " Confirm to start the firmware update process.", "Firmware Update", MessageBoxButtons.YesNo);
 
-                            if (res3 == DialogResult.Yes)
+                            if (resLCD == DialogResult.Yes)
                             {
                                 bw.DoWork += new DoWorkEventHandler(this.backgroundWorker1_DoWorkFRLCD);
                                 bw.RunWorkerAsync(this.incubatorsGridView.SelectedRows[0].Cells[3].Value);
@@ -402,14 +402,14 @@ namespace BioUpdate
                             bw.RunWorkerAsync();
                             break;
                         case "IC1020FRT":
-                            DialogResult resx = DialogResult.Yes;
+                            DialogResult resFRT = DialogResult.Yes;
                    
                             if (new IncubadoraFRT().IsUpdateNecessary(this.targetPort))
-                                resx = MessageBox.Show("This firmware version will take longer than usual (~30minutes). \n" +
+                                resFRT = MessageBox.Show("This firmware version will take longer than usual (~30minutes). \n" +
                                     " Please avoid using a wireless conection for this update. \n" +
                                     " Confirm to start the firmware update process.", "Firmware Update", MessageBoxButtons.YesNo);
 
-                            if (resx == DialogResult.Yes)
+                            if (resFRT == DialogResult.Yes)
                             {
                                 bw.DoWork += new DoWorkEventHandler(this.backgroundWorker1_DoWorkFRT);
                                 bw.RunWorkerAsync(this.incubatorsGridView.SelectedRows[0].Cells[3].Value);
@@ -472,8 +472,8 @@ namespace BioUpdate
                     {
                         case "BIx12":
 
-                            IncubadoraTexas texasX = new IncubadoraTexas(IncubadoraTexas.IncubadorasTexas.IC1020FRLC, this.targetPort);
-                            result = texasX.ClockSync();
+                            IncubadoraTexas texas = new IncubadoraTexas(IncubadoraTexas.IncubadorasTexas.IC1020FRLC, this.targetPort);
+                            result = texas.ClockSync();
                             break;
                         case "IC1020FR":
                             IncubadoraFR IFR = new IncubadoraFR();
