@@ -789,7 +789,7 @@ namespace BioUpdate
         /// a 12-character MAC. With a 30-character location, the address is the first 13 characters
         /// and the MAC the last 12. A location shorter than 17 characters makes Substring throw.
         /// </summary>
-        public void AddCosoRow(string nameD, string firmVer, string location)
+        public void AddIncubatorRow(string nameD, string firmVer, string location)
         {
             DataGridViewRow newRow = new DataGridViewRow();
             newRow.CreateCells(this.incubatorsGridView);
@@ -826,7 +826,7 @@ namespace BioUpdate
             return this.incubatorsGridView.Rows;
         }
         /// <summary>
-        /// Builds a row exactly as AddCosoRow does, then compares name, connection and location
+        /// Builds a row exactly as AddIncubatorRow does, then compares name, connection and location
         /// only. The MAC column is not compared.
         /// </summary>
         public bool Existe(string nameD, string firmVer, string location)

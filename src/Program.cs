@@ -281,7 +281,7 @@ namespace BioUpdate
                                 if ( (incubatorsData[0].Contains("LCD") || incubatorsData[0].Contains("FRT"))&& filterLCD) {
                                     continue;
                                 }
-                                nuevoBio.AddCosoRow(incubatorsData[0], incubatorsData[1], incubatorsData[2]);
+                                nuevoBio.AddIncubatorRow(incubatorsData[0], incubatorsData[1], incubatorsData[2]);
                             }
                         }
                     }

@@ -102,8 +102,8 @@ public class IncubadoraTexasTests : IDisposable
             byte[] image = ServeImage("firmwarenanobio.dat");
             File.WriteAllBytes(dir + "/dfu/unit0", new byte[0x40000]);
             var form = new BioUpdateF();
-            form.AddCosoRow("BIx2", "USB", "DFU0");
-            form.AddCosoRow("BIx12", "USB", Unit("IC1020FRLC"));
+            form.AddIncubatorRow("BIx2", "USB", "DFU0");
+            form.AddIncubatorRow("BIx12", "USB", Unit("IC1020FRLC"));
             form.incubatorsGridView.Rows[0].Selected = true;
             ProgramTests.Answering(() =>
             {

@@ -152,7 +152,7 @@ namespace BioUpdate.Tests
             {
                 Start(Lcd, "IC1020FRLCD", LcdMac);
                 var form = new BioUpdateF();
-                form.AddCosoRow("BIx12-LCD", "IP", Lcd + "-----" + LcdMac);
+                form.AddIncubatorRow("BIx12-LCD", "IP", Lcd + "-----" + LcdMac);
                 form.incubatorsGridView.Rows[0].Selected = true;
                 ProgramTests.Answering(() => ProgramTests.Call(form, "startButton_Click", null, EventArgs.Empty), "Yes", "No");
                 Assert.False(Program.updating);
