@@ -183,7 +183,7 @@ namespace BioUpdate
                     if (result == 0) break;
 
                     // Incubadora ocupada o fuera de la pantalla de información
-                    if (result == 79 || result == 80 || result == 81) return result;
+                    if (result == (int)BioUpdateF.GlobalError.LCD_IB_PROGRESS || result == (int)BioUpdateF.GlobalError.LCD_PRO_PROGRESS || result == (int)BioUpdateF.GlobalError.LCD_NOT_INFORMATION) return result;
 
                     else
                     {
@@ -255,7 +255,7 @@ namespace BioUpdate
                 byte[] bytemac = (RemoteMAC[0].ToString() + RemoteMAC[1].ToString() + ":" + RemoteMAC[2].ToString() + RemoteMAC[3].ToString() + ":" + RemoteMAC[4].ToString() + RemoteMAC[5].ToString() + ":"
                     + RemoteMAC[6].ToString() + RemoteMAC[7].ToString() + ":" + RemoteMAC[8].ToString() + RemoteMAC[9].ToString() + ":" + RemoteMAC[10].ToString() + RemoteMAC[11].ToString()).Split(':').Select(x => Convert.ToByte(x, 16)).ToArray();
                 worker.ReportProgress(65);
-                uint returnVal = 82;
+                uint returnVal = (uint)BioUpdateF.GlobalError.LCD_FIRM_TIMEOUT;
                 for (int j = 0; j < 2; j++)
                 {
                     DateTime h = DateTime.Now;
@@ -268,7 +268,7 @@ namespace BioUpdate
 
                 worker.ReportProgress(99);
             }
-            else return 2;
+            else return (int)BioUpdateF.GlobalError.DOWNLOAD_ERROR;
 
             return 0;
         }
@@ -358,7 +358,7 @@ namespace BioUpdate
                         {
                             Console.WriteLine("");
                             Program.Logger("Timezone error");
-                            finalResult = 61;
+                            finalResult = (int)BioUpdateF.GlobalError.CLOCK_SETTING_FAIL;
                             return finalResult;
                         }
 
@@ -392,7 +392,7 @@ namespace BioUpdate
                         {
                             Console.WriteLine("");
                             Console.WriteLine("Time setting failed. Press any key to exit and try again");
-                            finalResult = 61;
+                            finalResult = (int)BioUpdateF.GlobalError.CLOCK_SETTING_FAIL;
                             return finalResult;
                         }
 
@@ -402,7 +402,7 @@ namespace BioUpdate
                     }
                     else
                     {
-                        finalResult = 11;
+                        finalResult = (int)BioUpdateF.GlobalError.INCUBATOR_NOT_RESPONSE;
                         return finalResult;
                     }
                 }
@@ -415,7 +415,7 @@ namespace BioUpdate
             {
 
                 Program.Logger("Exception: " + ex.Message);
-                finalResult = 61;
+                finalResult = (int)BioUpdateF.GlobalError.CLOCK_SETTING_FAIL;
             }
             return finalResult;
         }
@@ -1062,7 +1062,7 @@ namespace BioUpdate
                     {
                         Program.Logger("Password Error");
                         soquete.Close();
-                        return 1;   // Error de comandos
+                        return (int)BioUpdateF.GlobalError.CONFIG_ERROR;   // Error de comandos
                     }
 
                     // ingresar serial
@@ -1117,7 +1117,7 @@ namespace BioUpdate
                 }
                 else palabraClave = "";
                 soquete.Close();
-                return 10;
+                return (int)BioUpdateF.GlobalError.INCUBATOR_NOT_FOUND_ERROR;
             }
             catch (Exception ex)
             {
@@ -1127,7 +1127,7 @@ namespace BioUpdate
                     soquete.Close();
                 }
                 catch (Exception) { }
-                return 1; // Desconexion de red
+                return (int)BioUpdateF.GlobalError.CONFIG_ERROR; // Desconexion de red
             }
         }
         public string Calib(string param1, string temp)
@@ -1308,20 +1308,20 @@ namespace BioUpdate
 
                     if (controlsoquete.Available > 0) controlsoquete.Receive(buffer);
                     palabraClave = Encoding.UTF8.GetString(buffer);
-                    if (palabraClave.Contains("IB IN PROGRESS")) return 79;
-                    if (palabraClave.Contains("PRO IN PROGRESS")) return 80;
-                    if (palabraClave.Contains("NOT IN INFORMATION SCREEN")) return 81;
+                    if (palabraClave.Contains("IB IN PROGRESS")) return (int)BioUpdateF.GlobalError.LCD_IB_PROGRESS;
+                    if (palabraClave.Contains("PRO IN PROGRESS")) return (int)BioUpdateF.GlobalError.LCD_PRO_PROGRESS;
+                    if (palabraClave.Contains("NOT IN INFORMATION SCREEN")) return (int)BioUpdateF.GlobalError.LCD_NOT_INFORMATION;
                     if (i == 4 || !palabraClave.Contains("STARTED"))
                     {
                         Program.Logger("LCD DOWNLOAD NOT STARTED");
-                        return 72;
+                        return (int)BioUpdateF.GlobalError.LCD_TIMEOUT;
                     }
                 }
                 catch (Exception ex)
                 {
                     Program.Logger("Exception: " + ex.Message);
                     controlsoquete.Close();
-                    return 72; // no se inició bien
+                    return (int)BioUpdateF.GlobalError.LCD_TIMEOUT; // no se inició bien
                 }
 
                 try
@@ -1337,7 +1337,7 @@ namespace BioUpdate
                     if (wRead[0] != 6 || (wRead[1] + wRead[2]) == 0) // La cosa es que me aparece [0]=0x06 [1]=0x00 [2]=0x04, y no existe el dispositivo
                     {
                         Program.Logger("Mount error");
-                        return 73;
+                        return (int)BioUpdateF.GlobalError.LCD_MOUNT_ERROR;
                     }
                     command = new byte[] { 0xff, 0x82 }; // flush
                     wRead = TryToSend(command, soquete);
@@ -1360,7 +1360,7 @@ namespace BioUpdate
                         // Ahora comprobar si existe algún .af
                         command = GetCommand(new byte[] { 0x00, 0x24 }, "*.af", new byte[1]);
                         wRead = TryToSend(command, soquete);
-                        if (wRead[0] != 6) return 74;
+                        if (wRead[0] != 6) return (int)BioUpdateF.GlobalError.LCD_COMAND_ERROR;
                         archivos = Encoding.UTF8.GetString(wRead).Trim('\0');
                         Program.Logger("DEBUG 1: " + archivos);
 
@@ -1381,7 +1381,7 @@ namespace BioUpdate
                         catch (Exception ex)
                         {
                             Program.Logger("Exception: " + ex.Message);
-                            return 74;
+                            return (int)BioUpdateF.GlobalError.LCD_COMAND_ERROR;
                         }
                     }
                     else
@@ -1449,7 +1449,7 @@ namespace BioUpdate
 
                     }
                     else success2 = false;
-                    if (!success2) return 2;
+                    if (!success2) return (int)BioUpdateF.GlobalError.DOWNLOAD_ERROR;
 
                     // =====================================================================================================================================================
                     // ==========================================================Borrado de actual firm=====================================================================
@@ -1461,7 +1461,7 @@ namespace BioUpdate
                     bool isNew = false;
                     command = GetCommand(new byte[] { 0x00, 0x05 }, "UPDTR.DAT", new byte[1]);
                     wRead = TryToSend(command, soquete);
-                    if (wRead[0] != 6) return 74;
+                    if (wRead[0] != 6) return (int)BioUpdateF.GlobalError.LCD_COMAND_ERROR;
                     if (wRead[2] == 1) isNew = true;
 
                     if (!(netScreenVersion == actualLCDScreenVersion) || isNew == true || wipeOutSD == true)
@@ -1478,10 +1478,10 @@ namespace BioUpdate
                             Program.Logger("Cargando Updtr vacío");
                             command = GetCommand(new byte[] { 0x00, 0x0A }, "UPDTR.DAT", new byte[] { 0x00, 0x77 });
                             wRead = TryToSend(command, soquete);
-                            if (wRead[0] != 6) return 74;
+                            if (wRead[0] != 6) return (int)BioUpdateF.GlobalError.LCD_COMAND_ERROR;
                             command = GetCommand(new byte[] { 0xfe, 0x51 }, "", new byte[2] { wRead[1], wRead[2] });
                             wRead = TryToSend(command, soquete);
-                            if (wRead[0] != 6) return 74;
+                            if (wRead[0] != 6) return (int)BioUpdateF.GlobalError.LCD_COMAND_ERROR;
                         }
                         else
                         {
@@ -1489,7 +1489,7 @@ namespace BioUpdate
                         }
                         command = GetCommand(new byte[] { 0x00, 0x0A }, "UPDTR.DAT", new byte[] { 0x00, 0x72 });
                         wRead = TryToSend(command, soquete);
-                        if (wRead[0] != 6) return 74;
+                        if (wRead[0] != 6) return (int)BioUpdateF.GlobalError.LCD_COMAND_ERROR;
                         else fileHandle = new byte[2] { wRead[1], wRead[2] };
                         command = GetCommand(new byte[] { 0x00, 0x0C, 0x02, 0x00 }, "", fileHandle);
                         wRead = TryToSend(command, soquete);
@@ -1501,7 +1501,7 @@ namespace BioUpdate
                             wRead = TryToSend(command, soquete);
                             command = GetCommand(new byte[] { 0x00, 0x01 }, "*.*", new byte[1]);
                             wRead = TryToSend(command, soquete);
-                            if (wRead[0] != 6) return 74;
+                            if (wRead[0] != 6) return (int)BioUpdateF.GlobalError.LCD_COMAND_ERROR;
                             int aFiles = wRead[2];
                             Program.Logger("Updtr vacío, formateando..." + aFiles + " restantes");
 
@@ -1513,7 +1513,7 @@ namespace BioUpdate
 
                                 command = GetCommand(new byte[] { 0x00, 0x24 }, "*.*", new byte[1]);    // Flag de termino
                                 wRead = TryToSend(command, soquete);
-                                if (wRead[0] != 6) return 74;
+                                if (wRead[0] != 6) return (int)BioUpdateF.GlobalError.LCD_COMAND_ERROR;
                                 filename = Encoding.UTF8.GetString(wRead).Substring(3);
                                 filename = filename.Trim('\0');
 
@@ -1530,7 +1530,7 @@ namespace BioUpdate
                                 {
                                     command = GetCommand(new byte[] { 0x00, 0x03 }, filename, new byte[1]);
                                     wRead = TryToSend(command, soquete);
-                                    if (wRead[0] != 6) return 74;
+                                    if (wRead[0] != 6) return (int)BioUpdateF.GlobalError.LCD_COMAND_ERROR;
                                     aFiles--;
                                     nodeleted = true;
                                     Program.Logger(filename + " borrado.");
@@ -1539,7 +1539,7 @@ namespace BioUpdate
                                 {
                                     command = GetCommand(new byte[] { 0x00, 0x25 }, "", new byte[0]);
                                     wRead = TryToSend(command, soquete);
-                                    if (wRead[0] != 6) return 74;
+                                    if (wRead[0] != 6) return (int)BioUpdateF.GlobalError.LCD_COMAND_ERROR;
                                     filename = Encoding.UTF8.GetString(wRead).Substring(3);
                                     filename = filename.Trim('\0');
 
@@ -1575,7 +1575,7 @@ namespace BioUpdate
                                                 }
                                             }
                                         }
-                                        if (wRead[0] != 6) return 74;
+                                        if (wRead[0] != 6) return (int)BioUpdateF.GlobalError.LCD_COMAND_ERROR;
                                         aFiles--;
                                         Program.Logger(filename + " borrado.");
                                     }
@@ -1584,7 +1584,7 @@ namespace BioUpdate
                             command = GetCommand(new byte[] { 0x00, 0x01 }, "*.*", new byte[1]);
                             Thread.Sleep(500);
                             wRead = TryToSend(command, soquete);
-                            if (wRead[0] != 6) return 74;
+                            if (wRead[0] != 6) return (int)BioUpdateF.GlobalError.LCD_COMAND_ERROR;
                             if (wRead[2] != 1) // Se debería restar la escritura
                             {
                                 Program.Logger("Error al contar archivos. Debería dar 1, y se obtuvo " + wRead[2]);
@@ -1596,7 +1596,7 @@ namespace BioUpdate
                             // Releer updtr para lectura
                             command = GetCommand(new byte[] { 0x00, 0x0A }, "UPDTR.DAT", new byte[] { 0x00, 0x72 });
                             wRead = TryToSend(command, soquete);
-                            if (wRead[0] != 6) return 74;
+                            if (wRead[0] != 6) return (int)BioUpdateF.GlobalError.LCD_COMAND_ERROR;
                             else fileHandle = new byte[2] { wRead[1], wRead[2] };
                             command = GetCommand(new byte[] { 0x00, 0x0C, 0x02, 0x00 }, "", fileHandle);
                             wRead = TryToSend(command, soquete);
@@ -1696,7 +1696,7 @@ namespace BioUpdate
                                         Program.Logger("Envios hechos: " + contadorEnvios);
                                         command = GetCommand(new byte[] { 0x00, 0x0A }, updtr, new byte[] { 0x00, 0x61 });
                                         wRead = TryToSend(command, soquete);
-                                        if (wRead[0] != 6) return 74;
+                                        if (wRead[0] != 6) return (int)BioUpdateF.GlobalError.LCD_COMAND_ERROR;
                                         fileHandle = new byte[2] { wRead[1], wRead[2] };
                                         byte[] buff = new byte[] { 0x00, 0x00, (byte)(posicionMarca >> 24), (byte)(posicionMarca >> 16), (byte)(posicionMarca >> 8), (byte)posicionMarca };
                                         System.Buffer.BlockCopy(fileHandle, 0, buff, 0, fileHandle.Length);
@@ -1706,7 +1706,7 @@ namespace BioUpdate
                                         while (wRead[2] != 1 || wRead[0] != 6)
                                         {
                                             Program.Logger("Respuesta de seek de Updtr: [0]=" + wRead[0] + " [1]=" + wRead[1] + " [2]=" + wRead[2]);
-                                            if (++seekTries == 6) return 75;
+                                            if (++seekTries == 6) return (int)BioUpdateF.GlobalError.LCD_UPDTR_ERROR;
                                             wRead = TryToSend(command, soquete);
                                         }
                                         // Actualizar updtr
@@ -1720,7 +1720,7 @@ namespace BioUpdate
                                         if (wRead[0] != 6 || wRead[2] != nombre.Length)
                                         {
                                             Program.Logger("Respuesta de borrar bytes de Updtr: [0]=" + wRead[0] + " [1]=" + wRead[1] + " [2]=" + wRead[2]);
-                                            return 75;
+                                            return (int)BioUpdateF.GlobalError.LCD_UPDTR_ERROR;
                                         }
                                         command = GetCommand(new byte[] { 0xfe, 0x51 }, "", fileHandle);
                                         wRead = TryToSend(command, soquete);
@@ -1731,7 +1731,7 @@ namespace BioUpdate
                                         Program.Logger("Envios..." + contadorEnvios);
                                         command = GetCommand(new byte[] { 0x00, 0x03 }, nombre, new byte[1]);
                                         TryToSend(command, soquete);
-                                        return 76;
+                                        return (int)BioUpdateF.GlobalError.LCD_FILE_ERROR;
                                     }
                                 }
                             }
@@ -1739,7 +1739,7 @@ namespace BioUpdate
                         catch (Exception ex)
                         {
                             Program.Logger("Exception: " + ex.Message);
-                            return 76;
+                            return (int)BioUpdateF.GlobalError.LCD_FILE_ERROR;
                         }
                     }
 
@@ -1753,7 +1753,7 @@ namespace BioUpdate
                     Program.Logger("Exception: " + ex.Message);
                     controlsoquete.Close();
                     soquete.Close();
-                    return 77; // no se inició bien
+                    return (int)BioUpdateF.GlobalError.LCD_UPGRADE_ERROR; // no se inició bien
                 }
                 Program.Logger("FIN");
                 controlsoquete.Close();
