@@ -466,7 +466,7 @@ namespace BioUpdate
             try
             {
                 soquete.Connect(new IPEndPoint(IPAddress.Parse(IP), 23));//Connect to the server
-                byte[] senddata = new byte[] { (byte)13 };
+                byte[] senddata = new byte[] { 13 };
                 byte[] buffer = TryToSend(senddata, soquete);
                 string palabraClave = Encoding.UTF8.GetString(buffer);
                 if (palabraClave.Contains("IC1020FRLCD"))
@@ -1049,7 +1049,7 @@ namespace BioUpdate
                 string MAC = param1.Split(new char[] { '@' })[1];
                 param1 = param1.Split(new char[] { '@' })[0];
                 soquete.Connect(new IPEndPoint(IPAddress.Parse(param1), 23));//Connect to the server
-                byte[] senddata = new byte[] { (byte)13 };
+                byte[] senddata = new byte[] { 13 };
                 byte[] buffer = TryToSend(senddata, soquete);
                 string palabraClave = Encoding.UTF8.GetString(buffer);
 
@@ -1137,7 +1137,7 @@ namespace BioUpdate
             try
             {
                 soquete.Connect(new IPEndPoint(IPAddress.Parse(param1), 23));//Connect to the server
-                byte[] senddata = new byte[] { (byte)13 };
+                byte[] senddata = new byte[] { 13 };
                 byte[] buffer = TryToSend(senddata, soquete);
                 string palabraClave = Encoding.UTF8.GetString(buffer);
                 if (palabraClave.Contains("IC1020FRLCD"))
@@ -1241,7 +1241,7 @@ namespace BioUpdate
             try
             {
                 soquete.Connect(new IPEndPoint(IPAddress.Parse(param1), 23));//Connect to the server
-                byte[] senddata = new byte[] { (byte)13 };
+                byte[] senddata = new byte[] { 13 };
                 byte[] buffer = TryToSend(senddata, soquete);
                 string palabraClave = Encoding.UTF8.GetString(buffer);
                 if (palabraClave.Contains("IC1020FRLCD"))
