@@ -94,7 +94,6 @@ namespace BioUpdate
                 byte[] checkhash = new byte[16];
                 rstrm.Read(checkhash, 0, checkhash.Length);
                 // Hashear lo que viene
-                int hashSize = sha256.HashSize;
                 algorithm.Key = key;
                 algorithm.Mode = CipherMode.CBC;
                 algorithm.IV = iv;
@@ -106,7 +105,7 @@ namespace BioUpdate
                 cStreamWrite.Write(encContent, 0, encContent.Length);
                 wstrm.SetLength(fileLenght);
                 wstrm.Position = wstrm.Length - 1;
-                hashSize = wstrm.ReadByte();
+                int hashSize = wstrm.ReadByte();
                 wstrm.SetLength(wstrm.Length - hashSize);
                 rstrm.Dispose();
                 wstrm.Dispose();
@@ -280,7 +279,7 @@ namespace BioUpdate
             {
                 bool foundPrompt;
                 TimeZoneInfo timezone;
-                DateTime servDateTime = new DateTime();
+                DateTime servDateTime;
 
                 if (BioUpdateF.debugMode == false)
                 {
@@ -293,7 +292,7 @@ namespace BioUpdate
                     servDateTime = DateTime.UtcNow;
                 }
 
-                byte[] senddata = new byte[100], rpta = new byte[1];
+                byte[] senddata = new byte[100];
                 senddata[0] = 13;
                 Socket soquete = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.IP);
                 try
@@ -309,8 +308,7 @@ namespace BioUpdate
                     while (now.AddMilliseconds(2000) > DateTime.Now);
                     soquete.Receive(received_byte);
                     soquete.ReceiveTimeout = 5000;
-                    string PalabraClave = "";
-                    PalabraClave = System.Text.Encoding.UTF8.GetString(received_byte);
+                    string PalabraClave = System.Text.Encoding.UTF8.GetString(received_byte);
                     int contador = 0;
                     foundPrompt = false; 
                     now = DateTime.Now;
@@ -338,10 +336,8 @@ namespace BioUpdate
                     if (foundPrompt)
                     {
                         // Primero, chequear timezone
-                        string timeText = "TIMEZONE:" + timezone.BaseUtcOffset.TotalMinutes.ToString();
-                        string timeCommand = timeText;
-                        byte[] sendcommand = new byte[timeCommand.Length + 1];
-                        sendcommand = Encoding.UTF8.GetBytes(timeCommand + "\r");
+                        string timeCommand = "TIMEZONE:" + timezone.BaseUtcOffset.TotalMinutes.ToString();
+                        byte[] sendcommand = Encoding.UTF8.GetBytes(timeCommand + "\r");
 
                         soquete.Send(sendcommand);
                         soquete.Receive(received_byte);
@@ -373,17 +369,13 @@ namespace BioUpdate
                         timeCommand2 = timeCommand2 + day.ToString("D2") + ".";
                         timeCommand2 = timeCommand2 + month.ToString("D2") + ".";
                         timeCommand2 = timeCommand2 + year.ToString("D2");
-                        byte[] sendcommand2 = new byte[timeCommand2.Length + 1];
-                        sendcommand2 = Encoding.UTF8.GetBytes(timeCommand2 + "\r");
+                        byte[] sendcommand2 = Encoding.UTF8.GetBytes(timeCommand2 + "\r");
                         soquete.Send(sendcommand2);
                         soquete.Receive(received_byte);
-                        now = DateTime.Now;
-                        string echoSend2 = "";
-                        string ackNew = "";
-                        echoSend2 = Encoding.UTF8.GetString(received_byte).Trim('\0');
+                        string echoSend2 = Encoding.UTF8.GetString(received_byte).Trim('\0');
                         soquete.Receive(received_byte);
                         echoSend2 = echoSend2 + Encoding.UTF8.GetString(received_byte);
-                        ackNew = "Clock setting: ";
+                        string ackNew = "Clock setting: ";
                         ackNew = ackNew + day.ToString("D2") + "/" + month.ToString("D2") + "/20" + year.ToString("D2") + " - ";
                         ackNew = ackNew + hours.ToString("D2") + ":" + minutes.ToString("D2");
 
@@ -502,7 +494,6 @@ namespace BioUpdate
             {
                 using (FileStream fStream = File.Open(filePath, System.IO.FileMode.Open))
                 {
-                    byte[] tempByte = new byte[2];
                     string fileName = filePath.Split(new string[] { "\\" }, StringSplitOptions.None)[filePath.Split(new string[] { "\\" }, StringSplitOptions.None).Length - 1];
                     try
                     {
@@ -974,7 +965,6 @@ namespace BioUpdate
             fileHandle = new byte[2] { cRead[1], cRead[2] };
             cCommand = GetCommand(new byte[] { 0x00, 0x0C, 0x02, 0x00 }, "", fileHandle);
             cRead = TryToSend(cCommand, soquete);
-            string warr = Encoding.UTF8.GetString(cRead).Substring(3);
             if (BioUpdateF.developMode) Program.Logger("Finalizado rellenado");
             return fileHandle;
         }
@@ -1367,7 +1357,7 @@ namespace BioUpdate
                         while (!archivos.ToLower().Contains(".af"))
                         {
                             Thread.Sleep(100);
-                            int rec = soquete.Receive(wRead);
+                            soquete.Receive(wRead);
                             archivos += Encoding.UTF8.GetString(wRead).Trim('\0');
                             Program.Logger("Completando...: " + archivos);
                         }
