@@ -42,7 +42,7 @@ namespace BioUpdate
         }
         public bool DownloadFirm(string fileName)
         {
-            string decrypType;
+            string firmFileName;
             FileStream wstrm = null, rstrm = null;
 
             // Descargar archivo binario que indica qué archivo se necesita (FTP).
@@ -55,19 +55,19 @@ namespace BioUpdate
                 if (File.Exists(Path.GetTempPath() + "decry.dat")) File.Delete(Path.GetTempPath() + "decry.dat");
                 wstrm = File.Create(Path.GetTempPath() + "decry.dat");
                 StreamReader reader = new StreamReader(rstrm);
-                decrypType = reader.ReadLine();
-                verString = decrypType;
+                firmFileName = reader.ReadLine();
+                verString = firmFileName;
                 reader.Dispose();
                 rstrm.Close();
                 File.Delete(Path.GetTempPath() + fileName);
-                if (string.IsNullOrEmpty(decrypType) || !IsInsideFolder(Path.GetTempPath(), Path.GetTempPath() + decrypType))
+                if (string.IsNullOrEmpty(firmFileName) || !IsInsideFolder(Path.GetTempPath(), Path.GetTempPath() + firmFileName))
                 {
-                    Program.Logger("Invalid firmware file name: " + decrypType);
+                    Program.Logger("Invalid firmware file name: " + firmFileName);
                     wstrm.Close();
                     return false;
                 }
-                if (File.Exists(Path.GetTempPath() + decrypType)) File.Delete(Path.GetTempPath() + decrypType);
-                request.DownloadFile(Program.ftpPath + decrypType, Path.GetTempPath() + decrypType);  // Descargar uno de los dos firm que se busca en la página (LCD/ECO)
+                if (File.Exists(Path.GetTempPath() + firmFileName)) File.Delete(Path.GetTempPath() + firmFileName);
+                request.DownloadFile(Program.ftpPath + firmFileName, Path.GetTempPath() + firmFileName);  // Descargar uno de los dos firm que se busca en la página (LCD/ECO)
             }
             catch (Exception) { if (rstrm != null) rstrm.Close(); if (wstrm != null) wstrm.Close(); return false; }
 
@@ -75,7 +75,7 @@ namespace BioUpdate
             try
             {
 
-                rstrm = File.Open(Path.GetTempPath() + decrypType, FileMode.Open);
+                rstrm = File.Open(Path.GetTempPath() + firmFileName, FileMode.Open);
                 byte[] salt = new byte[8];
                 rstrm.Read(salt, 0, salt.Length);
                 string password = Utilities.HashPascal("FIRMWARE_PASSWORD");
@@ -105,8 +105,8 @@ namespace BioUpdate
                 cStreamWrite.Write(encContent, 0, encContent.Length);
                 wstrm.SetLength(fileLenght);
                 wstrm.Position = wstrm.Length - 1;
-                int hashSize = wstrm.ReadByte();
-                wstrm.SetLength(wstrm.Length - hashSize);
+                int padLength = wstrm.ReadByte();
+                wstrm.SetLength(wstrm.Length - padLength);
                 rstrm.Dispose();
                 wstrm.Dispose();
                 // Comprobar que están bien los hashes
@@ -122,7 +122,7 @@ namespace BioUpdate
                 wstrm.Close();
                 wstrm.Dispose();
 
-                File.Delete(Path.GetTempPath() + decrypType);
+                File.Delete(Path.GetTempPath() + firmFileName);
 
                 return computedHash.SequenceEqual<byte>(checkhash);
             }
@@ -257,8 +257,8 @@ namespace BioUpdate
                 uint returnVal = (uint)BioUpdateF.GlobalError.LCD_FIRM_TIMEOUT;
                 for (int j = 0; j < 2; j++)
                 {
-                    DateTime h = DateTime.Now;
-                    do { } while (h.AddSeconds(2) > DateTime.Now); // Es que sin esto no anda. No sé por qué
+                    DateTime start = DateTime.Now;
+                    do { } while (start.AddSeconds(2) > DateTime.Now); // Es que sin esto no anda. No sé por qué
                     returnVal = bootp.StartBOOTPUpdate(bytemac, selectedIp, RemoteIP, filename);
                     Program.Logger("Updater finish errorcode: " + returnVal);
                     if (returnVal == 0) break;  // Corre una segunda ves en caso de que la primera falle, dado que siempre falla la primera :%
@@ -594,12 +594,12 @@ namespace BioUpdate
                             Buffer.BlockCopy(fileHandle, 0, buffer2, buffer.Length, fileHandle.Length);
 
                             string tamLeft = buffer.Length.ToString("X4");
-                            byte l66 = Convert.ToByte(tamLeft.Substring(2), 16), h66 = Convert.ToByte(tamLeft.Substring(0, 2), 16);
-                            byte[] wrCommand = GetCommand(new byte[] { 0x00, 0x10, h66, l66 }, "", buffer2);
+                            byte lengthLow = Convert.ToByte(tamLeft.Substring(2), 16), lengthHigh = Convert.ToByte(tamLeft.Substring(0, 2), 16);
+                            byte[] wrCommand = GetCommand(new byte[] { 0x00, 0x10, lengthHigh, lengthLow }, "", buffer2);
                             while (retries < 6 & retry)
                             {
                                 cRead = TryToSend(wrCommand, soquete);
-                                if (cRead[0] != 6 || cRead[1] != h66 || cRead[2] != l66) // Éxito siguiendo el patrón de la incubadora
+                                if (cRead[0] != 6 || cRead[1] != lengthHigh || cRead[2] != lengthLow) // Éxito siguiendo el patrón de la incubadora
                                 {
                                     contadorErrores++;
                                     Program.Logger("Error al enviar paquete " + (fStream.Position / 512) + ".. reenviando.");
@@ -769,8 +769,8 @@ namespace BioUpdate
                             fStream.Read(buffer, 0, buffer.Length);   // Autoseek (normal). Ojo de aqui para abajo
 
                             string tamLeft = buffer.Length.ToString("X4");
-                            byte l66 = Convert.ToByte(tamLeft.Substring(2), 16), h66 = Convert.ToByte(tamLeft.Substring(0, 2), 16);
-                            byte[] rCommand = GetCommand(new byte[] { 0x00, 0x0C, h66, l66 }, "", new byte[] { fileHandle[0], fileHandle[1] });
+                            byte lengthLow = Convert.ToByte(tamLeft.Substring(2), 16), lengthHigh = Convert.ToByte(tamLeft.Substring(0, 2), 16);
+                            byte[] rCommand = GetCommand(new byte[] { 0x00, 0x0C, lengthHigh, lengthLow }, "", new byte[] { fileHandle[0], fileHandle[1] });
                             while (retries < 6 & retry)
                             {
                                 tamover = true;
@@ -848,9 +848,9 @@ namespace BioUpdate
                                     byte[] wBuff = new byte[buffer.Length + newHandle.Length];
                                     Buffer.BlockCopy(buffer, 0, wBuff, 0, buffer.Length);
                                     Buffer.BlockCopy(newHandle, 0, wBuff, buffer.Length, newHandle.Length);
-                                    cCommand = GetCommand(new byte[] { 0x00, 0x10, h66, l66 }, "", wBuff);
+                                    cCommand = GetCommand(new byte[] { 0x00, 0x10, lengthHigh, lengthLow }, "", wBuff);
                                     cRead = TryToSend(cCommand, soquete);
-                                    if (cRead[0] != 6 || cRead[1] != h66 || cRead[2] != l66)
+                                    if (cRead[0] != 6 || cRead[1] != lengthHigh || cRead[2] != lengthLow)
                                     {
                                         Program.Logger("Error del write: [0]=" + cRead[0] + " [1]=" + cRead[1] + " [2]=" + cRead[2]);
                                         return false;
@@ -1011,23 +1011,23 @@ namespace BioUpdate
         private byte[] GetCommand(byte[] comando, string parametro, byte[] parametroByte)
         {
             int j = 0;
-            byte[] bb = new byte[comando.Length + parametro.Length + parametroByte.Length];
+            byte[] frame = new byte[comando.Length + parametro.Length + parametroByte.Length];
             for (int i = 0; i < comando.Length; i++)
             {
-                bb[j] = comando[i];
+                frame[j] = comando[i];
                 j++;
             }
             for (int i = 0; i < parametro.Length; i++)
             {
-                bb[j] = Encoding.UTF8.GetBytes(parametro.Substring(i, 1))[0];
+                frame[j] = Encoding.UTF8.GetBytes(parametro.Substring(i, 1))[0];
                 j++;
             }
             for (int i = 0; i < parametroByte.Length; i++)
             {
-                bb[j] = parametroByte[i];
+                frame[j] = parametroByte[i];
                 j++;
             }
-            return bb;
+            return frame;
         }
 
         public int ConfigMode(string param1, string lote, string serie)
@@ -1499,7 +1499,7 @@ namespace BioUpdate
                             {
                                 
                                 string filename;
-                                bool nodeleted = false;
+                                bool deleted = false;
 
                                 command = GetCommand(new byte[] { 0x00, 0x24 }, "*.*", new byte[1]);    // Flag de termino
                                 wRead = TryToSend(command, soquete);
@@ -1522,10 +1522,10 @@ namespace BioUpdate
                                     wRead = TryToSend(command, soquete);
                                     if (wRead[0] != 6) return (int)BioUpdateF.GlobalError.LCD_COMAND_ERROR;
                                     aFiles--;
-                                    nodeleted = true;
+                                    deleted = true;
                                     Program.Logger(filename + " borrado.");
                                 }
-                                if (!nodeleted && aFiles > 1)
+                                if (!deleted && aFiles > 1)
                                 {
                                     command = GetCommand(new byte[] { 0x00, 0x25 }, "", new byte[0]);
                                     wRead = TryToSend(command, soquete);
@@ -1665,7 +1665,7 @@ namespace BioUpdate
                                     if (!nombre.ToLower().Contains(".af")) nombre += parts[1][2].ToString();
                                     nombre = nombre.Trim('\0');
 
-                                    string l = Directory.GetDirectories(Path.GetTempPath() + "extract")[0];
+                                    string extractDir = Directory.GetDirectories(Path.GetTempPath() + "extract")[0];
                                     if (archivosCuenta == 0) archivosCuenta = parts.Length;
 
                                     command = new byte[6] { 0xff, 0xf0, 0x00, 0x03, 0x00, 0x01 };
@@ -1676,7 +1676,7 @@ namespace BioUpdate
                                     wRead = TryToSend(command, soquete);
                                     
                                     // Uploading
-                                    if (UploadFile(l + "\\" + nombre, soquete))
+                                    if (UploadFile(extractDir + "\\" + nombre, soquete))
                                     {
                                         porcentaje = porcentaje + 3;
                                         if (porcentaje > 99) porcentaje = 98;
@@ -1779,8 +1779,8 @@ namespace BioUpdate
             soquete.Send(bytesToSend);
             while (wait < 5)
             {
-                DateTime h = DateTime.Now;
-                do { } while (h.AddMilliseconds(orderDelay + contadorErrores * 10) > DateTime.Now);
+                DateTime start = DateTime.Now;
+                do { } while (start.AddMilliseconds(orderDelay + contadorErrores * 10) > DateTime.Now);
                 if (soquete.Available > 0)
                 {
                     soquete.Receive(wRead);
