@@ -42,7 +42,7 @@ namespace BioUpdate
         }
         public bool DownloadFirm(string fileName)
         {
-            string decrypType;
+            string firmFileName;
             FileStream wstrm = null, rstrm = null;
 
             // Descargar archivo binario que indica qué archivo se necesita (FTP).
@@ -55,19 +55,19 @@ namespace BioUpdate
                 if (File.Exists(Path.GetTempPath() + "decry.dat")) File.Delete(Path.GetTempPath() + "decry.dat");
                 wstrm = File.Create(Path.GetTempPath() + "decry.dat");
                 StreamReader reader = new StreamReader(rstrm);
-                decrypType = reader.ReadLine();
-                verString = decrypType;
+                firmFileName = reader.ReadLine();
+                verString = firmFileName;
                 reader.Dispose();
                 rstrm.Close();
                 File.Delete(Path.GetTempPath() + fileName);
-                if (string.IsNullOrEmpty(decrypType) || !IsInsideFolder(Path.GetTempPath(), Path.GetTempPath() + decrypType))
+                if (string.IsNullOrEmpty(firmFileName) || !IsInsideFolder(Path.GetTempPath(), Path.GetTempPath() + firmFileName))
                 {
-                    Program.Logger("Invalid firmware file name: " + decrypType);
+                    Program.Logger("Invalid firmware file name: " + firmFileName);
                     wstrm.Close();
                     return false;
                 }
-                if (File.Exists(Path.GetTempPath() + decrypType)) File.Delete(Path.GetTempPath() + decrypType);
-                request.DownloadFile(Program.ftpPath + decrypType, Path.GetTempPath() + decrypType);  // Descargar uno de los dos firm que se busca en la página (LCD/ECO)
+                if (File.Exists(Path.GetTempPath() + firmFileName)) File.Delete(Path.GetTempPath() + firmFileName);
+                request.DownloadFile(Program.ftpPath + firmFileName, Path.GetTempPath() + firmFileName);  // Descargar uno de los dos firm que se busca en la página (LCD/ECO)
             }
             catch (Exception) { if (rstrm != null) rstrm.Close(); if (wstrm != null) wstrm.Close(); return false; }
 
@@ -75,7 +75,7 @@ namespace BioUpdate
             try
             {
 
-                rstrm = File.Open(Path.GetTempPath() + decrypType, FileMode.Open);
+                rstrm = File.Open(Path.GetTempPath() + firmFileName, FileMode.Open);
                 byte[] salt = new byte[8];
                 rstrm.Read(salt, 0, salt.Length);
                 string password = Utilities.HashPascal("FIRMWARE_PASSWORD");
@@ -94,7 +94,6 @@ namespace BioUpdate
                 byte[] checkhash = new byte[16];
                 rstrm.Read(checkhash, 0, checkhash.Length);
                 // Hashear lo que viene
-                int hashSize = sha256.HashSize;
                 algorithm.Key = key;
                 algorithm.Mode = CipherMode.CBC;
                 algorithm.IV = iv;
@@ -106,8 +105,8 @@ namespace BioUpdate
                 cStreamWrite.Write(encContent, 0, encContent.Length);
                 wstrm.SetLength(fileLenght);
                 wstrm.Position = wstrm.Length - 1;
-                hashSize = wstrm.ReadByte();
-                wstrm.SetLength(wstrm.Length - hashSize);
+                int padLength = wstrm.ReadByte();
+                wstrm.SetLength(wstrm.Length - padLength);
                 rstrm.Dispose();
                 wstrm.Dispose();
                 // Comprobar que están bien los hashes
@@ -123,7 +122,7 @@ namespace BioUpdate
                 wstrm.Close();
                 wstrm.Dispose();
 
-                File.Delete(Path.GetTempPath() + decrypType);
+                File.Delete(Path.GetTempPath() + firmFileName);
 
                 return computedHash.SequenceEqual<byte>(checkhash);
             }
@@ -183,7 +182,7 @@ namespace BioUpdate
                     if (result == 0) break;
 
                     // Incubadora ocupada o fuera de la pantalla de información
-                    if (result == 79 || result == 80 || result == 81) return result;
+                    if (result == (int)BioUpdateF.GlobalError.LCD_IB_PROGRESS || result == (int)BioUpdateF.GlobalError.LCD_PRO_PROGRESS || result == (int)BioUpdateF.GlobalError.LCD_NOT_INFORMATION) return result;
 
                     else
                     {
@@ -255,11 +254,11 @@ namespace BioUpdate
                 byte[] bytemac = (RemoteMAC[0].ToString() + RemoteMAC[1].ToString() + ":" + RemoteMAC[2].ToString() + RemoteMAC[3].ToString() + ":" + RemoteMAC[4].ToString() + RemoteMAC[5].ToString() + ":"
                     + RemoteMAC[6].ToString() + RemoteMAC[7].ToString() + ":" + RemoteMAC[8].ToString() + RemoteMAC[9].ToString() + ":" + RemoteMAC[10].ToString() + RemoteMAC[11].ToString()).Split(':').Select(x => Convert.ToByte(x, 16)).ToArray();
                 worker.ReportProgress(65);
-                uint returnVal = 82;
+                uint returnVal = (uint)BioUpdateF.GlobalError.LCD_FIRM_TIMEOUT;
                 for (int j = 0; j < 2; j++)
                 {
-                    DateTime h = DateTime.Now;
-                    do { } while (h.AddSeconds(2) > DateTime.Now); // Es que sin esto no anda. No sé por qué
+                    DateTime start = DateTime.Now;
+                    do { } while (start.AddSeconds(2) > DateTime.Now); // Es que sin esto no anda. No sé por qué
                     returnVal = bootp.StartBOOTPUpdate(bytemac, selectedIp, RemoteIP, filename);
                     Program.Logger("Updater finish errorcode: " + returnVal);
                     if (returnVal == 0) break;  // Corre una segunda ves en caso de que la primera falle, dado que siempre falla la primera :%
@@ -268,7 +267,7 @@ namespace BioUpdate
 
                 worker.ReportProgress(99);
             }
-            else return 2;
+            else return (int)BioUpdateF.GlobalError.DOWNLOAD_ERROR;
 
             return 0;
         }
@@ -280,7 +279,7 @@ namespace BioUpdate
             {
                 bool foundPrompt;
                 TimeZoneInfo timezone;
-                DateTime servDateTime = new DateTime();
+                DateTime servDateTime;
 
                 if (BioUpdateF.debugMode == false)
                 {
@@ -293,7 +292,7 @@ namespace BioUpdate
                     servDateTime = DateTime.UtcNow;
                 }
 
-                byte[] senddata = new byte[100], rpta = new byte[1];
+                byte[] senddata = new byte[100];
                 senddata[0] = 13;
                 Socket soquete = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.IP);
                 try
@@ -309,8 +308,7 @@ namespace BioUpdate
                     while (now.AddMilliseconds(2000) > DateTime.Now);
                     soquete.Receive(received_byte);
                     soquete.ReceiveTimeout = 5000;
-                    string PalabraClave = "";
-                    PalabraClave = System.Text.Encoding.UTF8.GetString(received_byte);
+                    string PalabraClave = System.Text.Encoding.UTF8.GetString(received_byte);
                     int contador = 0;
                     foundPrompt = false; 
                     now = DateTime.Now;
@@ -338,10 +336,8 @@ namespace BioUpdate
                     if (foundPrompt)
                     {
                         // Primero, chequear timezone
-                        string timeText = "TIMEZONE:" + timezone.BaseUtcOffset.TotalMinutes.ToString();
-                        string timeCommand = timeText;
-                        byte[] sendcommand = new byte[timeCommand.Length + 1];
-                        sendcommand = Encoding.UTF8.GetBytes(timeCommand + "\r");
+                        string timeCommand = "TIMEZONE:" + timezone.BaseUtcOffset.TotalMinutes.ToString();
+                        byte[] sendcommand = Encoding.UTF8.GetBytes(timeCommand + "\r");
 
                         soquete.Send(sendcommand);
                         soquete.Receive(received_byte);
@@ -358,7 +354,7 @@ namespace BioUpdate
                         {
                             Console.WriteLine("");
                             Program.Logger("Timezone error");
-                            finalResult = 61;
+                            finalResult = (int)BioUpdateF.GlobalError.CLOCK_SETTING_FAIL;
                             return finalResult;
                         }
 
@@ -373,17 +369,13 @@ namespace BioUpdate
                         timeCommand2 = timeCommand2 + day.ToString("D2") + ".";
                         timeCommand2 = timeCommand2 + month.ToString("D2") + ".";
                         timeCommand2 = timeCommand2 + year.ToString("D2");
-                        byte[] sendcommand2 = new byte[timeCommand2.Length + 1];
-                        sendcommand2 = Encoding.UTF8.GetBytes(timeCommand2 + "\r");
+                        byte[] sendcommand2 = Encoding.UTF8.GetBytes(timeCommand2 + "\r");
                         soquete.Send(sendcommand2);
                         soquete.Receive(received_byte);
-                        now = DateTime.Now;
-                        string echoSend2 = "";
-                        string ackNew = "";
-                        echoSend2 = Encoding.UTF8.GetString(received_byte).Trim('\0');
+                        string echoSend2 = Encoding.UTF8.GetString(received_byte).Trim('\0');
                         soquete.Receive(received_byte);
                         echoSend2 = echoSend2 + Encoding.UTF8.GetString(received_byte);
-                        ackNew = "Clock setting: ";
+                        string ackNew = "Clock setting: ";
                         ackNew = ackNew + day.ToString("D2") + "/" + month.ToString("D2") + "/20" + year.ToString("D2") + " - ";
                         ackNew = ackNew + hours.ToString("D2") + ":" + minutes.ToString("D2");
 
@@ -392,7 +384,7 @@ namespace BioUpdate
                         {
                             Console.WriteLine("");
                             Console.WriteLine("Time setting failed. Press any key to exit and try again");
-                            finalResult = 61;
+                            finalResult = (int)BioUpdateF.GlobalError.CLOCK_SETTING_FAIL;
                             return finalResult;
                         }
 
@@ -402,7 +394,7 @@ namespace BioUpdate
                     }
                     else
                     {
-                        finalResult = 11;
+                        finalResult = (int)BioUpdateF.GlobalError.INCUBATOR_NOT_RESPONSE;
                         return finalResult;
                     }
                 }
@@ -415,7 +407,7 @@ namespace BioUpdate
             {
 
                 Program.Logger("Exception: " + ex.Message);
-                finalResult = 61;
+                finalResult = (int)BioUpdateF.GlobalError.CLOCK_SETTING_FAIL;
             }
             return finalResult;
         }
@@ -466,7 +458,7 @@ namespace BioUpdate
             try
             {
                 soquete.Connect(new IPEndPoint(IPAddress.Parse(IP), 23));//Connect to the server
-                byte[] senddata = new byte[] { (byte)13 };
+                byte[] senddata = new byte[] { 13 };
                 byte[] buffer = TryToSend(senddata, soquete);
                 string palabraClave = Encoding.UTF8.GetString(buffer);
                 if (palabraClave.Contains("IC1020FRLCD"))
@@ -502,7 +494,6 @@ namespace BioUpdate
             {
                 using (FileStream fStream = File.Open(filePath, System.IO.FileMode.Open))
                 {
-                    byte[] tempByte = new byte[2];
                     string fileName = filePath.Split(new string[] { "\\" }, StringSplitOptions.None)[filePath.Split(new string[] { "\\" }, StringSplitOptions.None).Length - 1];
                     try
                     {
@@ -603,12 +594,12 @@ namespace BioUpdate
                             Buffer.BlockCopy(fileHandle, 0, buffer2, buffer.Length, fileHandle.Length);
 
                             string tamLeft = buffer.Length.ToString("X4");
-                            byte l66 = Convert.ToByte(tamLeft.Substring(2), 16), h66 = Convert.ToByte(tamLeft.Substring(0, 2), 16);
-                            byte[] wrCommand = GetCommand(new byte[] { 0x00, 0x10, h66, l66 }, "", buffer2);
+                            byte lengthLow = Convert.ToByte(tamLeft.Substring(2), 16), lengthHigh = Convert.ToByte(tamLeft.Substring(0, 2), 16);
+                            byte[] wrCommand = GetCommand(new byte[] { 0x00, 0x10, lengthHigh, lengthLow }, "", buffer2);
                             while (retries < 6 & retry)
                             {
                                 cRead = TryToSend(wrCommand, soquete);
-                                if (cRead[0] != 6 || cRead[1] != h66 || cRead[2] != l66) // Éxito siguiendo el patrón de la incubadora
+                                if (cRead[0] != 6 || cRead[1] != lengthHigh || cRead[2] != lengthLow) // Éxito siguiendo el patrón de la incubadora
                                 {
                                     contadorErrores++;
                                     Program.Logger("Error al enviar paquete " + (fStream.Position / 512) + ".. reenviando.");
@@ -778,8 +769,8 @@ namespace BioUpdate
                             fStream.Read(buffer, 0, buffer.Length);   // Autoseek (normal). Ojo de aqui para abajo
 
                             string tamLeft = buffer.Length.ToString("X4");
-                            byte l66 = Convert.ToByte(tamLeft.Substring(2), 16), h66 = Convert.ToByte(tamLeft.Substring(0, 2), 16);
-                            byte[] rCommand = GetCommand(new byte[] { 0x00, 0x0C, h66, l66 }, "", new byte[] { fileHandle[0], fileHandle[1] });
+                            byte lengthLow = Convert.ToByte(tamLeft.Substring(2), 16), lengthHigh = Convert.ToByte(tamLeft.Substring(0, 2), 16);
+                            byte[] rCommand = GetCommand(new byte[] { 0x00, 0x0C, lengthHigh, lengthLow }, "", new byte[] { fileHandle[0], fileHandle[1] });
                             while (retries < 6 & retry)
                             {
                                 tamover = true;
@@ -857,9 +848,9 @@ namespace BioUpdate
                                     byte[] wBuff = new byte[buffer.Length + newHandle.Length];
                                     Buffer.BlockCopy(buffer, 0, wBuff, 0, buffer.Length);
                                     Buffer.BlockCopy(newHandle, 0, wBuff, buffer.Length, newHandle.Length);
-                                    cCommand = GetCommand(new byte[] { 0x00, 0x10, h66, l66 }, "", wBuff);
+                                    cCommand = GetCommand(new byte[] { 0x00, 0x10, lengthHigh, lengthLow }, "", wBuff);
                                     cRead = TryToSend(cCommand, soquete);
-                                    if (cRead[0] != 6 || cRead[1] != h66 || cRead[2] != l66)
+                                    if (cRead[0] != 6 || cRead[1] != lengthHigh || cRead[2] != lengthLow)
                                     {
                                         Program.Logger("Error del write: [0]=" + cRead[0] + " [1]=" + cRead[1] + " [2]=" + cRead[2]);
                                         return false;
@@ -974,7 +965,6 @@ namespace BioUpdate
             fileHandle = new byte[2] { cRead[1], cRead[2] };
             cCommand = GetCommand(new byte[] { 0x00, 0x0C, 0x02, 0x00 }, "", fileHandle);
             cRead = TryToSend(cCommand, soquete);
-            string warr = Encoding.UTF8.GetString(cRead).Substring(3);
             if (BioUpdateF.developMode) Program.Logger("Finalizado rellenado");
             return fileHandle;
         }
@@ -1021,23 +1011,23 @@ namespace BioUpdate
         private byte[] GetCommand(byte[] comando, string parametro, byte[] parametroByte)
         {
             int j = 0;
-            byte[] bb = new byte[comando.Length + parametro.Length + parametroByte.Length];
+            byte[] frame = new byte[comando.Length + parametro.Length + parametroByte.Length];
             for (int i = 0; i < comando.Length; i++)
             {
-                bb[j] = comando[i];
+                frame[j] = comando[i];
                 j++;
             }
             for (int i = 0; i < parametro.Length; i++)
             {
-                bb[j] = Encoding.UTF8.GetBytes(parametro.Substring(i, 1))[0];
+                frame[j] = Encoding.UTF8.GetBytes(parametro.Substring(i, 1))[0];
                 j++;
             }
             for (int i = 0; i < parametroByte.Length; i++)
             {
-                bb[j] = parametroByte[i];
+                frame[j] = parametroByte[i];
                 j++;
             }
-            return bb;
+            return frame;
         }
 
         public int ConfigMode(string param1, string lote, string serie)
@@ -1049,7 +1039,7 @@ namespace BioUpdate
                 string MAC = param1.Split(new char[] { '@' })[1];
                 param1 = param1.Split(new char[] { '@' })[0];
                 soquete.Connect(new IPEndPoint(IPAddress.Parse(param1), 23));//Connect to the server
-                byte[] senddata = new byte[] { (byte)13 };
+                byte[] senddata = new byte[] { 13 };
                 byte[] buffer = TryToSend(senddata, soquete);
                 string palabraClave = Encoding.UTF8.GetString(buffer);
 
@@ -1062,7 +1052,7 @@ namespace BioUpdate
                     {
                         Program.Logger("Password Error");
                         soquete.Close();
-                        return 1;   // Error de comandos
+                        return (int)BioUpdateF.GlobalError.CONFIG_ERROR;   // Error de comandos
                     }
 
                     // ingresar serial
@@ -1117,7 +1107,7 @@ namespace BioUpdate
                 }
                 else palabraClave = "";
                 soquete.Close();
-                return 10;
+                return (int)BioUpdateF.GlobalError.INCUBATOR_NOT_FOUND_ERROR;
             }
             catch (Exception ex)
             {
@@ -1127,7 +1117,7 @@ namespace BioUpdate
                     soquete.Close();
                 }
                 catch (Exception) { }
-                return 1; // Desconexion de red
+                return (int)BioUpdateF.GlobalError.CONFIG_ERROR; // Desconexion de red
             }
         }
         public string Calib(string param1, string temp)
@@ -1137,7 +1127,7 @@ namespace BioUpdate
             try
             {
                 soquete.Connect(new IPEndPoint(IPAddress.Parse(param1), 23));//Connect to the server
-                byte[] senddata = new byte[] { (byte)13 };
+                byte[] senddata = new byte[] { 13 };
                 byte[] buffer = TryToSend(senddata, soquete);
                 string palabraClave = Encoding.UTF8.GetString(buffer);
                 if (palabraClave.Contains("IC1020FRLCD"))
@@ -1241,7 +1231,7 @@ namespace BioUpdate
             try
             {
                 soquete.Connect(new IPEndPoint(IPAddress.Parse(param1), 23));//Connect to the server
-                byte[] senddata = new byte[] { (byte)13 };
+                byte[] senddata = new byte[] { 13 };
                 byte[] buffer = TryToSend(senddata, soquete);
                 string palabraClave = Encoding.UTF8.GetString(buffer);
                 if (palabraClave.Contains("IC1020FRLCD"))
@@ -1308,20 +1298,20 @@ namespace BioUpdate
 
                     if (controlsoquete.Available > 0) controlsoquete.Receive(buffer);
                     palabraClave = Encoding.UTF8.GetString(buffer);
-                    if (palabraClave.Contains("IB IN PROGRESS")) return 79;
-                    if (palabraClave.Contains("PRO IN PROGRESS")) return 80;
-                    if (palabraClave.Contains("NOT IN INFORMATION SCREEN")) return 81;
+                    if (palabraClave.Contains("IB IN PROGRESS")) return (int)BioUpdateF.GlobalError.LCD_IB_PROGRESS;
+                    if (palabraClave.Contains("PRO IN PROGRESS")) return (int)BioUpdateF.GlobalError.LCD_PRO_PROGRESS;
+                    if (palabraClave.Contains("NOT IN INFORMATION SCREEN")) return (int)BioUpdateF.GlobalError.LCD_NOT_INFORMATION;
                     if (i == 4 || !palabraClave.Contains("STARTED"))
                     {
                         Program.Logger("LCD DOWNLOAD NOT STARTED");
-                        return 72;
+                        return (int)BioUpdateF.GlobalError.LCD_TIMEOUT;
                     }
                 }
                 catch (Exception ex)
                 {
                     Program.Logger("Exception: " + ex.Message);
                     controlsoquete.Close();
-                    return 72; // no se inició bien
+                    return (int)BioUpdateF.GlobalError.LCD_TIMEOUT; // no se inició bien
                 }
 
                 try
@@ -1337,7 +1327,7 @@ namespace BioUpdate
                     if (wRead[0] != 6 || (wRead[1] + wRead[2]) == 0) // La cosa es que me aparece [0]=0x06 [1]=0x00 [2]=0x04, y no existe el dispositivo
                     {
                         Program.Logger("Mount error");
-                        return 73;
+                        return (int)BioUpdateF.GlobalError.LCD_MOUNT_ERROR;
                     }
                     command = new byte[] { 0xff, 0x82 }; // flush
                     wRead = TryToSend(command, soquete);
@@ -1360,14 +1350,14 @@ namespace BioUpdate
                         // Ahora comprobar si existe algún .af
                         command = GetCommand(new byte[] { 0x00, 0x24 }, "*.af", new byte[1]);
                         wRead = TryToSend(command, soquete);
-                        if (wRead[0] != 6) return 74;
+                        if (wRead[0] != 6) return (int)BioUpdateF.GlobalError.LCD_COMAND_ERROR;
                         archivos = Encoding.UTF8.GetString(wRead).Trim('\0');
                         Program.Logger("DEBUG 1: " + archivos);
 
                         while (!archivos.ToLower().Contains(".af"))
                         {
                             Thread.Sleep(100);
-                            int rec = soquete.Receive(wRead);
+                            soquete.Receive(wRead);
                             archivos += Encoding.UTF8.GetString(wRead).Trim('\0');
                             Program.Logger("Completando...: " + archivos);
                         }
@@ -1381,7 +1371,7 @@ namespace BioUpdate
                         catch (Exception ex)
                         {
                             Program.Logger("Exception: " + ex.Message);
-                            return 74;
+                            return (int)BioUpdateF.GlobalError.LCD_COMAND_ERROR;
                         }
                     }
                     else
@@ -1449,7 +1439,7 @@ namespace BioUpdate
 
                     }
                     else success2 = false;
-                    if (!success2) return 2;
+                    if (!success2) return (int)BioUpdateF.GlobalError.DOWNLOAD_ERROR;
 
                     // =====================================================================================================================================================
                     // ==========================================================Borrado de actual firm=====================================================================
@@ -1461,7 +1451,7 @@ namespace BioUpdate
                     bool isNew = false;
                     command = GetCommand(new byte[] { 0x00, 0x05 }, "UPDTR.DAT", new byte[1]);
                     wRead = TryToSend(command, soquete);
-                    if (wRead[0] != 6) return 74;
+                    if (wRead[0] != 6) return (int)BioUpdateF.GlobalError.LCD_COMAND_ERROR;
                     if (wRead[2] == 1) isNew = true;
 
                     if (!(netScreenVersion == actualLCDScreenVersion) || isNew == true || wipeOutSD == true)
@@ -1478,10 +1468,10 @@ namespace BioUpdate
                             Program.Logger("Cargando Updtr vacío");
                             command = GetCommand(new byte[] { 0x00, 0x0A }, "UPDTR.DAT", new byte[] { 0x00, 0x77 });
                             wRead = TryToSend(command, soquete);
-                            if (wRead[0] != 6) return 74;
+                            if (wRead[0] != 6) return (int)BioUpdateF.GlobalError.LCD_COMAND_ERROR;
                             command = GetCommand(new byte[] { 0xfe, 0x51 }, "", new byte[2] { wRead[1], wRead[2] });
                             wRead = TryToSend(command, soquete);
-                            if (wRead[0] != 6) return 74;
+                            if (wRead[0] != 6) return (int)BioUpdateF.GlobalError.LCD_COMAND_ERROR;
                         }
                         else
                         {
@@ -1489,7 +1479,7 @@ namespace BioUpdate
                         }
                         command = GetCommand(new byte[] { 0x00, 0x0A }, "UPDTR.DAT", new byte[] { 0x00, 0x72 });
                         wRead = TryToSend(command, soquete);
-                        if (wRead[0] != 6) return 74;
+                        if (wRead[0] != 6) return (int)BioUpdateF.GlobalError.LCD_COMAND_ERROR;
                         else fileHandle = new byte[2] { wRead[1], wRead[2] };
                         command = GetCommand(new byte[] { 0x00, 0x0C, 0x02, 0x00 }, "", fileHandle);
                         wRead = TryToSend(command, soquete);
@@ -1501,7 +1491,7 @@ namespace BioUpdate
                             wRead = TryToSend(command, soquete);
                             command = GetCommand(new byte[] { 0x00, 0x01 }, "*.*", new byte[1]);
                             wRead = TryToSend(command, soquete);
-                            if (wRead[0] != 6) return 74;
+                            if (wRead[0] != 6) return (int)BioUpdateF.GlobalError.LCD_COMAND_ERROR;
                             int aFiles = wRead[2];
                             Program.Logger("Updtr vacío, formateando..." + aFiles + " restantes");
 
@@ -1509,11 +1499,11 @@ namespace BioUpdate
                             {
                                 
                                 string filename;
-                                bool nodeleted = false;
+                                bool deleted = false;
 
                                 command = GetCommand(new byte[] { 0x00, 0x24 }, "*.*", new byte[1]);    // Flag de termino
                                 wRead = TryToSend(command, soquete);
-                                if (wRead[0] != 6) return 74;
+                                if (wRead[0] != 6) return (int)BioUpdateF.GlobalError.LCD_COMAND_ERROR;
                                 filename = Encoding.UTF8.GetString(wRead).Substring(3);
                                 filename = filename.Trim('\0');
 
@@ -1530,16 +1520,16 @@ namespace BioUpdate
                                 {
                                     command = GetCommand(new byte[] { 0x00, 0x03 }, filename, new byte[1]);
                                     wRead = TryToSend(command, soquete);
-                                    if (wRead[0] != 6) return 74;
+                                    if (wRead[0] != 6) return (int)BioUpdateF.GlobalError.LCD_COMAND_ERROR;
                                     aFiles--;
-                                    nodeleted = true;
+                                    deleted = true;
                                     Program.Logger(filename + " borrado.");
                                 }
-                                if (!nodeleted && aFiles > 1)
+                                if (!deleted && aFiles > 1)
                                 {
                                     command = GetCommand(new byte[] { 0x00, 0x25 }, "", new byte[0]);
                                     wRead = TryToSend(command, soquete);
-                                    if (wRead[0] != 6) return 74;
+                                    if (wRead[0] != 6) return (int)BioUpdateF.GlobalError.LCD_COMAND_ERROR;
                                     filename = Encoding.UTF8.GetString(wRead).Substring(3);
                                     filename = filename.Trim('\0');
 
@@ -1575,7 +1565,7 @@ namespace BioUpdate
                                                 }
                                             }
                                         }
-                                        if (wRead[0] != 6) return 74;
+                                        if (wRead[0] != 6) return (int)BioUpdateF.GlobalError.LCD_COMAND_ERROR;
                                         aFiles--;
                                         Program.Logger(filename + " borrado.");
                                     }
@@ -1584,7 +1574,7 @@ namespace BioUpdate
                             command = GetCommand(new byte[] { 0x00, 0x01 }, "*.*", new byte[1]);
                             Thread.Sleep(500);
                             wRead = TryToSend(command, soquete);
-                            if (wRead[0] != 6) return 74;
+                            if (wRead[0] != 6) return (int)BioUpdateF.GlobalError.LCD_COMAND_ERROR;
                             if (wRead[2] != 1) // Se debería restar la escritura
                             {
                                 Program.Logger("Error al contar archivos. Debería dar 1, y se obtuvo " + wRead[2]);
@@ -1596,7 +1586,7 @@ namespace BioUpdate
                             // Releer updtr para lectura
                             command = GetCommand(new byte[] { 0x00, 0x0A }, "UPDTR.DAT", new byte[] { 0x00, 0x72 });
                             wRead = TryToSend(command, soquete);
-                            if (wRead[0] != 6) return 74;
+                            if (wRead[0] != 6) return (int)BioUpdateF.GlobalError.LCD_COMAND_ERROR;
                             else fileHandle = new byte[2] { wRead[1], wRead[2] };
                             command = GetCommand(new byte[] { 0x00, 0x0C, 0x02, 0x00 }, "", fileHandle);
                             wRead = TryToSend(command, soquete);
@@ -1675,7 +1665,7 @@ namespace BioUpdate
                                     if (!nombre.ToLower().Contains(".af")) nombre += parts[1][2].ToString();
                                     nombre = nombre.Trim('\0');
 
-                                    string l = Directory.GetDirectories(Path.GetTempPath() + "extract")[0];
+                                    string extractDir = Directory.GetDirectories(Path.GetTempPath() + "extract")[0];
                                     if (archivosCuenta == 0) archivosCuenta = parts.Length;
 
                                     command = new byte[6] { 0xff, 0xf0, 0x00, 0x03, 0x00, 0x01 };
@@ -1686,7 +1676,7 @@ namespace BioUpdate
                                     wRead = TryToSend(command, soquete);
                                     
                                     // Uploading
-                                    if (UploadFile(l + "\\" + nombre, soquete))
+                                    if (UploadFile(extractDir + "\\" + nombre, soquete))
                                     {
                                         porcentaje = porcentaje + 3;
                                         if (porcentaje > 99) porcentaje = 98;
@@ -1696,7 +1686,7 @@ namespace BioUpdate
                                         Program.Logger("Envios hechos: " + contadorEnvios);
                                         command = GetCommand(new byte[] { 0x00, 0x0A }, updtr, new byte[] { 0x00, 0x61 });
                                         wRead = TryToSend(command, soquete);
-                                        if (wRead[0] != 6) return 74;
+                                        if (wRead[0] != 6) return (int)BioUpdateF.GlobalError.LCD_COMAND_ERROR;
                                         fileHandle = new byte[2] { wRead[1], wRead[2] };
                                         byte[] buff = new byte[] { 0x00, 0x00, (byte)(posicionMarca >> 24), (byte)(posicionMarca >> 16), (byte)(posicionMarca >> 8), (byte)posicionMarca };
                                         System.Buffer.BlockCopy(fileHandle, 0, buff, 0, fileHandle.Length);
@@ -1706,7 +1696,7 @@ namespace BioUpdate
                                         while (wRead[2] != 1 || wRead[0] != 6)
                                         {
                                             Program.Logger("Respuesta de seek de Updtr: [0]=" + wRead[0] + " [1]=" + wRead[1] + " [2]=" + wRead[2]);
-                                            if (++seekTries == 6) return 75;
+                                            if (++seekTries == 6) return (int)BioUpdateF.GlobalError.LCD_UPDTR_ERROR;
                                             wRead = TryToSend(command, soquete);
                                         }
                                         // Actualizar updtr
@@ -1720,7 +1710,7 @@ namespace BioUpdate
                                         if (wRead[0] != 6 || wRead[2] != nombre.Length)
                                         {
                                             Program.Logger("Respuesta de borrar bytes de Updtr: [0]=" + wRead[0] + " [1]=" + wRead[1] + " [2]=" + wRead[2]);
-                                            return 75;
+                                            return (int)BioUpdateF.GlobalError.LCD_UPDTR_ERROR;
                                         }
                                         command = GetCommand(new byte[] { 0xfe, 0x51 }, "", fileHandle);
                                         wRead = TryToSend(command, soquete);
@@ -1731,7 +1721,7 @@ namespace BioUpdate
                                         Program.Logger("Envios..." + contadorEnvios);
                                         command = GetCommand(new byte[] { 0x00, 0x03 }, nombre, new byte[1]);
                                         TryToSend(command, soquete);
-                                        return 76;
+                                        return (int)BioUpdateF.GlobalError.LCD_FILE_ERROR;
                                     }
                                 }
                             }
@@ -1739,7 +1729,7 @@ namespace BioUpdate
                         catch (Exception ex)
                         {
                             Program.Logger("Exception: " + ex.Message);
-                            return 76;
+                            return (int)BioUpdateF.GlobalError.LCD_FILE_ERROR;
                         }
                     }
 
@@ -1753,7 +1743,7 @@ namespace BioUpdate
                     Program.Logger("Exception: " + ex.Message);
                     controlsoquete.Close();
                     soquete.Close();
-                    return 77; // no se inició bien
+                    return (int)BioUpdateF.GlobalError.LCD_UPGRADE_ERROR; // no se inició bien
                 }
                 Program.Logger("FIN");
                 controlsoquete.Close();
@@ -1789,8 +1779,8 @@ namespace BioUpdate
             soquete.Send(bytesToSend);
             while (wait < 5)
             {
-                DateTime h = DateTime.Now;
-                do { } while (h.AddMilliseconds(orderDelay + contadorErrores * 10) > DateTime.Now);
+                DateTime start = DateTime.Now;
+                do { } while (start.AddMilliseconds(orderDelay + contadorErrores * 10) > DateTime.Now);
                 if (soquete.Available > 0)
                 {
                     soquete.Receive(wRead);
