@@ -286,12 +286,12 @@ namespace BioUpdate
                     if (bufferS.Contains("IB IN PROGRESS"))
                     {
                         FTDI_Port.CloseUSBConverter();
-                        return 79;
+                        return (int)BioUpdateF.GlobalError.LCD_IB_PROGRESS;
                     }
                     if (bufferS.Contains("PRO IN PROGRESS"))
                     {
                         FTDI_Port.CloseUSBConverter();
-                        return 80;
+                        return (int)BioUpdateF.GlobalError.LCD_PRO_PROGRESS;
                     }
                     if (!bufferS.Contains(respuesta))
                     {
@@ -329,18 +329,18 @@ namespace BioUpdate
                 {
                     Program.Logger("Exception: " + ex.Message);
                     FTDI_Port.CloseUSBConverter();
-                    return 100;
+                    return (int)BioUpdateF.GlobalError.UNEXPECTED_EXIT;
                 }
             }
             else
             {
                 if (!downloadFlag)
                 {
-                    return 2;
+                    return (int)BioUpdateF.GlobalError.DOWNLOAD_ERROR;
                 }
                 else
                 {
-                    return 11;
+                    return (int)BioUpdateF.GlobalError.INCUBATOR_NOT_RESPONSE;
                 }
             }
             return 0;
@@ -417,7 +417,7 @@ namespace BioUpdate
                         {
                             Program.Logger("FIRMWARE_FILE_FORMAT_ERROR");
                         }
-                        return 30;
+                        return (int)BioUpdateF.GlobalError.FIRMWARE_FILE_FORMAT_ERROR;
                     }
                     string str = rdLine.Substring(1, 2);
                     try
@@ -431,7 +431,7 @@ namespace BioUpdate
                         {
                             Program.Logger("BAD FIRMWARE LINE HEADER");
                         }
-                        return 31;
+                        return (int)BioUpdateF.GlobalError.FIRMWARE_LINE_HEADER_ERROR;
                     }
                     _as += count;
 
@@ -447,7 +447,7 @@ namespace BioUpdate
                             Program.Logger("BAD FLASH ADDRESS FORMAT");
                         }
                         FTDI_Port.CloseUSBConverter();
-                        return 32;
+                        return (int)BioUpdateF.GlobalError.FIRMWARE_FLASH_ADDRESS_ERROR;
                     }
                     _as += (_add / 256) + (_add & 0xFF);
 
@@ -482,7 +482,7 @@ namespace BioUpdate
                                     Program.Logger("BAD DATA BYTE FORMAT");
                                 }
                                 FTDI_Port.CloseUSBConverter();
-                                return 34;
+                                return (int)BioUpdateF.GlobalError.FIRMWARE_FLASH_DATA_ERROR;
                             }
                             add_aux = (uint)(_add + i + _seg);
                             _as += data;
@@ -514,7 +514,7 @@ namespace BioUpdate
                                 Program.Logger("BAD ADDRESS SEGMENT FORMAT");
                             }
                             FTDI_Port.CloseUSBConverter();
-                            return 35;
+                            return (int)BioUpdateF.GlobalError.FIRMWARE_SEGMENT_ERROR;
                         }
                         _as += (_seg / 256) + (_seg & 0xFF);
                         _seg = _seg * 65536;
@@ -532,7 +532,7 @@ namespace BioUpdate
                             Program.Logger("DATA TYPE NOT RECOGNIZED");
                         }
                         FTDI_Port.CloseUSBConverter();
-                        return 33;
+                        return (int)BioUpdateF.GlobalError.FIRMWARE_FLASH_DATA_TYPE_ERROR;
                     }
                     str = rdLine.Substring(9 + (count * 2), 2);
                     try
@@ -546,7 +546,7 @@ namespace BioUpdate
                             Program.Logger("BAD CRC FORMAT");
                         }
                         FTDI_Port.CloseUSBConverter();
-                        return 36;
+                        return (int)BioUpdateF.GlobalError.FIRMWARE_CRC_ERROR;
                     }
                     _as &= 0xFF;
                     _as = ~_as;
@@ -559,7 +559,7 @@ namespace BioUpdate
                             Program.Logger("CRC ERROR ON FIRMWARE FILE");
                         }
                         FTDI_Port.CloseUSBConverter();
-                        return 37;
+                        return (int)BioUpdateF.GlobalError.FIRMWARE_CRC_MISMATCH;
                     }
                 }
                 int lineWriteCount = 0;
@@ -639,7 +639,7 @@ namespace BioUpdate
                                 }
                                 Console.WriteLine("An error occurred during erase operation");
                                 FTDI_Port.CloseUSBConverter();
-                                return 50;
+                                return (int)BioUpdateF.GlobalError.FLASH_MEMORY_ERASE_ERROR;
                             }
                             else
                             {
@@ -699,7 +699,7 @@ namespace BioUpdate
                                     }
                                     Console.WriteLine("An error occurred during write operation");
                                     FTDI_Port.CloseUSBConverter();
-                                    return 51;
+                                    return (int)BioUpdateF.GlobalError.FLASH_MEMORY_WRITE_ERROR;
                                 }
                                 else
                                 {
@@ -779,7 +779,7 @@ namespace BioUpdate
                                 }
                                 Console.WriteLine("CRC Verifycation failed.");
                                 FTDI_Port.CloseUSBConverter();
-                                return 52;
+                                return (int)BioUpdateF.GlobalError.FLASH_MEMORY_VERIFICATION_ERROR;
                             }
                         }
                         else
@@ -791,7 +791,7 @@ namespace BioUpdate
                                     Program.Logger(msjReport + "No response");
                                 }
                                 FTDI_Port.CloseUSBConverter();
-                                return 53;
+                                return (int)BioUpdateF.GlobalError.FLASH_MEMORY_VERIFICATION_FAIL;
                             }
                             else
                             {
@@ -825,7 +825,7 @@ namespace BioUpdate
             {
                 Program.Logger("Excepcion " + e.Message);
                 FTDI_Port.CloseUSBConverter();
-                return 100;
+                return (int)BioUpdateF.GlobalError.UNEXPECTED_EXIT;
             }
         }
 
@@ -932,7 +932,7 @@ namespace BioUpdate
                         Console.WriteLine("");
                         Console.WriteLine("Synchronization failed");
                         FTDI_Port.CloseUSBConverter();
-                        return 60;
+                        return (int)BioUpdateF.GlobalError.CLOCK_SYNCHRONIZATION_FAIL;
                     }
                     if (bDataRd[0] == 13)
                     {
@@ -959,7 +959,7 @@ namespace BioUpdate
                     Console.WriteLine("");
                     Console.WriteLine("Time setting failed. Press any key to exit and try again");
                     FTDI_Port.CloseUSBConverter();
-                    return 61;
+                    return (int)BioUpdateF.GlobalError.CLOCK_SETTING_FAIL;
                 }
 
                 Console.WriteLine("");
@@ -976,7 +976,7 @@ namespace BioUpdate
             else
             {
                 FTDI_Port.CloseUSBConverter();
-                return 11;
+                return (int)BioUpdateF.GlobalError.INCUBATOR_NOT_RESPONSE;
             }
         }
 
@@ -1124,19 +1124,19 @@ namespace BioUpdate
             if (SendCommand("pass:development") != 0)
             {
                 FTDI_Port.CloseUSBConverter();
-                return 1;
+                return (int)BioUpdateF.GlobalError.CONFIG_ERROR;
             }
 
             if (SendCommand("serial:"+serie) != 0)
             {
                 FTDI_Port.CloseUSBConverter();
-                return 1;
+                return (int)BioUpdateF.GlobalError.CONFIG_ERROR;
             }
 
             if (SendCommand("lot:"+lote) != 0)
             {
                 FTDI_Port.CloseUSBConverter();
-                return 1;
+                return (int)BioUpdateF.GlobalError.CONFIG_ERROR;
             }
 
             FTDI_Port.CloseUSBConverter();
