@@ -148,9 +148,9 @@ namespace BioUpdate
             bool timeout = false;
 
             data_buffer[0] = 0x01;
-            data_buffer[1] = (byte)(((uint)Address >> 0) & 0xFF);
-            data_buffer[2] = (byte)(((uint)Address >> 8) & 0xFF);
-            data_buffer[3] = (byte)(((uint)Address >> 16) & 0xFF);
+            data_buffer[1] = (byte)((Address >> 0) & 0xFF);
+            data_buffer[2] = (byte)((Address >> 8) & 0xFF);
+            data_buffer[3] = (byte)((Address >> 16) & 0xFF);
             data_buffer[4] = 0; //UNUSED            
             data_buffer[5] = (byte)((bytes >> 0) & 0xFF); //bytes to read: 32 to 1024
             data_buffer[6] = (byte)((bytes >> 8) & 0xFF);
@@ -175,9 +175,9 @@ namespace BioUpdate
 
             byte[] data_buffer = new byte[2048]; //2 bytes of CRC per block
             data_buffer[0] = 0x02;
-            data_buffer[1] = (byte)(((uint)Address >> 0) & 0xFF);
-            data_buffer[2] = (byte)(((uint)Address >> 8) & 0xFF);
-            data_buffer[3] = (byte)(((uint)Address >> 16) & 0xFF);
+            data_buffer[1] = (byte)((Address >> 0) & 0xFF);
+            data_buffer[2] = (byte)((Address >> 8) & 0xFF);
+            data_buffer[3] = (byte)((Address >> 16) & 0xFF);
             data_buffer[4] = 0; //UNUSED            
             data_buffer[5] = (byte)((blocks >> 0) & 0xFF);
             data_buffer[6] = (byte)((blocks >> 8) & 0xFF);
@@ -208,9 +208,9 @@ namespace BioUpdate
             bool timeout = false;
             byte[] data_buffer = new byte[100];
             data_buffer[0] = 0x03;
-            data_buffer[1] = (byte)(((uint)Address >> 0) & 0xFF);
-            data_buffer[2] = (byte)(((uint)Address >> 8) & 0xFF);
-            data_buffer[3] = (byte)(((uint)Address >> 16) & 0xFF);
+            data_buffer[1] = (byte)((Address >> 0) & 0xFF);
+            data_buffer[2] = (byte)((Address >> 8) & 0xFF);
+            data_buffer[3] = (byte)((Address >> 16) & 0xFF);
             data_buffer[4] = 0x00; //UNUSED            
             data_buffer[5] = blocks;
             /*WARNING: 2048 block / byte = > ¡¡¡NO DESBORDAR!!!*/
@@ -238,9 +238,9 @@ namespace BioUpdate
             bool timeout = false;
             byte[] data_buffer = new byte[0x8000];
             data_buffer[0] = 0x04;
-            data_buffer[1] = (byte)(((uint)Address >> 0) & 0xFF);
-            data_buffer[2] = (byte)(((uint)Address >> 8) & 0xFF);
-            data_buffer[3] = (byte)(((uint)Address >> 16) & 0xFF);
+            data_buffer[1] = (byte)((Address >> 0) & 0xFF);
+            data_buffer[2] = (byte)((Address >> 8) & 0xFF);
+            data_buffer[3] = (byte)((Address >> 16) & 0xFF);
             data_buffer[4] = 0; //UNUSED
             data_buffer[5] = blocks;
             for (int i = 0; i < blocks * 128; i++) { data_buffer[6 + i] = write_data[i];  }
