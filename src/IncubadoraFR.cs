@@ -144,7 +144,7 @@ namespace BioUpdate
                 byte[] hashBuff = new byte[16];
                 fileStreamM.Read(hashBuff, 0, hashBuff.Length);
 
-                int hashSize = sha2.HashSize;
+                int hashSize;
                 TwoF.Key = calcKey;
                 TwoF.Mode = CipherMode.CBC;
                 TwoF.IV = IVBuff;
@@ -272,7 +272,6 @@ namespace BioUpdate
                     FTDI_Port.WriteUSBConverter(ref output, 1u);
 
 
-                    Inicio = new DateTime();
                     Inicio = DateTime.Now;
                     while (Inicio.AddMilliseconds(300) > DateTime.Now)
                     {
@@ -399,8 +398,6 @@ namespace BioUpdate
 
                 rdLine = "";
                 count = 0;
-                _add = 0;
-                _seg = 0;
                 _crc = 0;
                 data = 0;
                 add_aux = 0;
@@ -841,7 +838,7 @@ namespace BioUpdate
             int count;
             string result;
 
-            DateTime dt = new DateTime();
+            DateTime dt;
 
             if (BioUpdateF.debugMode == false)
             {
@@ -997,7 +994,7 @@ namespace BioUpdate
             byte[] data = new byte[100];
             byte[] bDataRd = new byte[1];
             bool exit = false;
-            DateTime timeout = DateTime.Now;
+            DateTime timeout;
             data[0] = 13;
             TerminalSend(ref data, 1);
             bool prompt;
@@ -1079,8 +1076,7 @@ namespace BioUpdate
 
         public int CheckComand(byte[] received_byte, string expected_response, string msj)
         {
-            DateTime timeout = DateTime.Now;
-            timeout = DateTime.Now;
+            DateTime timeout;
             string rcv_byte_str = "";
             timeout = DateTime.Now;
             while (timeout.AddMilliseconds(100) > DateTime.Now)

@@ -326,7 +326,6 @@ namespace BioUpdate
             int readBytes;
             do
             {
-                readBytes = 0;
                 readBytes = this.port.ReadUSBConverter(inchar, 1);
                 if (readBytes == 1)
                 {
