@@ -63,7 +63,7 @@ namespace BioUpdate
         {
             string masterFile;
             FileStream fileStreamM = null;
-            FileStream fileStreamEncFw = null;
+            FileStream fileStreamDecFw = null;
             try
             {
 
@@ -80,7 +80,7 @@ namespace BioUpdate
                 {
                     File.Delete(Path.GetTempPath() + "decry.dat");
                 }
-                fileStreamEncFw = File.Create(Path.GetTempPath() + "decry.dat");
+                fileStreamDecFw = File.Create(Path.GetTempPath() + "decry.dat");
 
 
                 StreamReader reader = new StreamReader(fileStreamM);
@@ -92,7 +92,7 @@ namespace BioUpdate
 
                 if (!StaysInTempPath(masterFile))
                 {
-                    fileStreamEncFw.Dispose();
+                    fileStreamDecFw.Dispose();
                     return false;
                 }
 
@@ -110,9 +110,9 @@ namespace BioUpdate
                 {
                     fileStreamM.Dispose();
                 }
-                if (fileStreamEncFw != null)
+                if (fileStreamDecFw != null)
                 {
-                    fileStreamEncFw.Dispose();
+                    fileStreamDecFw.Dispose();
                 }
                 return false;
             }
@@ -136,34 +136,34 @@ namespace BioUpdate
                 sha2.TransformFinalBlock(keyBytes, 0, keyBytes.Length);
                 byte[] calcKey = sha2.Hash;
 
-                var TwoF = new TwofishManaged();
+                var twoFish = new TwofishManaged();
 
-                byte[] IVBuff = new byte[TwoF.BlockSize / 8];
+                byte[] IVBuff = new byte[twoFish.BlockSize / 8];
                 fileStreamM.Read(IVBuff, 0, IVBuff.Length);
 
                 byte[] hashBuff = new byte[16];
                 fileStreamM.Read(hashBuff, 0, hashBuff.Length);
 
                 int hashSize;
-                TwoF.Key = calcKey;
-                TwoF.Mode = CipherMode.CBC;
-                TwoF.IV = IVBuff;
-                ICryptoTransform desdecrypt = TwoF.CreateDecryptor(calcKey, IVBuff);
-                var cryptostream = new CryptoStream(fileStreamEncFw, desdecrypt, CryptoStreamMode.Write);
+                twoFish.Key = calcKey;
+                twoFish.Mode = CipherMode.CBC;
+                twoFish.IV = IVBuff;
+                ICryptoTransform decryptor = twoFish.CreateDecryptor(calcKey, IVBuff);
+                var cryptostream = new CryptoStream(fileStreamDecFw, decryptor, CryptoStreamMode.Write);
 
                 byte[] encBuff = new byte[fileStreamM.Length];
                 long encLength = fileStreamM.Length - fileStreamM.Position;
                 fileStreamM.Read(encBuff, 0, encBuff.Length);
                 cryptostream.Write(encBuff, 0, encBuff.Length);
 
-                fileStreamEncFw.SetLength(encLength);
+                fileStreamDecFw.SetLength(encLength);
 
-                fileStreamEncFw.Position = fileStreamEncFw.Length - 1;
-                hashSize = fileStreamEncFw.ReadByte();
-                fileStreamEncFw.SetLength(fileStreamEncFw.Length - hashSize);
+                fileStreamDecFw.Position = fileStreamDecFw.Length - 1;
+                hashSize = fileStreamDecFw.ReadByte();
+                fileStreamDecFw.SetLength(fileStreamDecFw.Length - hashSize);
 
                 fileStreamM.Dispose();
-                fileStreamEncFw.Dispose();
+                fileStreamDecFw.Dispose();
 
 
                 fileStreamM = File.Open(Path.GetTempPath() + "decry.dat", FileMode.Open);
@@ -180,8 +180,8 @@ namespace BioUpdate
 
                 fileStreamM.Dispose();
                 fileStreamM.Close();
-                fileStreamEncFw.Close();
-                fileStreamEncFw.Dispose();
+                fileStreamDecFw.Close();
+                fileStreamDecFw.Dispose();
                 File.Delete(Path.GetTempPath() + masterFile);
 
 
@@ -195,7 +195,7 @@ namespace BioUpdate
             catch (Exception ex)
             {
                 fileStreamM.Dispose();
-                fileStreamEncFw.Dispose();
+                fileStreamDecFw.Dispose();
                 Program.Logger("Exception downloading firm: " + ex.Message);
                 return false;
             }
