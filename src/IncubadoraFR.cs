@@ -63,7 +63,7 @@ namespace BioUpdate
         {
             string masterFile;
             FileStream fileStreamM = null;
-            FileStream fileStreamEncFw = null;
+            FileStream fileStreamDecFw = null;
             try
             {
 
@@ -80,7 +80,7 @@ namespace BioUpdate
                 {
                     File.Delete(Path.GetTempPath() + "decry.dat");
                 }
-                fileStreamEncFw = File.Create(Path.GetTempPath() + "decry.dat");
+                fileStreamDecFw = File.Create(Path.GetTempPath() + "decry.dat");
 
 
                 StreamReader reader = new StreamReader(fileStreamM);
@@ -92,7 +92,7 @@ namespace BioUpdate
 
                 if (!StaysInTempPath(masterFile))
                 {
-                    fileStreamEncFw.Dispose();
+                    fileStreamDecFw.Dispose();
                     return false;
                 }
 
@@ -110,9 +110,9 @@ namespace BioUpdate
                 {
                     fileStreamM.Dispose();
                 }
-                if (fileStreamEncFw != null)
+                if (fileStreamDecFw != null)
                 {
-                    fileStreamEncFw.Dispose();
+                    fileStreamDecFw.Dispose();
                 }
                 return false;
             }
@@ -136,34 +136,34 @@ namespace BioUpdate
                 sha2.TransformFinalBlock(keyBytes, 0, keyBytes.Length);
                 byte[] calcKey = sha2.Hash;
 
-                var TwoF = new TwofishManaged();
+                var twoFish = new TwofishManaged();
 
-                byte[] IVBuff = new byte[TwoF.BlockSize / 8];
+                byte[] IVBuff = new byte[twoFish.BlockSize / 8];
                 fileStreamM.Read(IVBuff, 0, IVBuff.Length);
 
                 byte[] hashBuff = new byte[16];
                 fileStreamM.Read(hashBuff, 0, hashBuff.Length);
 
-                int hashSize = sha2.HashSize;
-                TwoF.Key = calcKey;
-                TwoF.Mode = CipherMode.CBC;
-                TwoF.IV = IVBuff;
-                ICryptoTransform desdecrypt = TwoF.CreateDecryptor(calcKey, IVBuff);
-                var cryptostream = new CryptoStream(fileStreamEncFw, desdecrypt, CryptoStreamMode.Write);
+                int hashSize;
+                twoFish.Key = calcKey;
+                twoFish.Mode = CipherMode.CBC;
+                twoFish.IV = IVBuff;
+                ICryptoTransform decryptor = twoFish.CreateDecryptor(calcKey, IVBuff);
+                var cryptostream = new CryptoStream(fileStreamDecFw, decryptor, CryptoStreamMode.Write);
 
                 byte[] encBuff = new byte[fileStreamM.Length];
                 long encLength = fileStreamM.Length - fileStreamM.Position;
                 fileStreamM.Read(encBuff, 0, encBuff.Length);
                 cryptostream.Write(encBuff, 0, encBuff.Length);
 
-                fileStreamEncFw.SetLength(encLength);
+                fileStreamDecFw.SetLength(encLength);
 
-                fileStreamEncFw.Position = fileStreamEncFw.Length - 1;
-                hashSize = fileStreamEncFw.ReadByte();
-                fileStreamEncFw.SetLength(fileStreamEncFw.Length - hashSize);
+                fileStreamDecFw.Position = fileStreamDecFw.Length - 1;
+                hashSize = fileStreamDecFw.ReadByte();
+                fileStreamDecFw.SetLength(fileStreamDecFw.Length - hashSize);
 
                 fileStreamM.Dispose();
-                fileStreamEncFw.Dispose();
+                fileStreamDecFw.Dispose();
 
 
                 fileStreamM = File.Open(Path.GetTempPath() + "decry.dat", FileMode.Open);
@@ -180,8 +180,8 @@ namespace BioUpdate
 
                 fileStreamM.Dispose();
                 fileStreamM.Close();
-                fileStreamEncFw.Close();
-                fileStreamEncFw.Dispose();
+                fileStreamDecFw.Close();
+                fileStreamDecFw.Dispose();
                 File.Delete(Path.GetTempPath() + masterFile);
 
 
@@ -195,7 +195,7 @@ namespace BioUpdate
             catch (Exception ex)
             {
                 fileStreamM.Dispose();
-                fileStreamEncFw.Dispose();
+                fileStreamDecFw.Dispose();
                 Program.Logger("Exception downloading firm: " + ex.Message);
                 return false;
             }
@@ -272,7 +272,6 @@ namespace BioUpdate
                     FTDI_Port.WriteUSBConverter(ref output, 1u);
 
 
-                    Inicio = new DateTime();
                     Inicio = DateTime.Now;
                     while (Inicio.AddMilliseconds(300) > DateTime.Now)
                     {
@@ -286,12 +285,12 @@ namespace BioUpdate
                     if (bufferS.Contains("IB IN PROGRESS"))
                     {
                         FTDI_Port.CloseUSBConverter();
-                        return 79;
+                        return (int)BioUpdateF.GlobalError.LCD_IB_PROGRESS;
                     }
                     if (bufferS.Contains("PRO IN PROGRESS"))
                     {
                         FTDI_Port.CloseUSBConverter();
-                        return 80;
+                        return (int)BioUpdateF.GlobalError.LCD_PRO_PROGRESS;
                     }
                     if (!bufferS.Contains(respuesta))
                     {
@@ -329,18 +328,18 @@ namespace BioUpdate
                 {
                     Program.Logger("Exception: " + ex.Message);
                     FTDI_Port.CloseUSBConverter();
-                    return 100;
+                    return (int)BioUpdateF.GlobalError.UNEXPECTED_EXIT;
                 }
             }
             else
             {
                 if (!downloadFlag)
                 {
-                    return 2;
+                    return (int)BioUpdateF.GlobalError.DOWNLOAD_ERROR;
                 }
                 else
                 {
-                    return 11;
+                    return (int)BioUpdateF.GlobalError.INCUBATOR_NOT_RESPONSE;
                 }
             }
             return 0;
@@ -399,8 +398,6 @@ namespace BioUpdate
 
                 rdLine = "";
                 count = 0;
-                _add = 0;
-                _seg = 0;
                 _crc = 0;
                 data = 0;
                 add_aux = 0;
@@ -417,7 +414,7 @@ namespace BioUpdate
                         {
                             Program.Logger("FIRMWARE_FILE_FORMAT_ERROR");
                         }
-                        return 30;
+                        return (int)BioUpdateF.GlobalError.FIRMWARE_FILE_FORMAT_ERROR;
                     }
                     string str = rdLine.Substring(1, 2);
                     try
@@ -431,7 +428,7 @@ namespace BioUpdate
                         {
                             Program.Logger("BAD FIRMWARE LINE HEADER");
                         }
-                        return 31;
+                        return (int)BioUpdateF.GlobalError.FIRMWARE_LINE_HEADER_ERROR;
                     }
                     _as += count;
 
@@ -447,7 +444,7 @@ namespace BioUpdate
                             Program.Logger("BAD FLASH ADDRESS FORMAT");
                         }
                         FTDI_Port.CloseUSBConverter();
-                        return 32;
+                        return (int)BioUpdateF.GlobalError.FIRMWARE_FLASH_ADDRESS_ERROR;
                     }
                     _as += (_add / 256) + (_add & 0xFF);
 
@@ -482,7 +479,7 @@ namespace BioUpdate
                                     Program.Logger("BAD DATA BYTE FORMAT");
                                 }
                                 FTDI_Port.CloseUSBConverter();
-                                return 34;
+                                return (int)BioUpdateF.GlobalError.FIRMWARE_FLASH_DATA_ERROR;
                             }
                             add_aux = (uint)(_add + i + _seg);
                             _as += data;
@@ -514,7 +511,7 @@ namespace BioUpdate
                                 Program.Logger("BAD ADDRESS SEGMENT FORMAT");
                             }
                             FTDI_Port.CloseUSBConverter();
-                            return 35;
+                            return (int)BioUpdateF.GlobalError.FIRMWARE_SEGMENT_ERROR;
                         }
                         _as += (_seg / 256) + (_seg & 0xFF);
                         _seg = _seg * 65536;
@@ -532,7 +529,7 @@ namespace BioUpdate
                             Program.Logger("DATA TYPE NOT RECOGNIZED");
                         }
                         FTDI_Port.CloseUSBConverter();
-                        return 33;
+                        return (int)BioUpdateF.GlobalError.FIRMWARE_FLASH_DATA_TYPE_ERROR;
                     }
                     str = rdLine.Substring(9 + (count * 2), 2);
                     try
@@ -546,7 +543,7 @@ namespace BioUpdate
                             Program.Logger("BAD CRC FORMAT");
                         }
                         FTDI_Port.CloseUSBConverter();
-                        return 36;
+                        return (int)BioUpdateF.GlobalError.FIRMWARE_CRC_ERROR;
                     }
                     _as &= 0xFF;
                     _as = ~_as;
@@ -559,7 +556,7 @@ namespace BioUpdate
                             Program.Logger("CRC ERROR ON FIRMWARE FILE");
                         }
                         FTDI_Port.CloseUSBConverter();
-                        return 37;
+                        return (int)BioUpdateF.GlobalError.FIRMWARE_CRC_MISMATCH;
                     }
                 }
                 int lineWriteCount = 0;
@@ -639,7 +636,7 @@ namespace BioUpdate
                                 }
                                 Console.WriteLine("An error occurred during erase operation");
                                 FTDI_Port.CloseUSBConverter();
-                                return 50;
+                                return (int)BioUpdateF.GlobalError.FLASH_MEMORY_ERASE_ERROR;
                             }
                             else
                             {
@@ -699,7 +696,7 @@ namespace BioUpdate
                                     }
                                     Console.WriteLine("An error occurred during write operation");
                                     FTDI_Port.CloseUSBConverter();
-                                    return 51;
+                                    return (int)BioUpdateF.GlobalError.FLASH_MEMORY_WRITE_ERROR;
                                 }
                                 else
                                 {
@@ -779,7 +776,7 @@ namespace BioUpdate
                                 }
                                 Console.WriteLine("CRC Verifycation failed.");
                                 FTDI_Port.CloseUSBConverter();
-                                return 52;
+                                return (int)BioUpdateF.GlobalError.FLASH_MEMORY_VERIFICATION_ERROR;
                             }
                         }
                         else
@@ -791,7 +788,7 @@ namespace BioUpdate
                                     Program.Logger(msjReport + "No response");
                                 }
                                 FTDI_Port.CloseUSBConverter();
-                                return 53;
+                                return (int)BioUpdateF.GlobalError.FLASH_MEMORY_VERIFICATION_FAIL;
                             }
                             else
                             {
@@ -825,7 +822,7 @@ namespace BioUpdate
             {
                 Program.Logger("Excepcion " + e.Message);
                 FTDI_Port.CloseUSBConverter();
-                return 100;
+                return (int)BioUpdateF.GlobalError.UNEXPECTED_EXIT;
             }
         }
 
@@ -841,7 +838,7 @@ namespace BioUpdate
             int count;
             string result;
 
-            DateTime dt = new DateTime();
+            DateTime dt;
 
             if (BioUpdateF.debugMode == false)
             {
@@ -932,7 +929,7 @@ namespace BioUpdate
                         Console.WriteLine("");
                         Console.WriteLine("Synchronization failed");
                         FTDI_Port.CloseUSBConverter();
-                        return 60;
+                        return (int)BioUpdateF.GlobalError.CLOCK_SYNCHRONIZATION_FAIL;
                     }
                     if (bDataRd[0] == 13)
                     {
@@ -959,7 +956,7 @@ namespace BioUpdate
                     Console.WriteLine("");
                     Console.WriteLine("Time setting failed. Press any key to exit and try again");
                     FTDI_Port.CloseUSBConverter();
-                    return 61;
+                    return (int)BioUpdateF.GlobalError.CLOCK_SETTING_FAIL;
                 }
 
                 Console.WriteLine("");
@@ -976,7 +973,7 @@ namespace BioUpdate
             else
             {
                 FTDI_Port.CloseUSBConverter();
-                return 11;
+                return (int)BioUpdateF.GlobalError.INCUBATOR_NOT_RESPONSE;
             }
         }
 
@@ -997,7 +994,7 @@ namespace BioUpdate
             byte[] data = new byte[100];
             byte[] bDataRd = new byte[1];
             bool exit = false;
-            DateTime timeout = DateTime.Now;
+            DateTime timeout;
             data[0] = 13;
             TerminalSend(ref data, 1);
             bool prompt;
@@ -1079,8 +1076,7 @@ namespace BioUpdate
 
         public int CheckComand(byte[] received_byte, string expected_response, string msj)
         {
-            DateTime timeout = DateTime.Now;
-            timeout = DateTime.Now;
+            DateTime timeout;
             string rcv_byte_str = "";
             timeout = DateTime.Now;
             while (timeout.AddMilliseconds(100) > DateTime.Now)
@@ -1124,19 +1120,19 @@ namespace BioUpdate
             if (SendCommand("pass:development") != 0)
             {
                 FTDI_Port.CloseUSBConverter();
-                return 1;
+                return (int)BioUpdateF.GlobalError.CONFIG_ERROR;
             }
 
             if (SendCommand("serial:"+serie) != 0)
             {
                 FTDI_Port.CloseUSBConverter();
-                return 1;
+                return (int)BioUpdateF.GlobalError.CONFIG_ERROR;
             }
 
             if (SendCommand("lot:"+lote) != 0)
             {
                 FTDI_Port.CloseUSBConverter();
-                return 1;
+                return (int)BioUpdateF.GlobalError.CONFIG_ERROR;
             }
 
             FTDI_Port.CloseUSBConverter();
