@@ -82,9 +82,9 @@ namespace BioUpdate
                 String response = System.Text.Encoding.UTF8.GetString(endBuffer);
 
                 // Any reply without one of these messages counts as accepted, and 0 is returned.
-                if (response.Contains("IB IN PROGRESS")) { sok.Close(); return 79; }
-                if (response.Contains("PRO IN PROGRESS")) { sok.Close(); return 80; }
-                if (response.Contains("NOT IN INFORMATION SCREEN")) { sok.Close(); return 81; }
+                if (response.Contains("IB IN PROGRESS")) { sok.Close(); return (int)BioUpdateF.GlobalError.LCD_IB_PROGRESS; }
+                if (response.Contains("PRO IN PROGRESS")) { sok.Close(); return (int)BioUpdateF.GlobalError.LCD_PRO_PROGRESS; }
+                if (response.Contains("NOT IN INFORMATION SCREEN")) { sok.Close(); return (int)BioUpdateF.GlobalError.LCD_NOT_INFORMATION; }
 
 
             }
@@ -96,7 +96,7 @@ namespace BioUpdate
                 // Clears the run flag, so a later StartBOOTPUpdate call sets it again before
                 // looping.
                 AbortBOOTPUpdate();
-                return 20;
+                return (int)BioUpdateF.GlobalError.BOOTLOADER_STARTING_ERROR;
             }
             finally
             {
@@ -169,7 +169,7 @@ namespace BioUpdate
             catch (Exception e)
             {
                 Program.Logger("Exception : " + e.Message);
-                return 30;
+                return (uint)BioUpdateF.GlobalError.FIRMWARE_FILE_FORMAT_ERROR;
             }
 
 
@@ -189,13 +189,13 @@ namespace BioUpdate
                 bootpSocket = BootpCSharp.CreateSocket(ui32LocalAddr, 67, true, true);
                 if (bootpSocket == null)
                 {
-                    return 70;
+                    return (uint)BioUpdateF.GlobalError.LCD_BOOTP_ERROR;
                 }
 
                 Program.Logger("Creating TFTP socket");
                 // Port 69 is the TFTP port, where the device sends its read request.
                 tftpSocket = BootpCSharp.CreateSocket(ui32LocalAddr, 69, false, true);
-                if (tftpSocket == null) { bootpSocket.Close(); return 70; }
+                if (tftpSocket == null) { bootpSocket.Close(); return (uint)BioUpdateF.GlobalError.LCD_BOOTP_ERROR; }
                 Program.Logger("Socket creados");
                 tftpDataSocket = null;
 
@@ -203,7 +203,7 @@ namespace BioUpdate
             catch(Exception e)
             {
                 Program.Logger("Exception creating bootp socket: "+e.Message);
-                return 70;
+                return (uint)BioUpdateF.GlobalError.LCD_BOOTP_ERROR;
             }
 
             Console.WriteLine("Starting BOOTP/TFTP Server\n");
@@ -222,7 +222,7 @@ namespace BioUpdate
                     if (tftpDataSocket != null) tftpDataSocket.Close();
                     tftpSocket.Close();
                     bootpSocket.Close();
-                    return 82;
+                    return (uint)BioUpdateF.GlobalError.LCD_FIRM_TIMEOUT;
                 }
 
 
