@@ -132,7 +132,7 @@ namespace BioUpdate
             // Big-endian block number, so block 300 is written as 0x01, 0x2C.
             pui8PacketData[2] = (byte)(ui32BlockNum >> 8 & 255U);
             pui8PacketData[3] = (byte)(ui32BlockNum & 255U);
-            Array.Copy(pcFileData, (long)((ulong)((ui32BlockNum - 1U) * 512U)), pui8PacketData, 4L, (long)((ulong)result));
+            Array.Copy(pcFileData, (ui32BlockNum - 1U) * 512U, pui8PacketData, 4, result);
             return result + 4U;
         }
         /// <summary>
@@ -262,7 +262,7 @@ namespace BioUpdate
 
                                 // Turns the request into a BOOTREPLY in place, so the transaction
                                 // id and client address are kept.
-                                bootpPacket[0] = (byte)0x02;
+                                bootpPacket[0] = 0x02;
                                 Byte[] addrBytes = IPAddress.Parse(ui32LocalAddr).GetAddressBytes();
                                 // Bytes 20 to 23 are the server address the device will fetch the
                                 // file from.
@@ -315,7 +315,7 @@ namespace BioUpdate
                             {
                                 Console.WriteLine("... Generate ERROR packet since RRQ packet not received\n");
                                 Program.Logger("RRQ packet not received");
-                                tftpPacket[0] = (byte)5;
+                                tftpPacket[0] = 5;
                                 tftpTransferState = 0;
                             }
                             else
