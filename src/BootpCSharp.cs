@@ -18,7 +18,7 @@ namespace BioUpdate
         /// Serves as the run flag of the transfer loop: StartBOOTPUpdate sets it true, and
         /// AbortBOOTPUpdate clears it to end the loop.
         /// </summary>
-        public bool g_bAbortBOOTP = false;
+        public bool g_bRunBOOTP = false;
 
 
 
@@ -28,28 +28,28 @@ namespace BioUpdate
         /// </summary>
         private static Socket CreateSocket(String ui32Address, int ui32Port, bool bBroadcast, bool bBind)
         {
-            Socket pObject = null;
+            Socket socket = null;
             try
             {
-                pObject = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
+                socket = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
 
 
                 // The BOOTP reply goes to the broadcast address because the device has no IP
                 // address yet, which needs this option.
-                pObject.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.Broadcast, bBroadcast);
+                socket.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.Broadcast, bBroadcast);
 
 
 
                 IPEndPoint endPoint = new IPEndPoint(IPAddress.Parse(ui32Address), ui32Port);
-                pObject.Bind(endPoint);
+                socket.Bind(endPoint);
 
             }
             catch (Exception e)
             {
                 Program.Logger("Exception creando socket en " + ui32Address + ":" + ui32Port + ". Msg: " + e.Message);
-                pObject = null;
+                socket = null;
             }
-            return pObject;
+            return socket;
         }
 
 
@@ -147,7 +147,7 @@ namespace BioUpdate
             uint ui32BlockNum = 1U;
             uint ui32RxWaitCount = 0U;
             // The loop runs only while this stays true.
-            g_bAbortBOOTP = true;
+            g_bRunBOOTP = true;
 
 
 
@@ -214,7 +214,7 @@ namespace BioUpdate
             // The one-minute deadline is renewed only when a matching BOOTP request is answered.
             DateTime endTime = DateTime.Now.AddMinutes(1);
 
-            while (g_bAbortBOOTP)
+            while (g_bRunBOOTP)
             {
                 if (endTime < DateTime.Now)
                 {
@@ -433,7 +433,7 @@ namespace BioUpdate
         /// </summary>
         private void AbortBOOTPUpdate()
         {
-            this.g_bAbortBOOTP = false;
+            this.g_bRunBOOTP = false;
         }
 
 
