@@ -26,7 +26,7 @@ namespace BioUpdate
         /// Returns null instead of throwing when the socket cannot be set up or bound, so callers
         /// test for null.
         /// </summary>
-        private static Socket CreateSocket(String ui32Address, int ui32Port, bool bBroadcast, bool bBind)
+        private static Socket CreateSocket(String pcAddress, int ui32Port, bool bBroadcast, bool bBind)
         {
             Socket socket = null;
             try
@@ -40,13 +40,13 @@ namespace BioUpdate
 
 
 
-                IPEndPoint endPoint = new IPEndPoint(IPAddress.Parse(ui32Address), ui32Port);
+                IPEndPoint endPoint = new IPEndPoint(IPAddress.Parse(pcAddress), ui32Port);
                 socket.Bind(endPoint);
 
             }
             catch (Exception e)
             {
-                Program.Logger("Exception creando socket en " + ui32Address + ":" + ui32Port + ". Msg: " + e.Message);
+                Program.Logger("Exception creando socket en " + pcAddress + ":" + ui32Port + ". Msg: " + e.Message);
                 socket = null;
             }
             return socket;
@@ -58,7 +58,7 @@ namespace BioUpdate
         /// Returns 0 when the device accepts download mode, 79, 80 or 81 when it reports a busy
         /// state, and 20 when it cannot be reached.
         /// </summary>
-        public int StartBootL(String ui32RemoteAddr)
+        public int StartBootL(String pcRemoteAddr)
         {
             Socket sok = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.IP);
 
@@ -67,7 +67,7 @@ namespace BioUpdate
             try
             {
                 // Port 23 is telnet, where the device accepts text commands.
-                sok.Connect(new IPEndPoint(IPAddress.Parse(ui32RemoteAddr), 23));
+                sok.Connect(new IPEndPoint(IPAddress.Parse(pcRemoteAddr), 23));
 
                 sok.Send(new ASCIIEncoding().GetBytes("firmware download \r"));
                 Console.WriteLine("Sending Command\n");
@@ -139,9 +139,9 @@ namespace BioUpdate
         /// Returns 0 on success, 30 if the file cannot be read, 70 if a socket cannot be bound, and
         /// 82 after a minute without a matching BOOTP request.
         /// </summary>
-        public uint StartBOOTPUpdate(Byte[] pui8MACAddr, String ui32LocalAddr, String ui32RemoteAddr, String pcFilename)
+        public uint StartBOOTPUpdate(Byte[] pui8MACAddr, String pcLocalAddr, String pcRemoteAddr, String pcFilename)
         {
-            Program.Logger("Started bootpUpdate with LocalIP: " + ui32LocalAddr + " and remoteIP : " + ui32RemoteAddr);
+            Program.Logger("Started bootpUpdate with LocalIP: " + pcLocalAddr + " and remoteIP : " + pcRemoteAddr);
 
             uint ui32FileLen;
             uint ui32BlockNum = 1U;
@@ -186,7 +186,7 @@ namespace BioUpdate
             {
                 Program.Logger("Creating BOOTP socket");
                 // Port 67 is the BOOTP server port, where the device broadcasts its boot request.
-                bootpSocket = BootpCSharp.CreateSocket(ui32LocalAddr, 67, true, true);
+                bootpSocket = BootpCSharp.CreateSocket(pcLocalAddr, 67, true, true);
                 if (bootpSocket == null)
                 {
                     return (uint)BioUpdateF.GlobalError.LCD_BOOTP_ERROR;
@@ -194,7 +194,7 @@ namespace BioUpdate
 
                 Program.Logger("Creating TFTP socket");
                 // Port 69 is the TFTP port, where the device sends its read request.
-                tftpSocket = BootpCSharp.CreateSocket(ui32LocalAddr, 69, false, true);
+                tftpSocket = BootpCSharp.CreateSocket(pcLocalAddr, 69, false, true);
                 if (tftpSocket == null) { bootpSocket.Close(); return (uint)BioUpdateF.GlobalError.LCD_BOOTP_ERROR; }
                 Program.Logger("Socket creados");
                 tftpDataSocket = null;
@@ -263,14 +263,14 @@ namespace BioUpdate
                                 // Turns the request into a BOOTREPLY in place, so the transaction
                                 // id and client address are kept.
                                 bootpPacket[0] = 0x02;
-                                Byte[] addrBytes = IPAddress.Parse(ui32LocalAddr).GetAddressBytes();
+                                Byte[] addrBytes = IPAddress.Parse(pcLocalAddr).GetAddressBytes();
                                 // Bytes 20 to 23 are the server address the device will fetch the
                                 // file from.
                                 bootpPacket[20] = addrBytes[0];
                                 bootpPacket[21] = addrBytes[1];
                                 bootpPacket[22] = addrBytes[2];
                                 bootpPacket[23] = addrBytes[3];
-                                addrBytes = IPAddress.Parse(ui32RemoteAddr).GetAddressBytes();
+                                addrBytes = IPAddress.Parse(pcRemoteAddr).GetAddressBytes();
                                 // Bytes 16 to 19 are the address assigned to the device.
                                 bootpPacket[16] = addrBytes[0];
                                 bootpPacket[17] = addrBytes[1];
@@ -304,7 +304,7 @@ namespace BioUpdate
                     try
                     {
 
-                        EndPoint remoteEp1 = new IPEndPoint(IPAddress.Parse(ui32RemoteAddr), 69);
+                        EndPoint remoteEp1 = new IPEndPoint(IPAddress.Parse(pcRemoteAddr), 69);
                         tftpSocket.ReceiveFrom(tftpPacket, tftpPacket.Length, SocketFlags.None, ref remoteEp1);
                         if (!tftpPacket.SequenceEqual(new byte[512]))
                         {
@@ -336,7 +336,7 @@ namespace BioUpdate
                                 while (tftpDataSocket == null)
                                 {
                                     Random random = new Random();
-                                    tftpDataSocket = BootpCSharp.CreateSocket(ui32LocalAddr, 32768 + random.Next(0, 200), false, true);
+                                    tftpDataSocket = BootpCSharp.CreateSocket(pcLocalAddr, 32768 + random.Next(0, 200), false, true);
                                 }
 
                                 ui32BlockNum = 1U;
@@ -344,7 +344,7 @@ namespace BioUpdate
                                 uint ui32PacketLen = BootpCSharp.BuildTFTPDataPacket(pcFileData, ui32FileLen, pui8PacketData, ui32BlockNum);
                                 Array.Resize(ref pui8PacketData, (int)ui32PacketLen);
                                 Console.WriteLine("... Sending TFTP data packet (Block {0})\n", ui32BlockNum);
-                                tftpDataSocket.SendTo(pui8PacketData, new IPEndPoint(IPAddress.Parse(ui32RemoteAddr), 13633));
+                                tftpDataSocket.SendTo(pui8PacketData, new IPEndPoint(IPAddress.Parse(pcRemoteAddr), 13633));
                                 Program.Logger("... Sending TFTP data packet 1");
 
                                 ui32RxWaitCount = 0U;
@@ -390,7 +390,7 @@ namespace BioUpdate
                                     // the built packet length.
                                     Array.Resize(ref pui8PacketData, (int)ui32PacketLen);
                                     Console.WriteLine(String.Format("... Sending TFTP data packet (Block {0})\n", ui32BlockNum));
-                                    tftpDataSocket.SendTo(pui8PacketData, new IPEndPoint(IPAddress.Parse(ui32RemoteAddr), 13633));
+                                    tftpDataSocket.SendTo(pui8PacketData, new IPEndPoint(IPAddress.Parse(pcRemoteAddr), 13633));
                                     ui32RxWaitCount = 0U;
                                 }
                             }
@@ -412,7 +412,7 @@ namespace BioUpdate
                     {
                         Console.WriteLine("... Rebuilding TFTP data packet (Block {0})\n", ui32BlockNum);
                         Console.WriteLine("Resending TFTP data packet (Block {0})\n", ui32BlockNum);
-                        tftpDataSocket.SendTo(pui8PacketData, new IPEndPoint(IPAddress.Parse(ui32RemoteAddr), 13633));
+                        tftpDataSocket.SendTo(pui8PacketData, new IPEndPoint(IPAddress.Parse(pcRemoteAddr), 13633));
                         ui32RxWaitCount = 0U;
                     }
                 }
