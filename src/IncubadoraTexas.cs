@@ -105,7 +105,7 @@ namespace BioUpdate
         public int ClockSync()
         {
             if (!Connect())
-                return 11;
+                return (int)BioUpdateF.GlobalError.INCUBATOR_NOT_RESPONSE;
             DateTime dt = BioUpdateF.debugMode ? DateTime.UtcNow : DateTime.Now;
             string reply;
             try
@@ -116,12 +116,12 @@ namespace BioUpdate
             {
                 Program.Logger("Exception: " + ex.Message);
                 Disconnect();
-                return 60;
+                return (int)BioUpdateF.GlobalError.CLOCK_SYNCHRONIZATION_FAIL;
             }
             Disconnect();
             string finalTest = "Clock setting: " + dt.ToString("dd'/'MM'/'yy - HH':'mm");
             if (!reply.Contains(finalTest))
-                return 61;
+                return (int)BioUpdateF.GlobalError.CLOCK_SETTING_FAIL;
             Program.Logger(finalTest);
             return 0;
         }
@@ -129,13 +129,13 @@ namespace BioUpdate
         public int ConfigMode(string lote, string serie)
         {
             if (!Connect())
-                return 1;
+                return (int)BioUpdateF.GlobalError.CONFIG_ERROR;
             int result = 0;
             foreach (string command in new[] { "pass:development", "serial:" + serie, "lot:" + lote })
             {
                 // The unit echoes each command it takes.
                 if (result == 0 && !SendCommand(command).StartsWith(command))
-                    result = 1;
+                    result = (int)BioUpdateF.GlobalError.CONFIG_ERROR;
             }
             Disconnect();
             return result;
@@ -192,7 +192,7 @@ namespace BioUpdate
             {
                 IncubadoraFR download = new IncubadoraFR();
                 if (!download.DownloadFirm("firmware" + model.ToString().ToLower() + ".dat"))
-                    return 2;
+                    return (int)BioUpdateF.GlobalError.DOWNLOAD_ERROR;
                 verString = download.GetNewFirmVer();
             }
             BioUpdateF.ShowInfoMessage("Download OK. Updating...");
@@ -207,10 +207,10 @@ namespace BioUpdate
                 catch (Exception ex)
                 {
                     Program.Logger("Exception opening " + port + ": " + ex.Message);
-                    return 97;
+                    return (int)BioUpdateF.GlobalError.PORT_FINDING_ERROR;
                 }
                 if (!Connect())
-                    return 11;
+                    return (int)BioUpdateF.GlobalError.INCUBATOR_NOT_RESPONSE;
                 string reply = SendCommand("FIRMWARE DOWNLOAD");
                 try
                 {
@@ -218,14 +218,14 @@ namespace BioUpdate
                 }
                 catch (Exception)
                 {
-                    return 98;
+                    return (int)BioUpdateF.GlobalError.PORT_CLOSING_ERROR;
                 }
                 if (reply.Contains("IB IN PROGRESS"))
-                    return 79;
+                    return (int)BioUpdateF.GlobalError.LCD_IB_PROGRESS;
                 if (reply.Contains("PRO IN PROGRESS"))
-                    return 80;
+                    return (int)BioUpdateF.GlobalError.LCD_PRO_PROGRESS;
                 if (!reply.Contains("FIRMWARE UPDATE STARTED"))
-                    return 20;
+                    return (int)BioUpdateF.GlobalError.BOOTLOADER_STARTING_ERROR;
                 Thread.Sleep(2000);
             }
             worker.ReportProgress(30);
@@ -253,7 +253,7 @@ namespace BioUpdate
                 }
                 bool reset = dfuError == 0 && result == Err.OK;
                 if (texasDFU.__LMDFUDeviceClose(texasDFU.lmdfuHandle, reset) != 0 && reset)
-                    return 99;
+                    return (int)BioUpdateF.GlobalError.REBOOT_EROR;
                 if (dfuError != 0)
                     return dfuError;
                 if (result != Err.OK)
@@ -262,12 +262,12 @@ namespace BioUpdate
             catch (DllNotFoundException ex)
             {
                 Program.Logger("Exception: " + ex.Message);
-                return 96;
+                return (int)BioUpdateF.GlobalError.DLL_ERROR;
             }
             catch (EntryPointNotFoundException ex)
             {
                 Program.Logger("Exception: " + ex.Message);
-                return 96;
+                return (int)BioUpdateF.GlobalError.DLL_ERROR;
             }
             worker.ReportProgress(99);
             return 0;
