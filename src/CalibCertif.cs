@@ -80,7 +80,7 @@ namespace BioUpdate
 
 
 
-                Microsoft.Office.Interop.Word.Documents myDocuments = (Microsoft.Office.Interop.Word.Documents)wordApp.Documents;
+                Microsoft.Office.Interop.Word.Documents myDocuments = wordApp.Documents;
                 // The copy in the temp folder is the file opened and edited, so the installed
                 // template is never touched.
                 Microsoft.Office.Interop.Word.Document doc = myDocuments.Open(temp_template);
@@ -462,7 +462,7 @@ namespace BioUpdate
             try
             {
                 File.Copy(path + "\\plantilla_bitestFR.dotx", temp_ptrn);
-                Microsoft.Office.Interop.Word.Documents myDocuments = (Microsoft.Office.Interop.Word.Documents)wordApp.Documents;
+                Microsoft.Office.Interop.Word.Documents myDocuments = wordApp.Documents;
                 doc = myDocuments.Open(temp_ptrn);
             }
             catch
@@ -579,7 +579,7 @@ namespace BioUpdate
             try
             {
                 File.Copy(path + "\\plantilla_bitestLCD.dotx", temp_ptrn);
-                Microsoft.Office.Interop.Word.Documents myDocuments = (Microsoft.Office.Interop.Word.Documents)wordApp.Documents;
+                Microsoft.Office.Interop.Word.Documents myDocuments = wordApp.Documents;
                 doc = myDocuments.Open(temp_ptrn);
             }
             catch
@@ -694,7 +694,7 @@ namespace BioUpdate
             try
             {
                 File.Copy(path + "\\plantilla_bitestBIO.dotx", temp_ptrn);
-                Microsoft.Office.Interop.Word.Documents myDocuments = (Microsoft.Office.Interop.Word.Documents)wordApp.Documents;
+                Microsoft.Office.Interop.Word.Documents myDocuments = wordApp.Documents;
                 doc = myDocuments.Open(temp_ptrn);
             }
             catch
@@ -796,7 +796,7 @@ namespace BioUpdate
             try
             {
                 File.Copy(path + "\\plantilla_bitestPRO.dotx", temp_ptrn);
-                Microsoft.Office.Interop.Word.Documents myDocuments = (Microsoft.Office.Interop.Word.Documents)wordApp.Documents;
+                Microsoft.Office.Interop.Word.Documents myDocuments = wordApp.Documents;
                 doc = myDocuments.Open(temp_ptrn);
             }
             catch
