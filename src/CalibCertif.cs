@@ -27,7 +27,7 @@ namespace BioUpdate
             if (modelo == "ICminiBIO") modelo = "MiniBio";
             if (modelo == "ICminiPRO") modelo = "MiniPro";
 
-            DateTime fecha_hoy = new DateTime();
+            DateTime fecha_hoy;
             int dia, mes, anio;
 
             string temp_path = Path.GetTempPath();
@@ -38,10 +38,10 @@ namespace BioUpdate
             // apart.
             string[] linea = rta.Split(splitters, StringSplitOptions.None);
 
-            string lote = "";
-            string serie = "";
-            string temp_60 = "";
-            string temp_37 = "";
+            string lote;
+            string serie;
+            string temp_60;
+            string temp_37;
 
             fecha_hoy = DateTime.Now;
             dia = fecha_hoy.Day;
@@ -127,8 +127,7 @@ namespace BioUpdate
                     }
 
                     object missing = Missing.Value;
-                    Document doc2 = doc;
-                    doc2.ExportAsFixedFormat(lote_folder + "\\" + file_name, WdExportFormat.wdExportFormatPDF,
+                    doc.ExportAsFixedFormat(lote_folder + "\\" + file_name, WdExportFormat.wdExportFormatPDF,
                         false, WdExportOptimizeFor.wdExportOptimizeForPrint, WdExportRange.wdExportAllDocument, 1,
                         1, WdExportItem.wdExportDocumentContent, false, true, WdExportCreateBookmarks.wdExportCreateNoBookmarks,
                         true, true, false, ref missing);
@@ -534,8 +533,7 @@ namespace BioUpdate
                 replace("[temp verif low]", rest.ElementAt(17).Split(' ')[0], wordApp);
 
                 object missing = Missing.Value;
-                Document doc2 = doc;
-                doc2.ExportAsFixedFormat(folder + "\\" + name, WdExportFormat.wdExportFormatPDF,
+                doc.ExportAsFixedFormat(folder + "\\" + name, WdExportFormat.wdExportFormatPDF,
                     false, WdExportOptimizeFor.wdExportOptimizeForPrint, WdExportRange.wdExportAllDocument, 1,
                     1, WdExportItem.wdExportDocumentContent, false, true, WdExportCreateBookmarks.wdExportCreateNoBookmarks,
                     true, true, false, ref missing);
@@ -650,8 +648,7 @@ namespace BioUpdate
                 replace("[temp verif low]", rest.ElementAt(24).Split(' ')[0].Split('\r')[0], wordApp);
 
                 object missing = Missing.Value;
-                Document doc2 = doc;
-                doc2.ExportAsFixedFormat(folder + "\\" + name, WdExportFormat.wdExportFormatPDF,
+                doc.ExportAsFixedFormat(folder + "\\" + name, WdExportFormat.wdExportFormatPDF,
                     false, WdExportOptimizeFor.wdExportOptimizeForPrint, WdExportRange.wdExportAllDocument, 1,
                     1, WdExportItem.wdExportDocumentContent, false, true, WdExportCreateBookmarks.wdExportCreateNoBookmarks,
                     true, true, false, ref missing);
@@ -751,8 +748,7 @@ namespace BioUpdate
                 replace("[temp verif low]", rest.ElementAt(7).Split(' ')[1], wordApp);
 
                 object missing = Missing.Value;
-                Document doc2 = doc;
-                doc2.ExportAsFixedFormat(folder + "\\" + name, WdExportFormat.wdExportFormatPDF,
+                doc.ExportAsFixedFormat(folder + "\\" + name, WdExportFormat.wdExportFormatPDF,
                     false, WdExportOptimizeFor.wdExportOptimizeForPrint, WdExportRange.wdExportAllDocument, 1,
                     1, WdExportItem.wdExportDocumentContent, false, true, WdExportCreateBookmarks.wdExportCreateNoBookmarks,
                     true, true, false, ref missing);
@@ -871,8 +867,7 @@ namespace BioUpdate
                 replace("[temp verif hi]", rest.ElementAt(43).Split(' ')[0], wordApp);
 
                 object missing = Missing.Value;
-                Document doc2 = doc;
-                doc2.ExportAsFixedFormat(folder + "\\" + name, WdExportFormat.wdExportFormatPDF,
+                doc.ExportAsFixedFormat(folder + "\\" + name, WdExportFormat.wdExportFormatPDF,
                     false, WdExportOptimizeFor.wdExportOptimizeForPrint, WdExportRange.wdExportAllDocument, 1,
                     1, WdExportItem.wdExportDocumentContent, false, true, WdExportCreateBookmarks.wdExportCreateNoBookmarks,
                     true, true, false, ref missing);
