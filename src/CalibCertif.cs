@@ -221,8 +221,6 @@ namespace BioUpdate
                 // Pieces containing "Sensor" are the per-tube readings that follow each "Tubo"
                 // marker. They are taken out so the remaining fields keep fixed positions.
                 var sensors = s.Where(x => x.Contains("Sensor")).ToList();
-                // Only the sensor pieces are taken out; fields with the same text all stay, so
-                // the indexes below keep their places.
                 IEnumerable<string> rest = s.Where(x => !x.Contains("Sensor")).ToList();
                 res_to_print += "DATE: " + rest.ElementAt(4) + "\n";
                 res_to_print += "TIME: " + rest.ElementAt(5) + "\n";
