@@ -115,25 +115,25 @@ namespace BioUpdate
         /// </summary>
         private static uint BuildTFTPDataPacket(Byte[] pcFileData,uint ui32FileLen,Byte[] pui8PacketData,uint ui32BlockNum)
         {
-            uint result;
+            uint ui32DataLen;
             // Only the last block is shorter than 512 bytes. For a 1300-byte file, block 3 gives
             // 1300 < 1536, so 1300 & 511 = 276 bytes and a 280-byte packet. For a 1024-byte file,
             // block 3 carries 0 bytes, the empty block that ends the transfer.
             if (ui32FileLen < ui32BlockNum * 512U)
             {
-                result = (ui32FileLen & 511U);
+                ui32DataLen = (ui32FileLen & 511U);
             }
             else
             {
-                result = 512U;
+                ui32DataLen = 512U;
             }
             pui8PacketData[0] = 0;
             pui8PacketData[1] = 3;
             // Big-endian block number, so block 300 is written as 0x01, 0x2C.
             pui8PacketData[2] = (byte)(ui32BlockNum >> 8 & 255U);
             pui8PacketData[3] = (byte)(ui32BlockNum & 255U);
-            Array.Copy(pcFileData, (ui32BlockNum - 1U) * 512U, pui8PacketData, 4, result);
-            return result + 4U;
+            Array.Copy(pcFileData, (ui32BlockNum - 1U) * 512U, pui8PacketData, 4, ui32DataLen);
+            return ui32DataLen + 4U;
         }
         /// <summary>
         /// Returns 0 on success, 30 if the file cannot be read, 70 if a socket cannot be bound, and
