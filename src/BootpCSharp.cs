@@ -153,7 +153,7 @@ namespace BioUpdate
 
             Console.Write(String.Format("Reading file ({0}) to be downloaded\n", pcFilename));
 
-            byte[] pcFileData = null;
+            byte[] pcFileData;
             try
             {
                 FileStream fileStream = File.Open(pcFilename, FileMode.Open);
