@@ -18,7 +18,7 @@ namespace BioUpdate
         /// Serves as the run flag of the transfer loop: StartBOOTPUpdate sets it true, and
         /// AbortBOOTPUpdate clears it to end the loop.
         /// </summary>
-        public bool g_bAbortBOOTP = false;
+        public bool g_bRunBOOTP = false;
 
 
 
@@ -26,30 +26,30 @@ namespace BioUpdate
         /// Returns null instead of throwing when the socket cannot be set up or bound, so callers
         /// test for null.
         /// </summary>
-        private static Socket CreateSocket(String ui32Address, int ui32Port, bool bBroadcast, bool bBind)
+        private static Socket CreateSocket(String pcAddress, int ui32Port, bool bBroadcast, bool bBind)
         {
-            Socket pObject = null;
+            Socket socket = null;
             try
             {
-                pObject = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
+                socket = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
 
 
                 // The BOOTP reply goes to the broadcast address because the device has no IP
                 // address yet, which needs this option.
-                pObject.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.Broadcast, bBroadcast);
+                socket.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.Broadcast, bBroadcast);
 
 
 
-                IPEndPoint endPoint = new IPEndPoint(IPAddress.Parse(ui32Address), ui32Port);
-                pObject.Bind(endPoint);
+                IPEndPoint endPoint = new IPEndPoint(IPAddress.Parse(pcAddress), ui32Port);
+                socket.Bind(endPoint);
 
             }
             catch (Exception e)
             {
-                Program.Logger("Exception creando socket en " + ui32Address + ":" + ui32Port + ". Msg: " + e.Message);
-                pObject = null;
+                Program.Logger("Exception creando socket en " + pcAddress + ":" + ui32Port + ". Msg: " + e.Message);
+                socket = null;
             }
-            return pObject;
+            return socket;
         }
 
 
@@ -58,7 +58,7 @@ namespace BioUpdate
         /// Returns 0 when the device accepts download mode, 79, 80 or 81 when it reports a busy
         /// state, and 20 when it cannot be reached.
         /// </summary>
-        public int StartBootL(String ui32RemoteAddr)
+        public int StartBootL(String pcRemoteAddr)
         {
             Socket sok = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.IP);
 
@@ -67,7 +67,7 @@ namespace BioUpdate
             try
             {
                 // Port 23 is telnet, where the device accepts text commands.
-                sok.Connect(new IPEndPoint(IPAddress.Parse(ui32RemoteAddr), 23));
+                sok.Connect(new IPEndPoint(IPAddress.Parse(pcRemoteAddr), 23));
 
                 sok.Send(new ASCIIEncoding().GetBytes("firmware download \r"));
                 Console.WriteLine("Sending Command\n");
@@ -82,9 +82,9 @@ namespace BioUpdate
                 String response = System.Text.Encoding.UTF8.GetString(endBuffer);
 
                 // Any reply without one of these messages counts as accepted, and 0 is returned.
-                if (response.Contains("IB IN PROGRESS")) { sok.Close(); return 79; }
-                if (response.Contains("PRO IN PROGRESS")) { sok.Close(); return 80; }
-                if (response.Contains("NOT IN INFORMATION SCREEN")) { sok.Close(); return 81; }
+                if (response.Contains("IB IN PROGRESS")) { sok.Close(); return (int)BioUpdateF.GlobalError.LCD_IB_PROGRESS; }
+                if (response.Contains("PRO IN PROGRESS")) { sok.Close(); return (int)BioUpdateF.GlobalError.LCD_PRO_PROGRESS; }
+                if (response.Contains("NOT IN INFORMATION SCREEN")) { sok.Close(); return (int)BioUpdateF.GlobalError.LCD_NOT_INFORMATION; }
 
 
             }
@@ -96,7 +96,7 @@ namespace BioUpdate
                 // Clears the run flag, so a later StartBOOTPUpdate call sets it again before
                 // looping.
                 AbortBOOTPUpdate();
-                return 20;
+                return (int)BioUpdateF.GlobalError.BOOTLOADER_STARTING_ERROR;
             }
             finally
             {
@@ -115,45 +115,45 @@ namespace BioUpdate
         /// </summary>
         private static uint BuildTFTPDataPacket(Byte[] pcFileData,uint ui32FileLen,Byte[] pui8PacketData,uint ui32BlockNum)
         {
-            uint result;
+            uint ui32DataLen;
             // Only the last block is shorter than 512 bytes. For a 1300-byte file, block 3 gives
             // 1300 < 1536, so 1300 & 511 = 276 bytes and a 280-byte packet. For a 1024-byte file,
             // block 3 carries 0 bytes, the empty block that ends the transfer.
             if (ui32FileLen < ui32BlockNum * 512U)
             {
-                result = (ui32FileLen & 511U);
+                ui32DataLen = (ui32FileLen & 511U);
             }
             else
             {
-                result = 512U;
+                ui32DataLen = 512U;
             }
             pui8PacketData[0] = 0;
             pui8PacketData[1] = 3;
             // Big-endian block number, so block 300 is written as 0x01, 0x2C.
             pui8PacketData[2] = (byte)(ui32BlockNum >> 8 & 255U);
             pui8PacketData[3] = (byte)(ui32BlockNum & 255U);
-            Array.Copy(pcFileData, (long)((ulong)((ui32BlockNum - 1U) * 512U)), pui8PacketData, 4L, (long)((ulong)result));
-            return result + 4U;
+            Array.Copy(pcFileData, (ui32BlockNum - 1U) * 512U, pui8PacketData, 4, ui32DataLen);
+            return ui32DataLen + 4U;
         }
         /// <summary>
         /// Returns 0 on success, 30 if the file cannot be read, 70 if a socket cannot be bound, and
         /// 82 after a minute without a matching BOOTP request.
         /// </summary>
-        public uint StartBOOTPUpdate(Byte[] pui8MACAddr, String ui32LocalAddr, String ui32RemoteAddr, String pcFilename)
+        public uint StartBOOTPUpdate(Byte[] pui8MACAddr, String pcLocalAddr, String pcRemoteAddr, String pcFilename)
         {
-            Program.Logger("Started bootpUpdate with LocalIP: " + ui32LocalAddr + " and remoteIP : " + ui32RemoteAddr);
+            Program.Logger("Started bootpUpdate with LocalIP: " + pcLocalAddr + " and remoteIP : " + pcRemoteAddr);
 
             uint ui32FileLen;
             uint ui32BlockNum = 1U;
             uint ui32RxWaitCount = 0U;
             // The loop runs only while this stays true.
-            g_bAbortBOOTP = true;
+            g_bRunBOOTP = true;
 
 
 
             Console.Write(String.Format("Reading file ({0}) to be downloaded\n", pcFilename));
 
-            byte[] pcFileData = null;
+            byte[] pcFileData;
             try
             {
                 FileStream fileStream = File.Open(pcFilename, FileMode.Open);
@@ -169,7 +169,7 @@ namespace BioUpdate
             catch (Exception e)
             {
                 Program.Logger("Exception : " + e.Message);
-                return 30;
+                return (uint)BioUpdateF.GlobalError.FIRMWARE_FILE_FORMAT_ERROR;
             }
 
 
@@ -186,16 +186,16 @@ namespace BioUpdate
             {
                 Program.Logger("Creating BOOTP socket");
                 // Port 67 is the BOOTP server port, where the device broadcasts its boot request.
-                bootpSocket = BootpCSharp.CreateSocket(ui32LocalAddr, 67, true, true);
+                bootpSocket = BootpCSharp.CreateSocket(pcLocalAddr, 67, true, true);
                 if (bootpSocket == null)
                 {
-                    return 70;
+                    return (uint)BioUpdateF.GlobalError.LCD_BOOTP_ERROR;
                 }
 
                 Program.Logger("Creating TFTP socket");
                 // Port 69 is the TFTP port, where the device sends its read request.
-                tftpSocket = BootpCSharp.CreateSocket(ui32LocalAddr, 69, false, true);
-                if (tftpSocket == null) { bootpSocket.Close(); return 70; }
+                tftpSocket = BootpCSharp.CreateSocket(pcLocalAddr, 69, false, true);
+                if (tftpSocket == null) { bootpSocket.Close(); return (uint)BioUpdateF.GlobalError.LCD_BOOTP_ERROR; }
                 Program.Logger("Socket creados");
                 tftpDataSocket = null;
 
@@ -203,7 +203,7 @@ namespace BioUpdate
             catch(Exception e)
             {
                 Program.Logger("Exception creating bootp socket: "+e.Message);
-                return 70;
+                return (uint)BioUpdateF.GlobalError.LCD_BOOTP_ERROR;
             }
 
             Console.WriteLine("Starting BOOTP/TFTP Server\n");
@@ -214,7 +214,7 @@ namespace BioUpdate
             // The one-minute deadline is renewed only when a matching BOOTP request is answered.
             DateTime endTime = DateTime.Now.AddMinutes(1);
 
-            while (g_bAbortBOOTP)
+            while (g_bRunBOOTP)
             {
                 if (endTime < DateTime.Now)
                 {
@@ -222,7 +222,7 @@ namespace BioUpdate
                     if (tftpDataSocket != null) tftpDataSocket.Close();
                     tftpSocket.Close();
                     bootpSocket.Close();
-                    return 82;
+                    return (uint)BioUpdateF.GlobalError.LCD_FIRM_TIMEOUT;
                 }
 
 
@@ -262,15 +262,15 @@ namespace BioUpdate
 
                                 // Turns the request into a BOOTREPLY in place, so the transaction
                                 // id and client address are kept.
-                                bootpPacket[0] = (byte)0x02;
-                                Byte[] addrBytes = IPAddress.Parse(ui32LocalAddr).GetAddressBytes();
+                                bootpPacket[0] = 0x02;
+                                Byte[] addrBytes = IPAddress.Parse(pcLocalAddr).GetAddressBytes();
                                 // Bytes 20 to 23 are the server address the device will fetch the
                                 // file from.
                                 bootpPacket[20] = addrBytes[0];
                                 bootpPacket[21] = addrBytes[1];
                                 bootpPacket[22] = addrBytes[2];
                                 bootpPacket[23] = addrBytes[3];
-                                addrBytes = IPAddress.Parse(ui32RemoteAddr).GetAddressBytes();
+                                addrBytes = IPAddress.Parse(pcRemoteAddr).GetAddressBytes();
                                 // Bytes 16 to 19 are the address assigned to the device.
                                 bootpPacket[16] = addrBytes[0];
                                 bootpPacket[17] = addrBytes[1];
@@ -304,7 +304,7 @@ namespace BioUpdate
                     try
                     {
 
-                        EndPoint remoteEp1 = new IPEndPoint(IPAddress.Parse(ui32RemoteAddr), 69);
+                        EndPoint remoteEp1 = new IPEndPoint(IPAddress.Parse(pcRemoteAddr), 69);
                         tftpSocket.ReceiveFrom(tftpPacket, tftpPacket.Length, SocketFlags.None, ref remoteEp1);
                         if (!tftpPacket.SequenceEqual(new byte[512]))
                         {
@@ -315,7 +315,7 @@ namespace BioUpdate
                             {
                                 Console.WriteLine("... Generate ERROR packet since RRQ packet not received\n");
                                 Program.Logger("RRQ packet not received");
-                                tftpPacket[0] = (byte)5;
+                                tftpPacket[0] = 5;
                                 tftpTransferState = 0;
                             }
                             else
@@ -336,7 +336,7 @@ namespace BioUpdate
                                 while (tftpDataSocket == null)
                                 {
                                     Random random = new Random();
-                                    tftpDataSocket = BootpCSharp.CreateSocket(ui32LocalAddr, 32768 + random.Next(0, 200), false, true);
+                                    tftpDataSocket = BootpCSharp.CreateSocket(pcLocalAddr, 32768 + random.Next(0, 200), false, true);
                                 }
 
                                 ui32BlockNum = 1U;
@@ -344,7 +344,7 @@ namespace BioUpdate
                                 uint ui32PacketLen = BootpCSharp.BuildTFTPDataPacket(pcFileData, ui32FileLen, pui8PacketData, ui32BlockNum);
                                 Array.Resize(ref pui8PacketData, (int)ui32PacketLen);
                                 Console.WriteLine("... Sending TFTP data packet (Block {0})\n", ui32BlockNum);
-                                tftpDataSocket.SendTo(pui8PacketData, new IPEndPoint(IPAddress.Parse(ui32RemoteAddr), 13633));
+                                tftpDataSocket.SendTo(pui8PacketData, new IPEndPoint(IPAddress.Parse(pcRemoteAddr), 13633));
                                 Program.Logger("... Sending TFTP data packet 1");
 
                                 ui32RxWaitCount = 0U;
@@ -390,7 +390,7 @@ namespace BioUpdate
                                     // the built packet length.
                                     Array.Resize(ref pui8PacketData, (int)ui32PacketLen);
                                     Console.WriteLine(String.Format("... Sending TFTP data packet (Block {0})\n", ui32BlockNum));
-                                    tftpDataSocket.SendTo(pui8PacketData, new IPEndPoint(IPAddress.Parse(ui32RemoteAddr), 13633));
+                                    tftpDataSocket.SendTo(pui8PacketData, new IPEndPoint(IPAddress.Parse(pcRemoteAddr), 13633));
                                     ui32RxWaitCount = 0U;
                                 }
                             }
@@ -412,7 +412,7 @@ namespace BioUpdate
                     {
                         Console.WriteLine("... Rebuilding TFTP data packet (Block {0})\n", ui32BlockNum);
                         Console.WriteLine("Resending TFTP data packet (Block {0})\n", ui32BlockNum);
-                        tftpDataSocket.SendTo(pui8PacketData, new IPEndPoint(IPAddress.Parse(ui32RemoteAddr), 13633));
+                        tftpDataSocket.SendTo(pui8PacketData, new IPEndPoint(IPAddress.Parse(pcRemoteAddr), 13633));
                         ui32RxWaitCount = 0U;
                     }
                 }
@@ -433,7 +433,7 @@ namespace BioUpdate
         /// </summary>
         private void AbortBOOTPUpdate()
         {
-            this.g_bAbortBOOTP = false;
+            this.g_bRunBOOTP = false;
         }
 
 

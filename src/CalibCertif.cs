@@ -27,7 +27,7 @@ namespace BioUpdate
             if (modelo == "ICminiBIO") modelo = "MiniBio";
             if (modelo == "ICminiPRO") modelo = "MiniPro";
 
-            DateTime fecha_hoy = new DateTime();
+            DateTime fecha_hoy;
             int dia, mes, anio;
 
             string temp_path = Path.GetTempPath();
@@ -38,10 +38,10 @@ namespace BioUpdate
             // apart.
             string[] linea = rta.Split(splitters, StringSplitOptions.None);
 
-            string lote = "";
-            string serie = "";
-            string temp_60 = "";
-            string temp_37 = "";
+            string lote;
+            string serie;
+            string temp_60;
+            string temp_37;
 
             fecha_hoy = DateTime.Now;
             dia = fecha_hoy.Day;
@@ -80,7 +80,7 @@ namespace BioUpdate
 
 
 
-                Microsoft.Office.Interop.Word.Documents myDocuments = (Microsoft.Office.Interop.Word.Documents)wordApp.Documents;
+                Microsoft.Office.Interop.Word.Documents myDocuments = wordApp.Documents;
                 // The copy in the temp folder is the file opened and edited, so the installed
                 // template is never touched.
                 Microsoft.Office.Interop.Word.Document doc = myDocuments.Open(temp_template);
@@ -127,8 +127,7 @@ namespace BioUpdate
                     }
 
                     object missing = Missing.Value;
-                    Document doc2 = doc;
-                    doc2.ExportAsFixedFormat(lote_folder + "\\" + file_name, WdExportFormat.wdExportFormatPDF,
+                    doc.ExportAsFixedFormat(lote_folder + "\\" + file_name, WdExportFormat.wdExportFormatPDF,
                         false, WdExportOptimizeFor.wdExportOptimizeForPrint, WdExportRange.wdExportAllDocument, 1,
                         1, WdExportItem.wdExportDocumentContent, false, true, WdExportCreateBookmarks.wdExportCreateNoBookmarks,
                         true, true, false, ref missing);
@@ -222,8 +221,6 @@ namespace BioUpdate
                 // Pieces containing "Sensor" are the per-tube readings that follow each "Tubo"
                 // marker. They are taken out so the remaining fields keep fixed positions.
                 var sensors = s.Where(x => x.Contains("Sensor")).ToList();
-                // Only the sensor pieces are taken out; fields with the same text all stay, so
-                // the indexes below keep their places.
                 IEnumerable<string> rest = s.Where(x => !x.Contains("Sensor")).ToList();
                 res_to_print += "DATE: " + rest.ElementAt(4) + "\n";
                 res_to_print += "TIME: " + rest.ElementAt(5) + "\n";
@@ -462,7 +459,7 @@ namespace BioUpdate
             try
             {
                 File.Copy(path + "\\plantilla_bitestFR.dotx", temp_ptrn);
-                Microsoft.Office.Interop.Word.Documents myDocuments = (Microsoft.Office.Interop.Word.Documents)wordApp.Documents;
+                Microsoft.Office.Interop.Word.Documents myDocuments = wordApp.Documents;
                 doc = myDocuments.Open(temp_ptrn);
             }
             catch
@@ -534,8 +531,7 @@ namespace BioUpdate
                 replace("[temp verif low]", rest.ElementAt(17).Split(' ')[0], wordApp);
 
                 object missing = Missing.Value;
-                Document doc2 = doc;
-                doc2.ExportAsFixedFormat(folder + "\\" + name, WdExportFormat.wdExportFormatPDF,
+                doc.ExportAsFixedFormat(folder + "\\" + name, WdExportFormat.wdExportFormatPDF,
                     false, WdExportOptimizeFor.wdExportOptimizeForPrint, WdExportRange.wdExportAllDocument, 1,
                     1, WdExportItem.wdExportDocumentContent, false, true, WdExportCreateBookmarks.wdExportCreateNoBookmarks,
                     true, true, false, ref missing);
@@ -579,7 +575,7 @@ namespace BioUpdate
             try
             {
                 File.Copy(path + "\\plantilla_bitestLCD.dotx", temp_ptrn);
-                Microsoft.Office.Interop.Word.Documents myDocuments = (Microsoft.Office.Interop.Word.Documents)wordApp.Documents;
+                Microsoft.Office.Interop.Word.Documents myDocuments = wordApp.Documents;
                 doc = myDocuments.Open(temp_ptrn);
             }
             catch
@@ -650,8 +646,7 @@ namespace BioUpdate
                 replace("[temp verif low]", rest.ElementAt(24).Split(' ')[0].Split('\r')[0], wordApp);
 
                 object missing = Missing.Value;
-                Document doc2 = doc;
-                doc2.ExportAsFixedFormat(folder + "\\" + name, WdExportFormat.wdExportFormatPDF,
+                doc.ExportAsFixedFormat(folder + "\\" + name, WdExportFormat.wdExportFormatPDF,
                     false, WdExportOptimizeFor.wdExportOptimizeForPrint, WdExportRange.wdExportAllDocument, 1,
                     1, WdExportItem.wdExportDocumentContent, false, true, WdExportCreateBookmarks.wdExportCreateNoBookmarks,
                     true, true, false, ref missing);
@@ -694,7 +689,7 @@ namespace BioUpdate
             try
             {
                 File.Copy(path + "\\plantilla_bitestBIO.dotx", temp_ptrn);
-                Microsoft.Office.Interop.Word.Documents myDocuments = (Microsoft.Office.Interop.Word.Documents)wordApp.Documents;
+                Microsoft.Office.Interop.Word.Documents myDocuments = wordApp.Documents;
                 doc = myDocuments.Open(temp_ptrn);
             }
             catch
@@ -751,8 +746,7 @@ namespace BioUpdate
                 replace("[temp verif low]", rest.ElementAt(7).Split(' ')[1], wordApp);
 
                 object missing = Missing.Value;
-                Document doc2 = doc;
-                doc2.ExportAsFixedFormat(folder + "\\" + name, WdExportFormat.wdExportFormatPDF,
+                doc.ExportAsFixedFormat(folder + "\\" + name, WdExportFormat.wdExportFormatPDF,
                     false, WdExportOptimizeFor.wdExportOptimizeForPrint, WdExportRange.wdExportAllDocument, 1,
                     1, WdExportItem.wdExportDocumentContent, false, true, WdExportCreateBookmarks.wdExportCreateNoBookmarks,
                     true, true, false, ref missing);
@@ -796,7 +790,7 @@ namespace BioUpdate
             try
             {
                 File.Copy(path + "\\plantilla_bitestPRO.dotx", temp_ptrn);
-                Microsoft.Office.Interop.Word.Documents myDocuments = (Microsoft.Office.Interop.Word.Documents)wordApp.Documents;
+                Microsoft.Office.Interop.Word.Documents myDocuments = wordApp.Documents;
                 doc = myDocuments.Open(temp_ptrn);
             }
             catch
@@ -871,8 +865,7 @@ namespace BioUpdate
                 replace("[temp verif hi]", rest.ElementAt(43).Split(' ')[0], wordApp);
 
                 object missing = Missing.Value;
-                Document doc2 = doc;
-                doc2.ExportAsFixedFormat(folder + "\\" + name, WdExportFormat.wdExportFormatPDF,
+                doc.ExportAsFixedFormat(folder + "\\" + name, WdExportFormat.wdExportFormatPDF,
                     false, WdExportOptimizeFor.wdExportOptimizeForPrint, WdExportRange.wdExportAllDocument, 1,
                     1, WdExportItem.wdExportDocumentContent, false, true, WdExportCreateBookmarks.wdExportCreateNoBookmarks,
                     true, true, false, ref missing);
