@@ -144,7 +144,6 @@ namespace BioUpdate
                 byte[] hashBuff = new byte[16];
                 fileStreamM.Read(hashBuff, 0, hashBuff.Length);
 
-                int hashSize;
                 twoFish.Key = calcKey;
                 twoFish.Mode = CipherMode.CBC;
                 twoFish.IV = IVBuff;
@@ -159,8 +158,8 @@ namespace BioUpdate
                 fileStreamDecFw.SetLength(encLength);
 
                 fileStreamDecFw.Position = fileStreamDecFw.Length - 1;
-                hashSize = fileStreamDecFw.ReadByte();
-                fileStreamDecFw.SetLength(fileStreamDecFw.Length - hashSize);
+                int padLength = fileStreamDecFw.ReadByte();
+                fileStreamDecFw.SetLength(fileStreamDecFw.Length - padLength);
 
                 fileStreamM.Dispose();
                 fileStreamDecFw.Dispose();
