@@ -7,7 +7,7 @@ namespace BioUpdate
     /// </summary>
     internal interface IncubadoraBase
     {
-        int UpdateFirm(string param1, BackgroundWorker worker, DoWorkEventArgs e);
+        int UpdateFirm(string targetPort, BackgroundWorker worker, DoWorkEventArgs e);
 
         string GetNewFirmVer();
     }

@@ -211,13 +211,13 @@ namespace BioUpdate
         {
         }
 
-        public int UpdateFirm(String param1, BackgroundWorker worker, DoWorkEventArgs e)
+        public int UpdateFirm(String targetPort, BackgroundWorker worker, DoWorkEventArgs e)
         {
             myWorker = worker;
             worker.ReportProgress(10);
             int result = 5;
             FTDI_Port = new FTDI_USBConverter();
-            port = param1;
+            port = targetPort;
             this.filename = Path.GetTempPath() + "decry.dat";
 
             if (BioUpdateF.developMode == true && this.filenameTemp != "" && this.filenameTemp != null)
@@ -250,7 +250,7 @@ namespace BioUpdate
                     byte[] input = new byte[1];
 
                     FTDI_Port.CloseUSBConverter();
-                    FTDI_Port.OpenUSBConverter(param1, 9600);
+                    FTDI_Port.OpenUSBConverter(targetPort, 9600);
 
                     output[0] = 13;
                     FTDI_Port.WriteUSBConverter(ref output, 1u);
@@ -299,7 +299,7 @@ namespace BioUpdate
                     }
 
                     FTDI_Port.CloseUSBConverter();
-                    FTDI_Port.OpenUSBConverter(param1, 115200);
+                    FTDI_Port.OpenUSBConverter(targetPort, 115200);
                     FTDI_Port.SetBreakOn();
 
                     Inicio = DateTime.Now;
@@ -826,10 +826,10 @@ namespace BioUpdate
         }
 
 
-        public int ClockSync(string param1)
+        public int ClockSync(string targetPort)
         {
             FTDI_Port = new FTDI_USBConverter();
-            port = param1;
+            port = targetPort;
             Connect();
 
             bool exit = false;
@@ -1110,10 +1110,10 @@ namespace BioUpdate
 
         }
 
-        public int ConfigMode(string param1, string lote, string serie)
+        public int ConfigMode(string targetPort, string lote, string serie)
         {
             FTDI_Port = new FTDI_USBConverter();
-            port = param1;
+            port = targetPort;
             Connect();
 
             if (SendCommand("pass:development") != 0)
@@ -1138,7 +1138,7 @@ namespace BioUpdate
             return 0;
         }
 
-        public string Calib(string param1, string temp)
+        public string Calib(string targetPort, string temp)
         {
             return "Incubadora no admitida";           
         }
@@ -1148,7 +1148,7 @@ namespace BioUpdate
             return verString;
         }
 
-        public string LedCalib(string param1)
+        public string LedCalib(string targetPort)
         {
             return "Incubadora no admitida";
         }

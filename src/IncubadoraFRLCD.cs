@@ -139,7 +139,7 @@ namespace BioUpdate
         {
 
         }
-        public int UpdateFirm(string param1, BackgroundWorker worker, DoWorkEventArgs e)
+        public int UpdateFirm(string targetPort, BackgroundWorker worker, DoWorkEventArgs e)
         {
             int returnedValue = -1;
             ipIndex = 0;
@@ -147,7 +147,7 @@ namespace BioUpdate
             while (ipIndex < myIPList.Length)
             {
                 selectedIp = GetAnIpFromList();
-                returnedValue = UpdateFirmSub(param1, worker, e);
+                returnedValue = UpdateFirmSub(targetPort, worker, e);
                 Program.Logger("Corrida N°" + ipIndex + " Resultado: " + returnedValue);
                 if (returnedValue == 0) break;
                 ipIndex++;
@@ -155,12 +155,12 @@ namespace BioUpdate
 
             return returnedValue;
         }
-        public int UpdateFirmSub(string param1, BackgroundWorker worker, DoWorkEventArgs e)
+        public int UpdateFirmSub(string targetPort, BackgroundWorker worker, DoWorkEventArgs e)
         {
             contadorErrores = 0;
             worker.ReportProgress(5);
-            RemoteIP = param1.Split('#')[0];
-            RemoteMAC = param1.Split('#')[1];
+            RemoteIP = targetPort.Split('#')[0];
+            RemoteMAC = targetPort.Split('#')[1];
             Program.Logger("MAC de incubadora: " + RemoteMAC);
             if (!wipeOutSD) necessaryUpdate = IsUpdateNecessary(RemoteIP);
             else necessaryUpdate = true;
@@ -271,7 +271,7 @@ namespace BioUpdate
 
             return 0;
         }
-        public int ClockSync(string param1)
+        public int ClockSync(string targetPort)
         {
             bool done = false;
             int finalResult = 0;
@@ -297,7 +297,7 @@ namespace BioUpdate
                 Socket soquete = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.IP);
                 try
                 {
-                    soquete.Connect(new IPEndPoint(IPAddress.Parse(param1), 23));//Connect to the server
+                    soquete.Connect(new IPEndPoint(IPAddress.Parse(targetPort), 23));//Connect to the server
                     byte[] rpta1 = new byte[1];
                     rpta1[0] = senddata[0];
                     soquete.Send(rpta1);
@@ -1030,15 +1030,15 @@ namespace BioUpdate
             return frame;
         }
 
-        public int ConfigMode(string param1, string lote, string serie)
+        public int ConfigMode(string targetPort, string lote, string serie)
         {
             waitTime = 300;
             Socket soquete = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.IP);
             try
             {
-                string MAC = param1.Split(new char[] { '@' })[1];
-                param1 = param1.Split(new char[] { '@' })[0];
-                soquete.Connect(new IPEndPoint(IPAddress.Parse(param1), 23));//Connect to the server
+                string MAC = targetPort.Split(new char[] { '@' })[1];
+                targetPort = targetPort.Split(new char[] { '@' })[0];
+                soquete.Connect(new IPEndPoint(IPAddress.Parse(targetPort), 23));//Connect to the server
                 byte[] senddata = new byte[] { 13 };
                 byte[] buffer = TryToSend(senddata, soquete);
                 string palabraClave = Encoding.UTF8.GetString(buffer);
@@ -1120,13 +1120,13 @@ namespace BioUpdate
                 return (int)BioUpdateF.GlobalError.CONFIG_ERROR; // Desconexion de red
             }
         }
-        public string Calib(string param1, string temp)
+        public string Calib(string targetPort, string temp)
         {
             waitTime = 400;
             Socket soquete = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.IP);
             try
             {
-                soquete.Connect(new IPEndPoint(IPAddress.Parse(param1), 23));//Connect to the server
+                soquete.Connect(new IPEndPoint(IPAddress.Parse(targetPort), 23));//Connect to the server
                 byte[] senddata = new byte[] { 13 };
                 byte[] buffer = TryToSend(senddata, soquete);
                 string palabraClave = Encoding.UTF8.GetString(buffer);
@@ -1224,13 +1224,13 @@ namespace BioUpdate
         {
             return verString;
         }
-        public string LedCalib(string param1)
+        public string LedCalib(string targetPort)
         {
             waitTime = 400;
             Socket soquete = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.IP);
             try
             {
-                soquete.Connect(new IPEndPoint(IPAddress.Parse(param1), 23));//Connect to the server
+                soquete.Connect(new IPEndPoint(IPAddress.Parse(targetPort), 23));//Connect to the server
                 byte[] senddata = new byte[] { 13 };
                 byte[] buffer = TryToSend(senddata, soquete);
                 string palabraClave = Encoding.UTF8.GetString(buffer);

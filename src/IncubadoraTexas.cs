@@ -172,9 +172,9 @@ namespace BioUpdate
         }
 
         /// <summary>
-        /// The port was given to the constructor; param1 names the same unit.
+        /// The port was given to the constructor; targetPort names the same unit.
         /// </summary>
-        public int UpdateFirm(string param1, BackgroundWorker worker, DoWorkEventArgs e)
+        public int UpdateFirm(string targetPort, BackgroundWorker worker, DoWorkEventArgs e)
         {
             return UpdateFirm(worker, e);
         }
