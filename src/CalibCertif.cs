@@ -444,6 +444,25 @@ namespace BioUpdate
         }
 
         /// <summary>
+        /// Copies a test-report template from path to temp_ptrn and opens the copy. When copying or
+        /// opening fails, Word is quit and the exception goes on to the caller.
+        /// </summary>
+        private Microsoft.Office.Interop.Word.Document AbrirPlantilla(Microsoft.Office.Interop.Word.Application wordApp, string plantilla, string temp_ptrn)
+        {
+            try
+            {
+                File.Copy(path + "\\" + plantilla, temp_ptrn);
+                Microsoft.Office.Interop.Word.Documents myDocuments = wordApp.Documents;
+                return myDocuments.Open(temp_ptrn);
+            }
+            catch
+            {
+                wordApp.Quit();
+                throw;
+            }
+        }
+
+        /// <summary>
         /// Fills the FR test-report template and exports it as folder\name in PDF form. It returns
         /// the sensor lines joined as text. A failure while copying or opening the template quits
         /// Word and throws to the caller. A failure while filling it is logged and thrown to the
@@ -455,18 +474,7 @@ namespace BioUpdate
             Microsoft.Office.Interop.Word.Application wordApp = new Microsoft.Office.Interop.Word.Application();
             string temp_ptrn = temp_path + "\\temp_bitest.dotx";
             if (File.Exists(temp_ptrn)) File.Delete(temp_ptrn);
-            Microsoft.Office.Interop.Word.Document doc;
-            try
-            {
-                File.Copy(path + "\\plantilla_bitestFR.dotx", temp_ptrn);
-                Microsoft.Office.Interop.Word.Documents myDocuments = wordApp.Documents;
-                doc = myDocuments.Open(temp_ptrn);
-            }
-            catch
-            {
-                wordApp.Quit();
-                throw;
-            }
+            Microsoft.Office.Interop.Word.Document doc = AbrirPlantilla(wordApp, "plantilla_bitestFR.dotx", temp_ptrn);
             doc.Activate();
 
             // Unlike the report builders, the split here is on the full "Temp verif hi:" and "Temp
@@ -571,18 +579,7 @@ namespace BioUpdate
             Microsoft.Office.Interop.Word.Application wordApp = new Microsoft.Office.Interop.Word.Application();
             string temp_ptrn = temp_path + "\\temp_bitest.dotx";
             if (File.Exists(temp_ptrn)) File.Delete(temp_ptrn);
-            Microsoft.Office.Interop.Word.Document doc;
-            try
-            {
-                File.Copy(path + "\\plantilla_bitestLCD.dotx", temp_ptrn);
-                Microsoft.Office.Interop.Word.Documents myDocuments = wordApp.Documents;
-                doc = myDocuments.Open(temp_ptrn);
-            }
-            catch
-            {
-                wordApp.Quit();
-                throw;
-            }
+            Microsoft.Office.Interop.Word.Document doc = AbrirPlantilla(wordApp, "plantilla_bitestLCD.dotx", temp_ptrn);
             doc.Activate();
 
             string[] splitStrings = { "UV:", "WH:", "Ra:", "Ga:", "Ba:", "Date:", "Time:", "MAC Address:", "Time zone:", "Serial:", "LOT:", "Lot:", "FW:", "Language:", "Tubo", "RM:", "GM:", "BM:", "Rm:", "Gm:", "Bm:", "RP:", "GP:", "BP:", "Temp verif hi:", "Temp verif low:" /*Elementos donde copta*/};
@@ -685,18 +682,7 @@ namespace BioUpdate
             Microsoft.Office.Interop.Word.Application wordApp = new Microsoft.Office.Interop.Word.Application();
             string temp_ptrn = temp_path + "\\temp_bitestBIO.dotx";
             if (File.Exists(temp_ptrn)) File.Delete(temp_ptrn);
-            Microsoft.Office.Interop.Word.Document doc;
-            try
-            {
-                File.Copy(path + "\\plantilla_bitestBIO.dotx", temp_ptrn);
-                Microsoft.Office.Interop.Word.Documents myDocuments = wordApp.Documents;
-                doc = myDocuments.Open(temp_ptrn);
-            }
-            catch
-            {
-                wordApp.Quit();
-                throw;
-            }
+            Microsoft.Office.Interop.Word.Document doc = AbrirPlantilla(wordApp, "plantilla_bitestBIO.dotx", temp_ptrn);
             doc.Activate();
 
             string[] splitStrings = { "SERIAL NUM.: ", "Date=", "Time=", "Serial:", "Lot:", "FW: ", "Language:", "Tubo", "RM:", "GM:", "BM:", "Rm:", "Gm:", "Bm:", "RP:", "GP:", "BP:", "Temp verif" /*Elementos donde copta*/};
@@ -786,18 +772,7 @@ namespace BioUpdate
             Microsoft.Office.Interop.Word.Application wordApp = new Microsoft.Office.Interop.Word.Application();
             string temp_ptrn = temp_path + "\\temp_bitest.dotx";
             if (File.Exists(temp_ptrn)) File.Delete(temp_ptrn);
-            Microsoft.Office.Interop.Word.Document doc;
-            try
-            {
-                File.Copy(path + "\\plantilla_bitestPRO.dotx", temp_ptrn);
-                Microsoft.Office.Interop.Word.Documents myDocuments = wordApp.Documents;
-                doc = myDocuments.Open(temp_ptrn);
-            }
-            catch
-            {
-                wordApp.Quit();
-                throw;
-            }
+            Microsoft.Office.Interop.Word.Document doc = AbrirPlantilla(wordApp, "plantilla_bitestPRO.dotx", temp_ptrn);
             doc.Activate();
 
             string[] splitStrings = { "Ra:", "Ga:", "Ba:", "Date=", "Time=", "Serial:", "Lot:", "FW:", "Language:", "Tubo", "RM:", "GM:", "BM:", "Rm:", "Gm:", "Bm:", "RP:", "GP:", "BP:", "Temp verif hi:", "Temp verif low:" /*Elementos donde copta*/};
